@@ -122,7 +122,7 @@ public partial class App : Application
         List<KeyValuePair<string, Launch>> recent =
         [
             .. cfg.Out
-                .Where(kv => System.IO.Directory.Exists(kv.Key))
+                .Where(kv => System.IO.Directory.Exists(kv.Key) && Store.IsInsideRoot(kv.Key))
                 .OrderByDescending(kv => kv.Value.At)
                 .Take(6),
         ];

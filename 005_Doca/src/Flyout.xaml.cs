@@ -294,7 +294,7 @@ public partial class Flyout : Window
             var all = new List<Item>();
             foreach (var root in cfg.Roots.Where(Directory.Exists))
             {
-                var scan = Scanner.Scan(root, 0, cfg, full: true);
+                var scan = Scanner.Scan(root, 0, cfg, isRoot: true);
                 if (scan != null) Walk(scan);
             }
             return all;

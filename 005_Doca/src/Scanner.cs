@@ -146,6 +146,15 @@ internal static partial class Scanner
         return (run, debug);
     }
 
+    /// <summary>Comandos da stack principal, com os overrides salvos por cima.</summary>
+    public static (string? Run, string? Debug, bool RunOverridden, bool DebugOverridden) Commands(string dir, string[] stacks, Config cfg)
+    {
+        var main = Priority.FirstOrDefault(s => stacks.Contains(s));
+        var (run, debug) = main is null ? (null, null) : Detected(dir, main);
+        cfg.Overrides.TryGetValue(dir, out var ov);
+        return (ov?.Run ?? run, ov?.Debug ?? debug, ov?.Run != null, ov?.Debug != null);
+    }
+
     private static (string? Run, string? Debug) Detected(string dir, string stack)
     {
         switch (stack)

@@ -73,7 +73,7 @@ namespace Doca
             // "C:\Src2".
             return full != null && Read().Roots.Any(r =>
                 full.Equals(r, StringComparison.OrdinalIgnoreCase) ||
-                full.StartsWith(r.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase));
+                full.StartsWith(r.TrimEnd(Arq.DirectorySeparatorChar) + Arq.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
