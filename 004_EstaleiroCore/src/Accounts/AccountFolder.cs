@@ -95,8 +95,8 @@ public static class AccountFolder
     static void Guard(string accountDir, string defaultDir)
     {
         // The trailing separator keeps "C:\a" from matching "C:\ab" as a prefix.
-        var a = Path.GetFullPath(accountDir).TrimEnd('\\') + "\\";
-        var d = Path.GetFullPath(defaultDir).TrimEnd('\\') + "\\";
+        var a = Path.GetFullPath(accountDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var d = Path.GetFullPath(defaultDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (a.StartsWith(d, StringComparison.OrdinalIgnoreCase) || d.StartsWith(a, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException($"A pasta da conta ({accountDir}) não pode ser, conter ou ficar dentro de {defaultDir}.");
     }

@@ -12,9 +12,8 @@ public static class CentralBadge
     {
         // No process or a finished session always means no badge, whatever the wait reason says.
         if (!alive || status == SessionStatus.Encerrada) return CentralBadgeKind.Nenhum;
-        // Any of these wait reasons shows the waiting-for-you badge even when the status still
-        // says working.
-        if (status == SessionStatus.Aguardando || reason is WaitReason.Approval or WaitReason.Decision or WaitReason.Waiting)
+        // Any wait reason shows the waiting-for-you badge even when the status still says working.
+        if (status == SessionStatus.Aguardando || reason != WaitReason.Nenhum)
             return CentralBadgeKind.EsperaVoce;
         return status == SessionStatus.Trabalhando ? CentralBadgeKind.Trabalhando : CentralBadgeKind.Nenhum;
     }

@@ -16,10 +16,9 @@ public static class Teams
 	public const string ApprovalMarker = "<!-- estaleiro:aprova-plano -->";
 
 	/// <summary>
-	/// Paths are matched with a backslash separator only, so these checks assume Windows-style full
-	/// paths.
+	/// Paths are matched with the platform's separator.
 	/// </summary>
-	const char Sep = '\\';
+	static readonly char Sep = Path.DirectorySeparatorChar;
 
 	static string Normalize(string path) => Path.GetFullPath(path).TrimEnd('\\', '/');
 

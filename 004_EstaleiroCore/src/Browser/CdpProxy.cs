@@ -322,7 +322,7 @@ public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
     {
         try
         {
-            var url = cmd.Params?["url"]?.GetValue<string>() ?? "about:blank";
+            var url = cmd.Text("url") ?? "about:blank";
             var targetId = await _backend.CreatePageAsync(url);
             await link.ToClient(CdpRules.Result(cmd.Id, cmd.SessionId, new JsonObject { ["targetId"] = targetId }));
             await link.ToClient(CdpRules.TargetCreated(targetId, url, _backend.DefaultContextId));
@@ -339,7 +339,7 @@ public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
         {
             // False means the backend does not own this target, so the untouched command goes to
             // the browser and the browser answers it.
-            if (!await _backend.ClosePageAsync(cmd.TargetId!))
+            if (!await _backend.ClosePageAsync(cmd.Text("targetId")!))
             {
                 await link.ToBrowser(original);
             }

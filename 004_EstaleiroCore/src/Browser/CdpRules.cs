@@ -75,6 +75,21 @@ public static class CdpRules
         return o.ToJsonString();
     }
 
+    /// O evento que anuncia a aba aberta por nós: sem id nem sessionId; sem contexto quando null.
+    public static string TargetCreated(string targetId, string url, string? browserContextId)
+    {
+        var info = new JsonObject
+        {
+            ["targetId"] = targetId, ["type"] = "page", ["title"] = "", ["url"] = url,
+            ["attached"] = false, ["canAccessOpener"] = false,
+        };
+        if (browserContextId != null) info["browserContextId"] = browserContextId;
+        return new JsonObject
+        {
+            ["method"] = "Target.targetCreated", ["params"] = new JsonObject { ["targetInfo"] = info },
+        }.ToJsonString();
+    }
+
     /// A descoberta aponta ao upstream local — endereços que o cliente não alcança; passam a
     /// apontar ao proxy.
     public static string PointAtProxy(string json, int upstreamPort, string proxyHost) =>

@@ -84,7 +84,7 @@ public static class TranscriptWork
             var background = Str(r, "requestShape") is { } shape && shape != "foreground";
 
             return new DelegatedTask(agentId, type, Str(r, "description"), background,
-                                     finished ? TaskState.Done : TaskState.Running);
+                                     finished ? TaskState.Concluida : TaskState.EmAndamento, 0);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Estaleiro.Core.Mcp;
 
 namespace Estaleiro.Core.Secrets;
 
@@ -81,7 +80,7 @@ public sealed class SecretsMcp
                 {
                     try { return Result(id, await _more.CallAsync(tool, args, tab, ct)); }
                     catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-                    { return Result(id, Text("Não consegui ler a lista do WhatsApp do Estaleiro: " + ex.Message, true)); }
+                    { return Result(id, Text("Não consegui concluir " + tool + ": " + ex.Message, true)); }
                 }
                 // Vault read and write failures become a tool result marked as an error rather
                 // than a JSON-RPC error, so the session gets readable text; other exceptions are

@@ -2,15 +2,6 @@ using System.Text.Json;
 
 namespace Estaleiro.Core.Sessions;
 
-/// <summary>Status de uma sessão do Claude Code, em termos do que importa.</summary>
-public enum SessionStatus { Pronta, Trabalhando, Aguardando, Concluida, Encerrada }
-
-/// <summary>Por que uma sessão está aguardando.</summary>
-public enum WaitReason { Nenhum, Permissao, Pergunta, Plano, Informacao }
-
-/// <summary>Estado de uma tarefa delegada a um subagente.</summary>
-public enum TaskState { EmAndamento, Concluida, EmSegundoPlano }
-
 /// <summary>
 /// Um evento de hook, já reduzido ao que o acompanhamento usa.
 /// Agente vem do próprio evento (FromSubagent): os hooks principais e os dos

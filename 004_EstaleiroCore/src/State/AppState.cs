@@ -40,4 +40,31 @@ public enum WallpaperAlign
     BaixoDireita,
 }
 
-public enum WallpaperStretch { Preencher, Ajustar, Esticar, Nenhum }
+/// <summary>
+/// O lugar destes projetos neste computador: as abas abertas e o uso de cada conta.
+/// Guardado em <c>AppPaths.State</c> por um <c>JsonStore</c>.
+/// </summary>
+public sealed class AppState
+{
+    /// <summary>As abas abertas, na ordem.</summary>
+    public List<OpenTab> Tabs { get; set; } = new();
+
+    /// <summary>A aba selecionada.</summary>
+    public Guid? Selected { get; set; }
+
+    /// <summary>O último uso lido de cada conta, pelo nome.</summary>
+    public Dictionary<string, Usage.UsageSnapshot> Uso { get; set; } = new();
+}
+
+/// <summary>Uma aba aberta, para reabrir na próxima vez. <c>Title</c> é o título dado pelo usuário.</summary>
+public sealed record OpenTab(Guid SessionId, string ProjectDir, string? ConfigDir, string? Title, string? Agente,
+    bool Persona, IReadOnlyList<Guid>? Sessoes);
+
+/// <summary>Onde a janela ficou. Tudo nulo = ausente.</summary>
+public sealed class JanelaPosicao
+{
+    public double? Esquerda { get; set; }
+    public double? Topo { get; set; }
+    public double? Largura { get; set; }
+    public double? Altura { get; set; }
+}
