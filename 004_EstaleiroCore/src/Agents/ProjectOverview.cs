@@ -20,6 +20,18 @@ public sealed record ProjectOverviewInfo(
     string? ClaudeMdStart,
     IReadOnlyList<string> Errors);
 
+/// <summary>Um agente lido do disco: a definição, o arquivo e o carimbo para salvar sem atropelar.</summary>
+public sealed record OverviewAgent(AgentDefinition Def, string Path, AgentFrontmatter.FileStamp Stamp);
+
+/// <summary>Um arquivo de <c>memoria/</c>, relativo a ela; <c>IsPlan</c> quando está em <c>planos/</c>.</summary>
+public sealed record MemoryFile(string RelativePath, DateTime ModifiedUtc, long Length, bool IsPlan);
+
+/// <summary>Uma skill visível ao projeto e de onde ela vem.</summary>
+public sealed record OverviewSkill(string Name, FileOrigin Origin);
+
+/// <summary>Um plugin do <c>enabledPlugins</c>, ligado ou não, e de onde ele vem.</summary>
+public sealed record OverviewPlugin(string Name, bool Enabled, FileOrigin Origin);
+
 /// <summary>Lê tudo de um projeto de uma vez (ProjectOverviewController.md). Leitura somente, saco
 /// vazio vira lista vazia — cada leitura fora do arquivo principal (os .md dos subagentes com o
 /// front-matter ruim eles já escondem) manda uma mensagem em <c>Errors</c>.</summary>
@@ -36,7 +48,7 @@ public static class ProjectOverview
         var teamDir = Teams.DirFor(projectDir, roots);
         TeamSource source;
         if (teamDir is null)
-            source = TeamSource.SemEquipe;
+            source = TeamSource.Nenhuma;
         else if (Normalize(teamDir).Equals(Normalize(projectDir), StringComparison.OrdinalIgnoreCase))
             source = TeamSource.Propria;
         else
@@ -144,10 +156,9 @@ public static class ProjectOverview
             {
                 var info = new FileInfo(file);
                 var relative = Path.GetRelativePath(dir, file);
-                // The plan flag matches only a backslash separator after "planos", so it depends
-                // on the path separator GetRelativePath produces on the running platform.
+                // The plan flag matches the platform separator GetRelativePath produces after "planos".
                 all.Add(new MemoryFile(relative, info.LastWriteTimeUtc, info.Length,
-                    relative.StartsWith("planos\\", StringComparison.OrdinalIgnoreCase)));
+                    relative.StartsWith("planos" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
             }
             // Newest first; equal timestamps fall back to path order so the list is stable. Only
             // MemoryLimit entries are kept, while the second value is all.Count, e.g. 2000 files
