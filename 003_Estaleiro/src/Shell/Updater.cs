@@ -22,10 +22,10 @@ internal sealed class Updater
         .FirstOrDefault(a => a.Key == "PowerClaudeDir")?.Value ?? "";
 
     /// <summary>
-    /// The mode comes only from Applies: Off, Bomba for the installed release channel, or otherwise
-    /// the git clone.
+    /// The git clone when Applies; otherwise Canal, the release channel of a setup-installed copy
+    /// (Desligado only without a channel).
     /// </summary>
-    public static ModoAtualizacao Modo => SelfUpdate.Modo(Applies, "");
+    public static ModoAtualizacao Modo => SelfUpdate.Modo(Applies, ReleaseFeed.Canal);
 
     /// <summary>Se este programa pode verificar atualizações: instalado, ou num clone íntegro da obra.</summary>
     public static bool Applies => SelfUpdate.Applies(AppContext.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Clone);
@@ -34,9 +34,9 @@ internal sealed class Updater
 
     public void Start()
     {
-        if (Modo == ModoAtualizacao.Off)
+        if (Modo == ModoAtualizacao.Desligado)
             return;
-        if (Modo == ModoAtualizacao.Bomba)
+        if (Modo == ModoAtualizacao.Canal)
             _timer.Interval = TimeSpan.FromHours(6);
         // Manual calls and timer ticks can overlap, but the _checking flag keeps them from running
         // at once. This works only because the dispatcher runs everything on one thread.
@@ -56,7 +56,7 @@ internal sealed class Updater
         _checking = true;
         try
         {
-            if (Modo == ModoAtualizacao.Bomba)
+            if (Modo == ModoAtualizacao.Canal)
             {
                 await CheckCanal();
                 return;
@@ -87,7 +87,7 @@ internal sealed class Updater
         {
             // Disponivel becomes null both when the feed gives nothing and when the version is not
             // newer.
-            Disponivel = await ReleaseFeed.Buscar() is { } m && ReleaseFeed.HaNova(ReleaseFeed.VersaoDoExe(), m) ? m : null;
+            Disponivel = await ReleaseFeed.Buscar(ReleaseFeed.Canal) is { } m && ReleaseFeed.HaNova(ReleaseFeed.VersaoDoExe(), m) ? m : null;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
         {
