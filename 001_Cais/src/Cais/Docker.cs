@@ -49,7 +49,7 @@ static class Docker
         return new HttpClient(handler)
         {
             BaseAddress = new Uri("http://docker/"),
-            Timeout = TimeSpan.FromSeconds(5),
+            Timeout = Timeout.InfiniteTimeSpan,
         };
     });
 
@@ -59,7 +59,7 @@ static class Docker
         foreach (var pipe in Pipes)
         {
             // Exceptions outside these types, such as an error status, propagate to the caller.
-            try { return await Client(pipe).GetStringAsync(path); }
+            try { using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)); return await Client(pipe).GetStringAsync(path, cts.Token); }
             catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException or OperationCanceledException) { }
         }
         return null;
@@ -72,12 +72,16 @@ static class Docker
             try
             {
                 // `t=5` gives the container five seconds to stop before it is killed.
-                using var r = await Client(pipe).PostAsync($"containers/{id}/restart?t=5", null);
+                // The 30 seconds cover the stop wait, the kill and the start.
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                using var r = await Client(pipe).PostAsync($"containers/{id}/restart?t=5", null, cts.Token);
                 // A pipe that answers with an error status ends the loop with false; only a failed
                 // connection moves on to the next pipe.
                 return r.IsSuccessStatusCode;
             }
-            catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException or OperationCanceledException) { }
+            // A timeout ends the loop too: the engine may still be restarting the container.
+            catch (OperationCanceledException) { return false; }
+            catch (Exception e) when (e is HttpRequestException or IOException) { }
         }
         return false;
     }

@@ -36,6 +36,7 @@ static class Diagnostics
                 // The path is recomputed on each write because the file name depends on Obs.Dev at
                 // that moment.
                 Path = System.IO.Path.Combine(App.Dir, FileName);
+                Directory.CreateDirectory(App.Dir);
                 var text = source is Exception ex ? ex.ToString() : source?.ToString() ?? "(null)";
                 var block = new StringBuilder()
                     .Append("============ ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" - ").Append(kind).Append('\n')

@@ -122,9 +122,11 @@ sealed class FarolDock
     public static void BringToTop(nint hWnd) => SetWindowPos(hWnd, -1, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010);
 
 
-    public static void PlacePanel(Window w, FrameworkElement frame, Border glass, Anchor? anchor, double height, bool glaze)
+    public static void PlacePanel(Window w, FrameworkElement frame, Border glass, Anchor? anchor, double height, bool glaze = false, bool sizeWindow = false)
     {
         var m = frame.Margin;
+        // The window follows its content's height from then on, capped by MaxHeight.
+        if (sizeWindow) w.SizeToContent = SizeToContent.Height;
         var w0 = w.Width - m.Left - m.Right;
         var scale = System.Windows.PresentationSource.FromVisual(w)?.CompositionTarget.TransformToDevice.M11 ?? 1.0;
         var work = SystemParameters.WorkArea;
