@@ -39,16 +39,16 @@ sealed class Machine
         Ram = Native.Memory().UsedPct;
 
         Disks = _disks.Read()
-            .Where(d => d.Item != "_Total")
-            .Select(d => (d.Item, (int)Math.Round(Math.Clamp(100 - d.Value, 0, 100))))
-            .OrderBy(d => d.Item).ToList();
+            .Where(d => d.Name != "_Total")
+            .Select(d => (d.Name, (int)Math.Round(Math.Clamp(100 - d.Value, 0, 100))))
+            .OrderBy(d => d.Name).ToList();
 
         // Engines are summed per engine type and the busiest type counts, capped at 100.
         // No engine at all is no reading, not zero.
         if (_gpu.Ok)
         {
             var perGpu = _gpu.Read()
-                .GroupBy(e => e.Item[(e.Item.LastIndexOf("engtype_", StringComparison.Ordinal) + 8)..])
+                .GroupBy(e => e.Name[(e.Name.LastIndexOf("engtype_", StringComparison.Ordinal) + 8)..])
                 .Select(g => g.Sum(e => e.Value))
                 .ToList();
             // Example: 3D engines at 40 and 70 and a copy engine at 10 give sums of 110 and 10,

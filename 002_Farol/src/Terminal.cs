@@ -101,6 +101,39 @@ static class Terminal
             System.ComponentModel.Win32Exception) { }
     });
 
+    /// <summary>
+    /// Types the text into the cli's console input, as if typed there. Returns at once; the
+    /// attach runs on the thread pool.
+    /// </summary>
+    public static void Type(int pid, string text) => Task.Run(() =>
+    {
+        try
+        {
+            if (!IsCli(pid)) return;
+            lock (Gate)
+            {
+                FreeConsole();
+                if (!AttachConsole(pid)) return;
+                try
+                {
+                    // CONIN$ with GENERIC_READ|GENERIC_WRITE, shared read/write, OPEN_EXISTING.
+                    var input = CreateFile("CONIN$", 0xC0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+                    if (input == new IntPtr(-1)) return;
+                    try
+                    {
+                        var keys = text.SelectMany(c => new[] { new KeyRecord(c, true), new KeyRecord(c, false) }).ToArray();
+                        WriteConsoleInput(input, keys, keys.Length, out _);
+                    }
+                    finally { CloseHandle(input); }
+                }
+                finally { FreeConsole(); }
+            }
+        }
+        catch (Exception e) when (e is ElementNotAvailableException or InvalidOperationException
+            or ArgumentException or System.Runtime.InteropServices.COMException or
+            System.ComponentModel.Win32Exception) { }
+    });
+
     static bool IsCli(int pid)
     {
         using var p = Process.GetProcessById(pid);
@@ -230,7 +263,7 @@ static class Terminal
     }
 
     // INPUT_RECORD carrying a KEY_EVENT_RECORD
-    [StructLayout(LayoutKind.Explicit, Size = 20)]
+    [StructLayout(LayoutKind.Explicit, Size = 20, CharSet = CharSet.Unicode)]
     struct KeyRecord
     {
         [FieldOffset(0)] public ushort EventType;

@@ -37,7 +37,7 @@ static class Updates
     /// <summary>
     /// The feed is used only when there is no checkout and a feed URL is set.
     /// </summary>
-    public static bool UsaCanal => !Clone && !string.IsNullOrWhiteSpace(ReleaseFeed.Url);
+    public static bool UsaCanal => !Clone && !string.IsNullOrWhiteSpace(ReleaseFeed.Canal);
 
     public static bool Available => Clone || UsaCanal;
 
@@ -85,7 +85,7 @@ static class Updates
     {
         try
         {
-            var m = await ReleaseFeed.Buscar(ReleaseFeed.Url);
+            var m = await ReleaseFeed.Buscar(ReleaseFeed.Canal);
             // Current becomes null when the feed is empty or not newer than this executable.
             Current = m is not null && ReleaseFeed.HaNova(ReleaseFeed.VersaoDoExe(), m)
                 ? new(0, ["PowerClaude"], "versão " + m.Versao, m)
