@@ -131,12 +131,12 @@ public partial class App : Application
         var busy = _sessions.BusyCount();
         switch (CloseDecision.OnWindowClose(_settings.Read().AoFechar, busy))
         {
-            case CloseAction.KeepRunning:
+            case CloseAction.Esconder:
                 e.Cancel = true;
                 ShowTray();
                 _main.Hide();
                 break;
-            case CloseAction.AskConfirmation:
+            case CloseAction.Perguntar:
                 e.Cancel = true;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -164,7 +164,7 @@ public partial class App : Application
         if (!force)
         {
             var busy = _sessions.BusyCount();
-            if (CloseDecision.OnQuit(busy) == CloseAction.AskConfirmation &&
+            if (CloseDecision.OnQuit(busy) == CloseAction.Perguntar &&
                 !Dialogs.Confirm(_main, "Sair do Estaleiro",
                     $"{Dialogs.Busy(busy)} Sair mesmo assim?", "Sair", "Cancelar")) return;
         }
@@ -189,7 +189,7 @@ public partial class App : Application
             _ = RestartToUpdateCanal();
             return;
         }
-        if (Updater.Modo == ModoAtualizacao.Desligada)
+        if (Updater.Modo == ModoAtualizacao.Desligado)
         {
             _main.ShowBarNotice(
                 "Este Estaleiro foi instalado pelo setup: a atualização automática ainda não está ligada. " +
@@ -263,7 +263,7 @@ public partial class App : Application
         {
             // With KeepRunning the window goes to the tray, matching what the X button does;
             // otherwise it is only minimized so it stays reachable from the taskbar.
-            if (_settings.Read().AoFechar == CloseBehavior.KeepRunning)
+            if (_settings.Read().AoFechar == CloseBehavior.Bandeja)
             {
                 ShowTray();
                 _main.Hide();

@@ -13,4 +13,15 @@ internal static class Errors
     private static readonly string File = Path.Combine(AppPaths.Root, "erros.log");
     private static readonly object Gate = new();
 
+    /// <summary>Appends the failure to the log; the log itself never throws.</summary>
+    internal static void Log(string where, Exception error)
+    {
+        lock (Gate)
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+                System.IO.File.AppendAllText(File, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {where}\n{error}\n\n");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
 }

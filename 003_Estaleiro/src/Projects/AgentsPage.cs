@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 
 using System.Windows;
@@ -67,7 +68,7 @@ public sealed partial class AgentsPage : UserControl
           var sections = new List<AgentsSection>();
       // Fixed order for the sections; kinds with no agents get no section, and names sort ignoring
       // case.
-      AgentKind[] order = { AgentKind.Orchestrator, AgentKind.Executor, AgentKind.Domain, AgentKind.Other };
+      AgentKind[] order = { AgentKind.Orquestrador, AgentKind.Executor, AgentKind.Dominio, AgentKind.Outro };
           foreach (var kind in order)
           {
             var list = info.TeamAgents.Where(a => AgentRole.Of(a.Def) == kind)
@@ -126,9 +127,9 @@ public sealed partial class AgentsPage : UserControl
 
         private static string KindTitle(AgentKind k) => k switch
       {
-        AgentKind.Orchestrator => "Orquestrador",
+        AgentKind.Orquestrador => "Orquestrador",
         AgentKind.Executor => "Executor",
-        AgentKind.Domain => "Domínio",
+        AgentKind.Dominio => "Domínio",
         _ => "Outros"
       };
 

@@ -294,17 +294,17 @@ public sealed class ProjectSettingsWindow : Window
 
     private static string KindTitle(AgentKind k) => k switch
     {
-        AgentKind.Orchestrator => "Orquestrador",
+        AgentKind.Orquestrador => "Orquestrador",
         AgentKind.Executor => "Executor",
-        AgentKind.Domain => "Domínio",
+        AgentKind.Dominio => "Domínio",
         _ => "Outros",
     };
 
     private static string KindGlyph(AgentKind k) => k switch
     {
-        AgentKind.Orchestrator => "\uE716",
+        AgentKind.Orquestrador => "\uE716",
         AgentKind.Executor => "\uE768",
-        AgentKind.Domain => "\uE721",
+        AgentKind.Dominio => "\uE721",
         _ => "\uE713",
     };
 
@@ -338,7 +338,7 @@ public sealed class ProjectSettingsWindow : Window
     {
         var all = agents.ToList();
         // Groups always appear in this fixed order, whatever order the agents come in.
-        foreach (var kind in new[] { AgentKind.Orchestrator, AgentKind.Executor, AgentKind.Domain, AgentKind.Other })
+        foreach (var kind in new[] { AgentKind.Orquestrador, AgentKind.Executor, AgentKind.Dominio, AgentKind.Outro })
         {
             // Each group is sorted by name ignoring case; an empty group gets no header at all.
             var inGroup = all.Where(a => AgentRole.Of(a.Def) == kind)
@@ -357,11 +357,11 @@ public sealed class ProjectSettingsWindow : Window
         var baseName = i.TeamDir is null ? "" : Path.GetFileName(i.TeamDir.TrimEnd('\\', '/'));
         var title = i.TeamSource switch
         {
-            TeamSource.Project => "Equipe própria deste projeto",
-            TeamSource.Inherited => $"Equipe herdada de {baseName}",
+            TeamSource.Propria => "Equipe própria deste projeto",
+            TeamSource.Herdada => $"Equipe herdada de {baseName}",
             _ => "Nenhuma equipe",
         };
-        var where = i.TeamSource == TeamSource.None
+        var where = i.TeamSource == TeamSource.Nenhuma
             ? "Sem equipe de agentes. O /configure monta uma."
             : i.TeamDir + @"\.claude\agents";
         p.Children.Add(SettingsUi.Card("\uE716", title, where));
@@ -486,7 +486,7 @@ public sealed class ProjectSettingsWindow : Window
     {
         // Team plugins return before the checkbox is built, so their settings file is never
         // written from here.
-        if (plugin.Origin == FileOrigin.Team)
+        if (plugin.Origin == FileOrigin.Equipe)
             return SettingsUi.Card("\uE74C", $"{plugin.Name} (da equipe)",
                 (plugin.Enabled ? "Ligado" : "Desligado") + " pela equipe. Só para ver aqui.");
         var error = ErrorText("");
@@ -544,7 +544,7 @@ public sealed class ProjectSettingsWindow : Window
     {
         // Team skills get no remove button; only skills from the project's own .claude\skills can
         // be sent to the recycle bin.
-        if (skill.Origin == FileOrigin.Team)
+        if (skill.Origin == FileOrigin.Equipe)
             return SettingsUi.Card("\uE943", $"{skill.Name} (da equipe)", "Vem da pasta da equipe. Só para ver aqui.");
         var error = ErrorText("");
         error.Visibility = Visibility.Collapsed;

@@ -278,10 +278,10 @@ private readonly CentralUnread _unread = new();
         _countText.Text = label;
         _count.Visibility = label.Length == 0 ? Visibility.Hidden : Visibility.Visible;
         var kind = CentralBadge.Of(Tab.Status, Tab.Reason, Tab.Alive);
-        _dot.Visibility = kind == CentralBadgeKind.Waiting ? Visibility.Visible : Visibility.Hidden;
-        _ring.Visibility = kind == CentralBadgeKind.Working ? Visibility.Visible : Visibility.Hidden;
+        _dot.Visibility = kind == CentralBadgeKind.EsperaVoce ? Visibility.Visible : Visibility.Hidden;
+        _ring.Visibility = kind == CentralBadgeKind.Trabalhando ? Visibility.Visible : Visibility.Hidden;
         _ringRot.BeginAnimation(RotateTransform.AngleProperty, null);
-        if (kind == CentralBadgeKind.Working && AnimationsOn)
+        if (kind == CentralBadgeKind.Trabalhando && AnimationsOn)
         {
             var spin = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(3)))
             {

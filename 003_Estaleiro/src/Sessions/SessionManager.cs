@@ -218,7 +218,7 @@ public sealed class SessionManager
 				continue;
 			var to = matches[0];
 			var r = await WhatsAppPage.SendAsync(to, text);
-			if (!WhatsAppSend.Describe(r).Enviado)
+			if (!WhatsAppSend.Describe(r).Sent)
 				Errors.Log("impressoras (aviso)", new InvalidOperationException($"{printer.Nome} → {to.Nome}: {r}"));
 		}
 	}
@@ -281,6 +281,8 @@ public sealed class SessionManager
 	public event Action? UsageChanged;
 
 	SessionTab? Find(Guid id) => Tabs.FirstOrDefault(t => t.SessionId == id);
+	/// <summary>The tab by its own id or by any Claude session it has been (what Farol sends with --focus).</summary>
+	public SessionTab? FindSession(Guid id) => Find(id) ?? Tabs.FirstOrDefault(t => t.Sessions.Contains(id));
 
 	public SessionTab New(string projectDir, AgentEntry? agent = null, bool background = false)
 	{
@@ -322,12 +324,12 @@ public sealed class SessionManager
 	{
 		if (ClaudeExe == null)
 			throw new InvalidOperationException("O claude não foi encontrado neste PC; não dá para abrir a equipe.");
-		var entry = AgentsFor(teamDir).FirstOrDefault(a => a.Scope == AgentScope.Team && string.Equals(a.Def.Name, agent, StringComparison.OrdinalIgnoreCase))
+		var entry = AgentsFor(teamDir).FirstOrDefault(a => a.Scope == AgentScope.Projeto && string.Equals(a.Def.Name, agent, StringComparison.OrdinalIgnoreCase))
 			?? throw new InvalidOperationException($"O agente {agent} não existe na equipe de {teamDir}.");
 		var tab = New(teamDir, entry, background: true);
 		// The request is queued and held as chat because the new process is not ready yet. Ready
 		// types it once SessionStart or a status line arrives.
-		tab.Enqueue(request, 0, QueueReason.Login);
+		tab.Enqueue(request, 0, QueueReason.Spera);
 		tab.HoldChat(request);
 		return agent + " · " + Path.GetFileName(teamDir);
 	}).Task;
@@ -606,19 +608,19 @@ public sealed class SessionManager
 			// With no process, the text is kept and a resume launch is started; Ready types it
 			// later.
 			tab.PendingChat = text;
-			tab.Enqueue(typed, files, QueueReason.Login);
+			tab.Enqueue(typed, files, QueueReason.Spera);
 			tab.Guard.CancelContinue();
 			Launch(tab, true);
 			return;
 		}
 		if (!tab.Ready)
 		{
-			tab.Enqueue(typed, files, QueueReason.Login);
+			tab.Enqueue(typed, files, QueueReason.Spera);
 			tab.HoldChat(text);
 			return;
 		}
-		if (tab.Status == SessionStatus.Busy)
-			tab.Enqueue(typed, files, QueueReason.Busy);
+		if (tab.Status == SessionStatus.Trabalhando)
+			tab.Enqueue(typed, files, QueueReason.Turno);
 		Type(tab, text);
 	}
 	/// Bracketed paste is how multi-line text enters an editor without each newline behaving
@@ -710,7 +712,7 @@ public sealed class SessionManager
 		// Only one tab is swapped per 2 s tick, which spreads relaunches out. Busy tabs wait for
 		// their Stop.
 		var tab = Tabs.FirstOrDefault(t => !t.IsLogin && t.Alive && now >= t.RetryAt
-			&& t.Status is SessionStatus.Idle or SessionStatus.Disconnected
+			&& t.Status is SessionStatus.Pronta or SessionStatus.Concluida or SessionStatus.Encerrada
 			&& Accounts.IsExhausted(t.Account) && t.Guard.CanSwap(now) && t.Guard.IdleReady(now));
 		if (tab != null)
 			TrySwap(tab, tab.LimitHit);
@@ -739,8 +741,8 @@ public sealed class SessionManager
 	{
 		// Tabs needing attention sort before busy ones. The stable sort keeps tab order within
 		// each group.
-		var live = Tabs.Where(t => t.Alive && t.Status is SessionStatus.Busy or SessionStatus.NeedsAttention)
-			.OrderBy(t => t.Status == SessionStatus.NeedsAttention ? 0 : 1).ToList();
+		var live = Tabs.Where(t => t.Alive && t.Status is SessionStatus.Trabalhando or SessionStatus.Aguardando)
+			.OrderBy(t => t.Status == SessionStatus.Aguardando ? 0 : 1).ToList();
 		// Skipping an unchanged list avoids Clear/Add churn and needless Changed events every time
 		// a status is set.
 		if (live.SequenceEqual(Live))
@@ -802,7 +804,7 @@ public sealed class SessionManager
 		_state.Update(s => s.Tabs = tabs);
 		Changed?.Invoke();
 	}
-	public int BusyCount() => Tabs.Count(t => t.Alive && t.Status == SessionStatus.Busy);
+	public int BusyCount() => Tabs.Count(t => t.Alive && t.Status == SessionStatus.Trabalhando);
 
 	public void DisposeAll()
 	{

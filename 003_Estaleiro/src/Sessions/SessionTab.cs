@@ -57,7 +57,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
     // The interface behind the input box, installed by the session. Kept here so the mirrors that
     // open later get it too.
     private Func<IReadOnlyList<SlashCommand>> _commands;
-    private readonly ChatReplay _replay = new();
+    private ChatReplay _replay = new();
     // Ready to take a prompt: a hook has fired since it opened. Until then a prompt is a queue,
     // not a message.
     private bool _ready;
@@ -231,7 +231,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
         if (_wallpaper is not null) view.SetWallpaper(_wallpaper);
         // A new pane catches up from the replay, then the queue, state, open question and startup
         // dialog, so it looks like the others straight away.
-        view.Items(_replay.Snapshot(), replace: true);
+        view.Items(_replay.Snapshot(), reset: true);
         view.Queue(Queue.Items);
         var (state, reason, reading, agent) = StateArgs();
         view.State(state, reason, reading, agent);
@@ -290,7 +290,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
     }
 
     private void OnChatSend(string message, string text, int files) => ChatSend?.Invoke(message, text, files);
-    private void OnChatInterrupt() => ChatInterrupt?.Invoke();
+    private void OnChatInterrupt() { Guard.Input("\u001b", DateTimeOffset.Now); WatchInterrupt(); ChatInterrupt?.Invoke(); }
     private void OnChatWantTerminal() => ChatWantTerminal?.Invoke();
     private void OnChatOpenLink(string url) => ChatOpenLink?.Invoke(url);
 
@@ -321,7 +321,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
         _replay.Add(items);
         // Each view's is its own business — one still on Settings only remembers the delta to
         // feed when it comes back, and feeds nothing while it's off screen.
-        Each(v => v.Items(items, replace: false));
+        Each(v => v.Items(items, reset: false));
         ItemsPushed?.Invoke(items);
     }
 
@@ -353,7 +353,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
     {
         // A claude that isn't there is gone whatever its last flag says — the answer would go
         // nowhere, and the empty screen would stop reading back as gone.
-        if (IsLogin || _mode != SessionView.Chat || Pty == null) return Task.FromResult<IReadOnlyDictionary<string, string>>(null);
+        if (IsLogin || _mode != SessionView.Conversa || Pty == null) return Task.FromResult<IReadOnlyDictionary<string, string>>(null);
         ReleaseAsk();
         // Continuations run asynchronously so that whoever awaits the answers never resumes inside
         // ReleaseAsk, while the views are still being cleared.
@@ -422,7 +422,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
     private void CheckQueueLater()
     {
         // Only prompts queued for an agent are checked, and never while Claude is working.
-        if (Status == SessionStatus.Working || !Queue.Items.Any(q => q.Reason == QueueReason.Agent)) return;
+        if (Status == SessionStatus.Trabalhando || !Queue.Items.Any(q => q.Reason == QueueReason.Turno)) return;
         _queueCheck?.Stop();
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(8) };
         timer.Tick += (_, _) =>
@@ -431,7 +431,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
             // Eight seconds after a state change, a ready session that is neither working nor idle
             // (done, or back to ready) has no turn left to take the queued prompts, so they are
             // dropped.
-            if (Status is not (SessionStatus.Working or SessionStatus.Idle) && _ready) ClearQueue();
+            if (Status is not (SessionStatus.Trabalhando or SessionStatus.Aguardando) && _ready) ClearQueue();
         };
         _queueCheck = timer;
         timer.Start();
@@ -576,14 +576,16 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
                     // name never surfaces there, so the transcript itself has to say who
                     // asked. Same answer either way: the feed's own, or a persona's its seed.
                     var who = Agent ?? "Claude";
-                    var items = await Task.Run(() =>
+                    // A reset (the file shrank and was read from the start) replaces what the views
+                    // show: the tab's whole record with a store, the fresh read without one.
+                    var (items, all) = await Task.Run(() =>
                     {
-                        var read = feed.Read().Items;
-                        if (store is null) return read;
-                        var merged = store.Merge(read);
-                        store.WriteText(title, project, who);
-                        return merged;
+                        var (read, reset) = feed.Read();
+                        var fresh = store is null ? read : store.Merge(read);
+                        store?.WriteText(title, project, who);
+                        return (fresh, reset ? (store is null ? read : (IReadOnlyList<ChatItem>)[.. store.Items]) : null);
                     });
+                    if (all is not null) { _replay = new ChatReplay(); _replay.Add(all); Each(v => v.Items(all, reset: true)); }
                     PushItems(items);
                     if (items.Count > 0) PushState();
                     // What the transcript says about delivery is the only proof a queued message
@@ -624,12 +626,12 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
         // and says so; the terminal is still there, over the chat or under the hold.
         var state = !Alive && Pty == null && _started ? "encerrada"
             : Alive && !_ready && PendingChat != null ? "abrindo"
-            : Status switch { SessionStatus.Working => "trabalhando", SessionStatus.Idle => "aguardando", SessionStatus.Done => "concluida", _ => "pronta" };
+            : Status switch { SessionStatus.Trabalhando => "trabalhando", SessionStatus.Aguardando => "aguardando", SessionStatus.Concluida => "concluida", _ => "pronta" };
         // No reading text during a pass, so panes aren't shown a half-merged last answer.
         var reading = _reading ? null
             : _feed?.Items.LastOrDefault(i => i.Kind == ChatKind.Assistant && i.Status is null)?.Text;
         // Which agent speaks here: "Claude" when none was picked, so the chat never has to guess.
-        return (state, Status == SessionStatus.Idle ? Reason.ToString() : null, reading, Agent ?? "Claude");
+        return (state, Status == SessionStatus.Aguardando ? Reason.ToString() : null, reading, Agent ?? "Claude");
     }
 
 
@@ -652,10 +654,10 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
     public SessionStatus Status => _state.Status;
     public WaitReason Reason => _state.Reason;
     /// The sentence for the badge and the ⊞ buttons; null while the session is working.
-    public string ReasonText => Status != SessionStatus.Idle ? null : Reason switch
+    public string ReasonText => Status != SessionStatus.Aguardando ? null : Reason switch
     {
-        WaitReason.Permission => "pede permissão", WaitReason.Choice => "fez uma pergunta",
-        WaitReason.Plan => "plano para aprovar", WaitReason.Input => "pede uma informação",
+        WaitReason.Permissao => "pede permissão", WaitReason.Pergunta => "fez uma pergunta",
+        WaitReason.Plano => "plano para aprovar", WaitReason.Informacao => "pede uma informação",
         _ => "aguarda você",
     };
     public UsageSnapshot Usage
@@ -722,7 +724,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
     // interrupted and the state says so.
     private void WatchInterrupt()
     {
-        if (Status is not (SessionStatus.Working or SessionStatus.Idle)) return;
+        if (Status is not (SessionStatus.Trabalhando or SessionStatus.Aguardando)) return;
         // The event count at the Escape; any event within two seconds proves the turn went on and
         // the interrupt is ignored.
         var seen = _state.EventCount;

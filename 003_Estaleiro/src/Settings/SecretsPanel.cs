@@ -1,3 +1,4 @@
+using System.IO;
 using Estaleiro.Core.Secrets;
 using Estaleiro.Shell;
 using System.Windows;

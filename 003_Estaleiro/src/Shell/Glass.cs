@@ -25,7 +25,7 @@ internal static class Glass
     /// <summary>Se há vidro por trás do caixilho: só com suporte do sistema, fora do Alto Contraste
     /// e quando a escolha não é sólida.</summary>
     public static bool On
-        => Supported && Kind is not GlassKind.Solid && !SystemParameters.HighContrast;
+        => Supported && Kind is not GlassKind.Desligado && !SystemParameters.HighContrast;
 
     /// <summary>O tipo de vidro escolhido.</summary>
     public static GlassKind Kind { get; set; }

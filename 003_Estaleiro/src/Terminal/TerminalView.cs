@@ -147,18 +147,7 @@ public sealed class TerminalView : WpfControl
     /// <summary>Applies the image chosen for the terminal surface.</summary>
     public void SetWallpaper(Estaleiro.Core.State.TerminalWallpaper w)
     {
-        string? name = w.Arquivo;
-        string? existing = name is { Length: > 0 } && File.Exists(Path.Combine(Estaleiro.Core.State.AppPaths.Wallpapers, name))
-            ? name
-            : null;
-        var payload = new
-        {
-            t = "wallpaper",
-            url = existing is null ? null : "https://" + WallpaperHostName + "/" + Uri.EscapeDataString(existing),
-            size = Estaleiro.Core.State.Wallpaper.CssSize(w.Ampliar),
-            position = Estaleiro.Core.State.Wallpaper.CssPosition(w.Alinhamento),
-            opacity = Estaleiro.Core.State.Wallpaper.Opacity(w.Opacidade),
-        };
+        var payload = WallpaperMessage(w);
 
         // Only the latest wallpaper is kept before ready, so repeated choices during load replace
         // each other instead of piling up.
