@@ -189,6 +189,8 @@ public sealed class SessionManager
 
 	public BrowserHost Browser { get; }
 	public MapService Maps { get; }
+	/// <summary>The one settings store, shared with the main, central and settings windows.</summary>
+	public JsonStore<AppSettings> Settings => _settings;
 
 	public BrowserInfo BrowserInfo() => new(_browserProxy.Endpoint,
 		DevBrowser.Locate(Environment.GetEnvironmentVariable("PATH"), Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)),
