@@ -63,10 +63,13 @@ internal sealed class Updater
             }
             await Git("fetch", "-q", "origin");
             // "@{u}" fails when no upstream is set, Git then returns null, and the second call
-            // reads HEAD alone. Only commits that touch Estaleiro or Shared count.
-            string? latest = await Git("log", "-1", "--format=%H", "HEAD", "@{u}", "--", "Estaleiro", "Shared")
-                          ?? await Git("log", "-1", "--format=%H", "HEAD", "--",
-                                "Estaleiro", "Shared"); // sem remoto configurado, vale o próprio HEAD
+            // reads HEAD alone. Only commits that touch what Estaleiro is built from count: its two
+            // folders, the shared files it links and the shared build settings (as atualizar.ps1).
+            string? latest = await Git("log", "-1", "--format=%H", "HEAD", "@{u}", "--", "003_Estaleiro", "004_EstaleiroCore",
+                                "001_Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props")
+                          ?? await Git("log", "-1", "--format=%H", "HEAD", "--", "003_Estaleiro", "004_EstaleiroCore",
+                                "001_Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs",
+                                "Directory.Build.props"); // sem remoto configurado, vale o próprio HEAD
             bool behind = SelfUpdate.Behind(SelfUpdate.Installed(AppContext.BaseDirectory), latest);
             // Changed fires only when the state flips, so a pending update is not announced again
             // on every tick.
