@@ -93,16 +93,14 @@ internal static class Siblings
     }
 
     /// <summary>
-    /// The sibling's own artwork — its .ico at the installed root, or beside its exe
-    /// in the app project's folder — else the icon extracted from its exe. Null when
+    /// The sibling's own artwork — its .ico beside its project in the checkout's
+    /// numbered folder — else the icon extracted from its exe. Null when
     /// the sibling is not installed at all.
     /// </summary>
     public static ImageSource? Icon(string app, double pixels)
     {
-        // The installed root is tried first, then the project's own folder.
-        foreach (var path in new[] { Path.Combine(Root, app, app + ".ico"),
-                                     Path.Combine(Root, app, app + ".App", app + ".ico") })
-            if (File.Exists(path)) return Frame(new Uri(path), pixels);
+        var path = Path.Combine(Root, app switch { "Cais" => "001_Cais", "Doca" => "005_Doca", "Estaleiro" => "003_Estaleiro", _ => app }, app + ".ico");
+        if (File.Exists(path)) return Frame(new Uri(path), pixels);
         if (!Installed(app)) return null;
         // The extracted icon is disposed after conversion.
         using var ico = System.Drawing.Icon.ExtractAssociatedIcon(Exe(app));

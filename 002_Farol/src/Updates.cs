@@ -102,11 +102,12 @@ static class Updates
     {
         // Trimming removes the carriage returns left by splitting git output on '\n'.
         var change = files.Select(f => f.Trim()).ToList();
-        // Any change under Shared/ marks all four tools, but never Claudash.
-        bool shared = change.Any(f => f.StartsWith("Shared/"));
+        // Any change to a shared file (a src/PowerClaude/ folder) marks all four tools, but never Claudash.
+        bool shared = change.Any(f => f.Contains("/src/PowerClaude/"));
         var parts = new List<string>();
-        foreach (var part in new[] { "Farol", "Cais", "Doca", "Estaleiro" })
-            if (shared || change.Any(f => f.StartsWith(part + "/"))) parts.Add(part);
+        foreach (var (part, folders) in new[] { ("Farol", new[] { "002_Farol/" }), ("Cais", ["001_Cais/"]), ("Doca", ["005_Doca/"]),
+                                                ("Estaleiro", ["003_Estaleiro/", "004_EstaleiroCore/"]) })
+            if (shared || change.Any(f => folders.Any(f.StartsWith))) parts.Add(part);
         if (change.Any(f => f.StartsWith("Claudash/"))) parts.Add("Claudash e Balsa");
         return parts;
     }
@@ -115,7 +116,8 @@ static class Updates
     /// that touched it.
     static async Task<bool> EstaleiroBehind()
     {
-        var changed = await Git("log", "-1", "--format=%H", "--", "Estaleiro", "Shared");
+        var changed = await Git("log", "-1", "--format=%H", "--", "003_Estaleiro", "004_EstaleiroCore",
+            "001_Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props");
         // With no commit touching these paths, the installed copy is not counted as behind.
         if (string.IsNullOrEmpty(changed)) return false;
         try
