@@ -95,10 +95,17 @@ public class ScannerTests : DocaTemp
         var cfg = new Config();
         cfg.Overrides[dir.ToUpperInvariant()] = new Override("custom run", null!);
         Assert.Equal(("custom run", "dotnet watch run", true, false), Cmd(dir, cfg));
-        // Also without any stack, and DetectedFor never sees the overrides.
+        // An override applies even to a folder without any stack.
         cfg.Overrides[Tmp] = new Override(null!, "dbg");
         Assert.Equal((null, "dbg", false, true), Scanner.Commands(Tmp, [], cfg));
-        Assert.Equal(("dotnet run -c Release", "dotnet watch run"), Scanner.DetectedFor(dir));
+    }
+
+    [Fact]
+    public void Scanner_DetectedFor_IgnoresOverrides()
+    {
+        // The Commands page shows these as hints under the saved fields; it takes no Config at all.
+        Assert.Equal(("dotnet run -c Release", "dotnet watch run"), Scanner.DetectedFor(Tree("a", Exe, "pubspec.yaml=sdk: flutter")));
+        Assert.Equal((null, null), Scanner.DetectedFor(Tree("b", ".git/")));
     }
 
     [Fact]
