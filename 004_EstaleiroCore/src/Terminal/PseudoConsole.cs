@@ -35,6 +35,12 @@ public sealed class PseudoConsole : IDisposable
     [StructLayout(LayoutKind.Sequential)]
     struct ProcessInformation { public IntPtr hProcess, hThread; public int dwProcessId, dwThreadId; }
 
+    /// <summary>The child's process handle, to wait on its exit.</summary>
+    sealed class ProcessHandle : WaitHandle
+    {
+        public ProcessHandle(IntPtr handle) => SafeWaitHandle = new SafeWaitHandle(handle, ownsHandle: true);
+    }
+
     [DllImport("kernel32.dll", SetLastError = true)]
     static extern bool CreatePipe(out SafeFileHandle read, out SafeFileHandle write, IntPtr attributes, int size);
     [DllImport("kernel32.dll")]
@@ -72,7 +78,7 @@ public sealed class PseudoConsole : IDisposable
     readonly SafeFileHandle _input;
     readonly SafeFileHandle _output;
     readonly int _pid;
-    readonly ManualResetEvent _process = new(false);
+    readonly ProcessHandle _process;
     readonly RegisteredWaitHandle _exitWait;
     readonly TaskCompletionSource<int> _exit = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly object _writeGate = new();
@@ -89,7 +95,7 @@ public sealed class PseudoConsole : IDisposable
         _output = output;
         _pid = info.dwProcessId;
         CloseHandle(info.hThread);
-        _process.SafeWaitHandle = new SafeWaitHandle(info.hProcess, ownsHandle: true);
+        _process = new ProcessHandle(info.hProcess);
         _exitWait = ThreadPool.RegisterWaitForSingleObject(_process, (_, _) => OnExit(), null,
             Timeout.Infinite, executeOnlyOnce: true);
     }
@@ -202,6 +208,10 @@ public sealed class PseudoConsole : IDisposable
     void OnExit()
     {
         int code = GetExitCodeProcess(_process.SafeWaitHandle, out var c) ? c : -1;
+        // The exit watch is the process handle's last user; holding it until now kept the id from
+        // being reused while Release might still kill by id.
+        _exitWait?.Unregister(null);   // null while the constructor has not stored it yet
+        _process.Dispose();
         Action<int>? handlers;
         lock (_eventGate)
         {
@@ -259,9 +269,6 @@ public sealed class PseudoConsole : IDisposable
             try { Process.GetProcessById(_pid).Kill(entireProcessTree: true); }
             catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception) { /* já saiu */ }
         CloseConsole();
-        // Our process handle keeps the id from being reused until the wait is gone.
-        _exitWait.Unregister(null);
-        _process.Dispose();
         lock (_writeGate) _input.Dispose();
         // A reader that never started still owns the output end.
         if (Interlocked.Exchange(ref _reading, 1) == 0) _output.Dispose();
