@@ -136,7 +136,8 @@ public sealed class Server : IDisposable
     static double? Num(JsonNode? n, params string[] path)
     {
         foreach (var k in path) n = (n as JsonObject)?[k];
-        return n is JsonValue v && v.TryGetValue<double>(out var d) ? d : null;
+        // Any number, whatever type it was stored as (a pid is an int, a time a long).
+        return n is JsonValue v && v.GetValueKind() == JsonValueKind.Number ? double.Parse(v.ToJsonString(), CultureInfo.InvariantCulture) : null;
     }
 
     // ---------- sessions ----------
@@ -170,8 +171,8 @@ public sealed class Server : IDisposable
 
     static bool Alive(int pid)
     {
-        try { using var p = Process.GetProcessById(pid); return !p.HasExited; }
-        catch (Exception e) when (e is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { return false; }
+        try { using var p = Process.GetProcessById(pid); return true; }
+        catch (ArgumentException) { return false; }                     // no process with that id
     }
 
     static void SetStatus(JsonObject s, string status, long now)
