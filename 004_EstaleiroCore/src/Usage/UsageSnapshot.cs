@@ -26,8 +26,8 @@ public sealed record UsageSnapshot(string? Model, double? ContextPct, Quota? Fiv
     if (Number(Child(w, "used_percentage")) is not { } pct) return null;
     DateTimeOffset? reset = Child(w, "resets_at") switch
     {
-      { ValueKind: JsonValueKind.Number } n when n.TryGetInt64(out var s) && s is >= -62135596800 and <= 253402300799
-        => DateTimeOffset.FromUnixTimeSeconds(s),
+      { ValueKind: JsonValueKind.Number } n when n.TryGetDouble(out var s) && s is >= -62135596800 and <= 253402300799
+        => DateTimeOffset.UnixEpoch.AddSeconds(s),
       { ValueKind: JsonValueKind.String } t when DateTimeOffset.TryParse(t.GetString(), CultureInfo.InvariantCulture,
         DateTimeStyles.AssumeUniversal, out var d) => d,
       _ => null,
