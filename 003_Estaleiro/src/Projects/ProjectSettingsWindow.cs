@@ -85,8 +85,8 @@ public sealed class ProjectSettingsWindow : Window
         DockPanel.SetDock(header, Dock.Top);
         left.Children.Add(header);
 
-        _nav.ItemContainerStyle = NavItemStyle();
-        _nav.ItemTemplate = NavTemplate();
+        _nav.ItemContainerStyle = SettingsUi.NavItemStyle();
+        _nav.ItemTemplate = SettingsUi.NavTemplate();
         var items = projectDir == null
             ? new[] { new NavItem(Page.Equipes, "\uE716", "Equipes") }
             : new[]
@@ -633,72 +633,4 @@ public sealed class ProjectSettingsWindow : Window
 
     private sealed record NavItem(Page Page, string Glyph, string Text);
     private enum Page { Visao, Agentes, Memorias, Skills, Equipes }
-
-    /// <summary>
-    /// Itens da navegação com fundo arredondado no hover e na seleção, e uma barra à
-    /// esquerda no item selecionado.
-    /// </summary>
-    private static Style NavItemStyle()
-    {
-        var style = new Style(typeof(ListBoxItem));
-        // Removes the dashed focus rectangle; the pill and background show the selection instead.
-        style.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
-        style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
-        style.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 1, 0, 1)));
-        var template = new ControlTemplate(typeof(ListBoxItem));
-        var border = new FrameworkElementFactory(typeof(Border), "b");
-        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
-        border.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-        border.SetValue(FrameworkElement.HeightProperty, 38.0);
-        var stack = new FrameworkElementFactory(typeof(Grid));
-        var active = new FrameworkElementFactory(typeof(System.Windows.Shapes.Rectangle), "pill");
-        active.SetValue(WidthProperty, 3.0);
-        active.SetValue(HeightProperty, 16.0);
-        active.SetValue(System.Windows.Shapes.Rectangle.RadiusXProperty, 1.5);
-        active.SetValue(System.Windows.Shapes.Rectangle.RadiusYProperty, 1.5);
-        active.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Left);
-        active.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        active.SetResourceReference(System.Windows.Shapes.Rectangle.FillProperty, "Text");
-        // Hidden rather than Collapsed keeps its 3px space, so the label does not shift when the
-        // item is selected.
-        active.SetValue(VisibilityProperty, Visibility.Hidden);
-        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-        presenter.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        stack.AppendChild(active);
-        stack.AppendChild(presenter);
-        border.AppendChild(stack);
-        template.VisualTree = border;
-        var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        // DynamicResourceExtension is used so the hover and Pill brushes follow a theme change
-        // while the window is open.
-        hover.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("HoverBrush"), "b"));
-        var selected = new Trigger { Property = ListBoxItem.IsSelectedProperty, Value = true };
-        selected.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("Pill"), "b"));
-        selected.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "pill"));
-        template.Triggers.Add(hover);
-        template.Triggers.Add(selected);
-        style.Setters.Add(new Setter(Control.TemplateProperty, template));
-        return style;
-    }
-
-    private static DataTemplate NavTemplate()
-    {
-        var stack = new FrameworkElementFactory(typeof(StackPanel));
-        stack.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-        stack.SetValue(MarginProperty, new Thickness(14, 0, 8, 0));
-        var glyph = new FrameworkElementFactory(typeof(TextBlock));
-        glyph.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(NavItem.Glyph)));
-        glyph.SetResourceReference(TextBlock.FontFamilyProperty, "Icons");
-        glyph.SetValue(TextBlock.FontSizeProperty, 16.0);
-        glyph.SetValue(WidthProperty, 20.0);
-        glyph.SetValue(MarginProperty, new Thickness(0, 0, 14, 0));
-        glyph.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        var text = new FrameworkElementFactory(typeof(TextBlock));
-        text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(NavItem.Text)));
-        text.SetValue(TextBlock.FontSizeProperty, 14.0);
-        text.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        stack.AppendChild(glyph);
-        stack.AppendChild(text);
-        return new DataTemplate { VisualTree = stack };
-    }
 }

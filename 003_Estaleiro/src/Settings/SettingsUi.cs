@@ -137,4 +137,72 @@ internal static class SettingsUi
         t.SetResourceReference(TextBlock.ForegroundProperty, brush);
         return t;
     }
+
+    /// <summary>
+    /// Itens da navegação com fundo arredondado no hover e na seleção, e uma barra à
+    /// esquerda no item selecionado.
+    /// </summary>
+    internal static Style NavItemStyle()
+    {
+        var style = new Style(typeof(ListBoxItem));
+        // Removes the dashed focus rectangle; the pill and background show the selection instead.
+        style.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
+        style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
+        style.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 1, 0, 1)));
+        var template = new ControlTemplate(typeof(ListBoxItem));
+        var border = new FrameworkElementFactory(typeof(Border), "b");
+        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
+        border.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+        border.SetValue(FrameworkElement.HeightProperty, 38.0);
+        var stack = new FrameworkElementFactory(typeof(Grid));
+        var active = new FrameworkElementFactory(typeof(System.Windows.Shapes.Rectangle), "pill");
+        active.SetValue(FrameworkElement.WidthProperty, 3.0);
+        active.SetValue(FrameworkElement.HeightProperty, 16.0);
+        active.SetValue(System.Windows.Shapes.Rectangle.RadiusXProperty, 1.5);
+        active.SetValue(System.Windows.Shapes.Rectangle.RadiusYProperty, 1.5);
+        active.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Left);
+        active.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        active.SetResourceReference(System.Windows.Shapes.Rectangle.FillProperty, "Text");
+        // Hidden rather than Collapsed keeps its 3px space, so the label does not shift when the
+        // item is selected.
+        active.SetValue(UIElement.VisibilityProperty, Visibility.Hidden);
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+        presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        stack.AppendChild(active);
+        stack.AppendChild(presenter);
+        border.AppendChild(stack);
+        template.VisualTree = border;
+        var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
+        // DynamicResourceExtension is used so the hover and Pill brushes follow a theme change
+        // while the window is open.
+        hover.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("HoverBrush"), "b"));
+        var selected = new Trigger { Property = ListBoxItem.IsSelectedProperty, Value = true };
+        selected.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("Pill"), "b"));
+        selected.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "pill"));
+        template.Triggers.Add(hover);
+        template.Triggers.Add(selected);
+        style.Setters.Add(new Setter(Control.TemplateProperty, template));
+        return style;
+    }
+
+    internal static DataTemplate NavTemplate()
+    {
+        var stack = new FrameworkElementFactory(typeof(StackPanel));
+        stack.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        stack.SetValue(FrameworkElement.MarginProperty, new Thickness(14, 0, 8, 0));
+        var glyph = new FrameworkElementFactory(typeof(TextBlock));
+        glyph.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Glyph"));
+        glyph.SetResourceReference(TextBlock.FontFamilyProperty, "Icons");
+        glyph.SetValue(TextBlock.FontSizeProperty, 16.0);
+        glyph.SetValue(FrameworkElement.WidthProperty, 20.0);
+        glyph.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 14, 0));
+        glyph.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        var text = new FrameworkElementFactory(typeof(TextBlock));
+        text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Text"));
+        text.SetValue(TextBlock.FontSizeProperty, 14.0);
+        text.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        stack.AppendChild(glyph);
+        stack.AppendChild(text);
+        return new DataTemplate { VisualTree = stack };
+    }
 }
