@@ -86,7 +86,7 @@ public class ProjectsTests
         {
             t.W("q/.claude/settings.json", bad);
             Assert.Empty(ProjectFiles.ReadPluginStates(t.P("q"), out error));
-            Assert.Equal("não deu para ler os plugins", error);
+            Assert.Equal("não deu para ler os plugins do .claude\\settings.json", error);
         }
 
         Assert.Null(ProjectFiles.FirstLine(t.P("p")));
@@ -203,7 +203,7 @@ public class ProjectsTests
         var info = ProjectOverview.Read(t.P("emp/p"), [t.P("emp")]);
         Assert.Equal([new OverviewSkill("dev", FileOrigin.Projeto), new OverviewSkill("doc", FileOrigin.Equipe)], info.Skills);
         Assert.Equal([new OverviewPlugin("x@m", false, FileOrigin.Projeto)], info.Plugins);
-        Assert.Equal(["não deu para ler os plugins da equipe"], info.Errors);
+        Assert.Equal(["não deu para ler os plugins do .claude\\settings.json da equipe"], info.Errors);
         Assert.True(info.HasSkillsLock);
 
         t.W("emp/.claude/settings.json", """{"enabledPlugins":{"X@M":true,"y@m":true}}""");

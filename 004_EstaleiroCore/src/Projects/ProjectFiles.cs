@@ -81,7 +81,8 @@ public static class ProjectFiles
         }
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
         {
-            error = "não deu para ler os plugins";
+            // The project page lists this under Skills and plugins by the word "settings".
+            error = "não deu para ler os plugins do .claude\\settings.json";
             return [];
         }
     }
