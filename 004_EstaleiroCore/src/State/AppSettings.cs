@@ -72,7 +72,7 @@ public sealed class AppSettings
 
     /// <summary>
     /// Locais abertos a mais (<c>Alt+Clique em Resto</c>), guardados para a próxima vez.
-    /// Caminhos relativos a <see cref="AppState.RestBase"/>.
+    /// Caminhos completos, como os grava o Configurações → Projetos e o <c>projeto_criar</c>.
     /// </summary>
     public List<string> LocaisExtras { get; set; } = new();
 
