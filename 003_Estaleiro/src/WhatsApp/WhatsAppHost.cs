@@ -59,21 +59,42 @@ public sealed class WhatsAppHost
           if (d && /inv[aá]lid/i.test(d.innerText)) return 'invalido';
           return composer() ? 'conversa' : '';
         };
-        // Replaces the field's text: a paste, as the editor expects; typed text when the paste was ignored.
-        const put = (el, text) => {
+        const clear = el => {
           el.focus();
           document.execCommand('selectAll', false, null);
           document.execCommand('delete', false, null);
-          const data = new DataTransfer();
-          data.setData('text/plain', text);
-          el.dispatchEvent(new ClipboardEvent('paste', { clipboardData: data, bubbles: true, cancelable: true }));
-          if (!textOf(el).trim() && !el.value) document.execCommand('insertText', false, text);
         };
         const search = name => {
-          const box = $('#side div[contenteditable="true"], #side input[type="text"]');
+          const box = $('#side div[contenteditable="true"], #side input');
           if (!box) return false;
-          put(box, name);
+          clear(box);
+          document.execCommand('insertText', false, name);
           return true;
+        };
+        // The message goes in as a paste, as the editor expects for several lines.
+        const paste = text => {
+          const c = composer();
+          if (!c) return false;
+          clear(c);
+          const data = new DataTransfer();
+          data.setData('text/plain', text);
+          c.dispatchEvent(new ClipboardEvent('paste', { clipboardData: data, bubbles: true, cancelable: true }));
+          return true;
+        };
+        // When the editor ignored the paste: typed, line by line.
+        const typeIn = text => {
+          const c = composer();
+          if (!c) return false;
+          clear(c);
+          text.split('\n').forEach((line, i) => {
+            if (i) document.execCommand('insertLineBreak', false, null);
+            if (line) document.execCommand('insertText', false, line);
+          });
+          return true;
+        };
+        const draft = () => {
+          const c = composer();
+          return c ? textOf(c) : '';
         };
         const pick = name => {
           const hit = [...document.querySelectorAll('#pane-side span[title]')].find(s => s.getAttribute('title') === name);
@@ -87,12 +108,6 @@ public sealed class WhatsAppHost
           const h = $('#main header');
           const s = h && (h.querySelector('span[dir="auto"][title]') || h.querySelector('span[dir="auto"]'));
           return s ? s.textContent : '';
-        };
-        const compose = text => {
-          const c = composer();
-          if (!c) return '';
-          put(c, text);
-          return textOf(c);
         };
         // The bubbles already there are marked, so the one this send adds is the last unmarked one.
         const mark = () => {
@@ -260,14 +275,23 @@ public sealed class WhatsAppHost
 
         ct.ThrowIfCancellationRequested();
         Step("3. pôr o texto no rascunho e conferir");
-        var draft = await Js(page, "compose(" + Arg(message) + ")");
-        if (Bare(draft) != Bare(message))
+        if (await Js(page, "paste(" + Arg(message) + ")") != "true")
+            return "NAO ENVIADO: o campo da mensagem não apareceu";
+        var want = Bare(message);
+        // The editor shows the text a moment after the paste; one that ignored it gets the text typed.
+        var draft = await Until(page, "draft()", s => Bare(s) == want, TimeSpan.FromSeconds(2), ct);
+        if (Bare(draft).Length == 0)
+        {
+            await Js(page, "typeIn(" + Arg(message) + ")");
+            draft = await Until(page, "draft()", s => Bare(s) == want, TimeSpan.FromSeconds(3), ct);
+        }
+        if (Bare(draft) != want)
             return "NAO ENVIADO: o rascunho ficou diferente do texto";
 
         ct.ThrowIfCancellationRequested();
         await Js(page, "mark()");
         Step("4. enviar");
-        if (await Js(page, "send()") != "true")
+        if (await Until(page, "send()", s => s == "true", TimeSpan.FromSeconds(5), ct) != "true")
             return "NAO ENVIADO: o botão de enviar não apareceu";
 
         // After the click the outcome is always reported, whatever the caller does.
