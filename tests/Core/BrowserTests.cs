@@ -215,6 +215,7 @@ public class BrowserTests : IDisposable
         await Send(ws, """{"id":3,"method":"Browser.close"}""");
         Assert.Equal("""{"id":3,"result":{}}""", await Receive(ws));
         await Send(ws, """{"id":4,"method":"Target.closeTarget","params":{"targetId":"T1"}}""");
+        Assert.Equal("""{"id":4,"result":{"success":true}}""", await Receive(ws));
         await Send(ws, """{"id":5,"method":"Target.closeTarget","params":{"targetId":"P9"}}""");
         Assert.Equal("""{"id":5,"result":{"de":"navegador"}}""", await Receive(ws));
         await Send(ws, """{"id":6,"method":"Target.getTargets"}""");

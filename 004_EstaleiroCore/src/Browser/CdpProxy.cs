@@ -343,6 +343,10 @@ public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
             {
                 await link.ToBrowser(original);
             }
+            else
+            {
+                await link.ToClient(CdpRules.Result(cmd.Id, cmd.SessionId, new JsonObject { ["success"] = true }));
+            }
         }
         catch (Exception e)
         {
