@@ -208,16 +208,16 @@ public sealed class PseudoConsole : IDisposable
     void OnExit()
     {
         int code = GetExitCodeProcess(_process.SafeWaitHandle, out var c) ? c : -1;
-        // The exit watch is the process handle's last user; holding it until now kept the id from
-        // being reused while Release might still kill by id.
+        // The exit watch is the process handle's last user; holding it until the exit is recorded
+        // keeps the id from being reused while Release might still kill by id.
         _exitWait?.Unregister(null);   // null while the constructor has not stored it yet
-        _process.Dispose();
         Action<int>? handlers;
         lock (_eventGate)
         {
             if (!_exit.TrySetResult(code)) return;
             handlers = _onExited;
         }
+        _process.Dispose();
         handlers?.Invoke(code);
     }
 
