@@ -307,9 +307,10 @@ public class StatusLineRelayTests : Scratch
         Assert.Equal(Own, await Relay($"sleep 30 & echo $! > '{pidFile}'; wait", 1).RenderAsync("{}", null, Usage, "/w/repo"));
         Assert.True(sw.Elapsed < TimeSpan.FromSeconds(10));
         var pid = int.Parse(File.ReadAllText(pidFile).Trim());
-        var stat = $"/proc/{pid}/stat";
-        for (var i = 0; i < 50 && File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z "); i++) await Task.Delay(100);
-        Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "), "the child sleep outlived the timeout");
+        // Gone or a zombie; the entry can vanish between two reads once the orphan is reaped.
+        bool Ended() { try { return File.ReadAllText($"/proc/{pid}/stat").Contains(") Z "); } catch (IOException) { return true; } }
+        for (var i = 0; i < 50 && !Ended(); i++) await Task.Delay(100);
+        Assert.True(Ended(), "the child sleep outlived the timeout");
     }
 
     [Fact]
