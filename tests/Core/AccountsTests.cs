@@ -193,13 +193,11 @@ public class AccountSettingsTests : Scratch
     [Fact]
     public void Json_HasCollectorHooksAndStatusLine()
     {
+        // The nine events and the command shapes are CollectorSettings' own test; here, the wiring: curl.exe, port, key.
         var j = Json(Account.Default());
-        Assert.Equal(["SessionStart", "UserPromptSubmit", "PreToolUse", "PostToolUse", "Notification", "Stop", "StopFailure", "SubagentStop", "SessionEnd"],
-            j["hooks"]!.AsObject().Select(p => p.Key));
         var stop = (string)j["hooks"]!["Stop"]![0]!["hooks"]![0]!["command"]!;
         Assert.Equal("\"curl.exe\" -s --data-binary @- -H \"Authorization: Bearer K3Y\" \"http://127.0.0.1:7340/hook/Stop?tab=$ESTALEIRO_TAB\"", stop);
         Assert.Contains("/statusline?tab=$ESTALEIRO_TAB&pid=$CLAUDE_PID\"", (string)j["statusLine"]!["command"]!);
-        Assert.Equal("command", (string?)j["statusLine"]!["type"]);
     }
 
     [Fact]
