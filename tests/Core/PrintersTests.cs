@@ -87,6 +87,16 @@ public class PrintersTests
     }
 
     [Fact]
+    public async Task TestAsync_NoReport_SerialMessage()
+    {
+        // A wrong serial subscribes to a topic the printer never publishes on (20 s of patience).
+        await using var printer = new LoopbackPrinter();
+        await printer.StartAsync();
+        Assert.Equal((false, "conectou, mas a impressora não mandou o estado (o número de série está certo?)"),
+            await BambuMonitor.TestAsync("127.0.0.1", "OUTRO", LoopbackPrinter.Code, default, printer.Port));
+    }
+
+    [Fact]
     public void Mqtt_Packets()
     {
         Assert.Equal([0x10, 24, 0, 4, (byte)'M', (byte)'Q', (byte)'T', (byte)'T', 4, 0xC2, 0, 60, 0, 2, (byte)'i', (byte)'d', 0, 4, (byte)'b', (byte)'b', (byte)'l', (byte)'p', 0, 2, (byte)'p', (byte)'w'],
