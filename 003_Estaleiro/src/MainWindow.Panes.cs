@@ -72,7 +72,7 @@ public partial class MainWindow
 
     private TextBlock Muted(string text) => new()
     {
-        Text = text, VerticalAlignment = VerticalAlignment.Center, Style = (Style)FindResource("Muted"),
+        Text = text, VerticalAlignment = VerticalAlignment.Center, Style = (Style)FindResource("MutedText"),
     };
 
     // ------------------------------------------------------------- agents pane and map
