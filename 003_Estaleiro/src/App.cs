@@ -261,7 +261,7 @@ public partial class App : Application
         // focused; any other state reveals it.
         if (_main.IsVisible && focused && _main.WindowState != WindowState.Minimized)
         {
-            // With KeepRunning the window goes to the tray, matching what the X button does;
+            // With Bandeja the window goes to the tray, matching what the X button does;
             // otherwise it is only minimized so it stays reachable from the taskbar.
             if (_settings.Read().AoFechar == CloseBehavior.Bandeja)
             {

@@ -421,7 +421,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
 
     private void CheckQueueLater()
     {
-        // Only prompts queued for an agent are checked, and never while Claude is working.
+        // Only prompts already typed and waiting for a turn (Turno) are checked, and never while Claude is working.
         if (Status == SessionStatus.Trabalhando || !Queue.Items.Any(q => q.Reason == QueueReason.Turno)) return;
         _queueCheck?.Stop();
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(8) };

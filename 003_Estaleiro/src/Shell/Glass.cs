@@ -64,7 +64,7 @@ internal static class Glass
         Margins margins = glass ? new() { Left = -1, Right = -1, Top = -1, Bottom = -1 } : default; // -1: o vidro cobre a janela inteira
         DwmExtendFrameIntoClientArea(hwnd, ref margins);
 
-        // Solid, High Contrast or an unsupported system all lead to BackdropNone; any choice other
+        // Desligado, High Contrast or an unsupported system all lead to BackdropNone; any choice other
         // than Mica gives Acrylic.
         int kind = !glass ? BackdropNone : Kind == GlassKind.Mica ? BackdropMica : BackdropAcrylic;
         DwmSetWindowAttribute(hwnd, DwmwaSystemBackdropType, ref kind, 4);
