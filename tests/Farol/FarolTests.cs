@@ -1,4 +1,7 @@
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -157,12 +160,28 @@ public class FarolTextTests
 }
 
 /// <summary>
-/// Farol's Claudash client end to end, against the stand-in on localhost:7333 (the client's fixed
-/// address) and a second one on 7334 as another PC. One class: these run one at a time.
+/// Farol's Claudash client end to end, against the stand-in as this PC and a second one as another
+/// PC, each on a free port. One class: these run one at a time.
 /// </summary>
 public class FarolClaudashTests
 {
     static readonly HttpClient Direct = new();
+    static readonly int Here = FreePort(), Note = FreePort(Here);
+
+    // The client's address is fixed (localhost:7333); its HttpClient is pointed at the free port
+    // before its first request, so a server running on 7333 meanwhile is left alone.
+    static FarolClaudashTests() =>
+        ((HttpClient)typeof(Claudash).GetField("Http", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)
+            .BaseAddress = new Uri($"http://localhost:{Here}/");
+
+    static int FreePort(int not = 0)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port == not ? FreePort(not) : port;
+    }
 
     static async Task<Server> Start(int port, string name)
     {
@@ -191,9 +210,9 @@ public class FarolClaudashTests
     [Fact]
     public async Task Read_BuildsSessionFromHookAndStatusLine()
     {
-        using var here = await Start(7333, "DESKTOP-ANA");
-        await Hook(7333, "X", "UserPromptSubmit", "/tmp/site", "faz o site");
-        await Send(HttpMethod.Post, 7333, "statusline?pid=" + Environment.ProcessId, new
+        using var here = await Start(Here, "DESKTOP-ANA");
+        await Hook(Here, "X", "UserPromptSubmit", "/tmp/site", "faz o site");
+        await Send(HttpMethod.Post, Here, "statusline?pid=" + Environment.ProcessId, new
         {
             session_id = "X", cwd = "/tmp/site",
             cost = new { total_cost_usd = 0.84 },
@@ -215,9 +234,9 @@ public class FarolClaudashTests
     [Fact]
     public async Task Dismiss_Removes()
     {
-        using var here = await Start(7333, "DESKTOP-ANA");
-        await Hook(7333, "X", "Stop", "/tmp");
-        await Hook(7333, "Y", "Stop", "/tmp");
+        using var here = await Start(Here, "DESKTOP-ANA");
+        await Hook(Here, "X", "Stop", "/tmp");
+        await Hook(Here, "Y", "Stop", "/tmp");
         Claudash.Dismiss("X");
         for (var i = 0; i < 50 && (await Claudash.Read())!.Sessions.Count > 1; i++) await Task.Delay(40);
         Assert.Equal(["Y"], (await Claudash.Read())!.Sessions.Select(s => s.Id));
@@ -240,10 +259,10 @@ public class FarolClaudashTests
     [Fact]
     public async Task ReadAll_HereAndPeer_OnlineThenOffline()
     {
-        using var here = await Start(7333, "DESKTOP-ANA");
-        var note = await Start(7334, "NOTE");
-        await Hook(7334, "Y", "Stop", "/tmp");
-        Assert.Equal(("NOTE", true), await Claudash.Pair(await CodeOf(7334)));
+        using var here = await Start(Here, "DESKTOP-ANA");
+        using var note = await Start(Note, "NOTE");
+        await Hook(Note, "Y", "Stop", "/tmp");
+        Assert.Equal(("NOTE", true), await Claudash.Pair(await CodeOf(Note)));
 
         var pcs = (await Claudash.ReadAll())!;
         Assert.Equal(["DESKTOP-ANA", "NOTE"], pcs.Select(p => p.Name));
@@ -262,26 +281,26 @@ public class FarolClaudashTests
     [Fact]
     public async Task Pair_RegistersOnBothSides()
     {
-        using var here = await Start(7333, "DESKTOP-ANA");
-        using var note = await Start(7334, "NOTE");
-        Assert.Equal(("NOTE", true), await Claudash.Pair(await CodeOf(7334)));
+        using var here = await Start(Here, "DESKTOP-ANA");
+        using var note = await Start(Note, "NOTE");
+        Assert.Equal(("NOTE", true), await Claudash.Pair(await CodeOf(Note)));
         Assert.Equal("NOTE", Assert.Single((await Claudash.GetConfig()).Peers).Name);
-        Assert.Equal("DESKTOP-ANA", (string?)(await Send(HttpMethod.Get, 7334, "balsa/config"))!["peers"]![0]!["name"]);
+        Assert.Equal("DESKTOP-ANA", (string?)(await Send(HttpMethod.Get, Note, "balsa/config"))!["peers"]![0]!["name"]);
 
         // The other way round: this PC's code is good on the other one.
-        var back = await Send(HttpMethod.Post, 7334, "balsa/pair", new { code = await Claudash.PairingCode() });
+        var back = await Send(HttpMethod.Post, Note, "balsa/pair", new { code = await Claudash.PairingCode() });
         Assert.True((bool)back!["registered"]!);
     }
 
     [Fact]
     public async Task Pair_Errors()
     {
-        using var here = await Start(7333, "DESKTOP-ANA");
-        var note = await Start(7334, "NOTE");
-        var used = await CodeOf(7334);
+        using var here = await Start(Here, "DESKTOP-ANA");
+        using var note = await Start(Note, "NOTE");
+        var used = await CodeOf(Note);
         await Claudash.Pair(used);
         Assert.Equal(("NOTE", false), await Claudash.Pair(used));                    // one use only
-        var late = await CodeOf(7334);
+        var late = await CodeOf(Note);
         note.Dispose();
         Assert.Equal(("NOTE", false), await Claudash.Pair(late));                    // the peer is down
 
@@ -293,9 +312,9 @@ public class FarolClaudashTests
     [Fact]
     public async Task SetName_And_RemovePeer()
     {
-        using var here = await Start(7333, "DESKTOP-ANA");
-        using var note = await Start(7334, "NOTE");
-        await Claudash.Pair(await CodeOf(7334));
+        using var here = await Start(Here, "DESKTOP-ANA");
+        using var note = await Start(Note, "NOTE");
+        await Claudash.Pair(await CodeOf(Note));
 
         Assert.Equal("ESCRITORIO", (await Claudash.SetName("ESCRITORIO")).Name);
         Assert.Equal("ESCRITORIO", (await Claudash.GetConfig()).Name);
@@ -309,11 +328,11 @@ public class FarolClaudashTests
     public async Task Pull_FolderLevadaAndErrors()
     {
         var dir = Directory.CreateTempSubdirectory("farol-pull").FullName;
-        using var here = await Start(7333, "DESKTOP-ANA");
-        using var note = await Start(7334, "NOTE");
-        await Claudash.Pair(await CodeOf(7334));
-        await Hook(7334, "Y", "Stop", dir);
-        await Hook(7334, "Z", "Stop", Path.Combine(dir, "nao-existe"));
+        using var here = await Start(Here, "DESKTOP-ANA");
+        using var note = await Start(Note, "NOTE");
+        await Claudash.Pair(await CodeOf(Note));
+        await Hook(Note, "Y", "Stop", dir);
+        await Hook(Note, "Z", "Stop", Path.Combine(dir, "nao-existe"));
 
         Assert.Equal(dir, (await Claudash.Pull("NOTE", "Y", false)).Folder);
         var y = (await Claudash.ReadAll())![1].Sessions.Single(s => s.Id == "Y");
