@@ -184,6 +184,8 @@ public class CaisStoreTests : IDisposable
         var c = store.Read();
         Assert.True(c.Initialized);
         Assert.Equal(new Custom("N", null!, 8080), c.Sites["k"]);
+        // Update created the missing folder and left no .tmp behind.
+        Assert.Equal(["config.json"], Directory.GetFiles(Path.GetDirectoryName(File_)!).Select(Path.GetFileName));
     }
 
     [Fact]
@@ -196,12 +198,5 @@ public class CaisStoreTests : IDisposable
             Assert.False(c.Initialized);
             Assert.Empty(c.Sites);
         }
-    }
-
-    [Fact]
-    public void CaisStore_Update_CreatesFolder()
-    {
-        new Store(File_).Update(c => c.Initialized = true);
-        Assert.Equal(["config.json"], Directory.GetFiles(Path.GetDirectoryName(File_)!).Select(Path.GetFileName));
     }
 }

@@ -14,11 +14,12 @@ sealed class FakeEngine : IDisposable
     public TimeSpan Delay = TimeSpan.Zero;
     readonly Func<string, (int Status, string Body)> Reply;
     readonly CancellationTokenSource _stop = new();
+    readonly Task _listening;
 
     public FakeEngine(string pipe, Func<string, (int, string)> reply)
     {
         Reply = reply;
-        _ = Listen(pipe);
+        _listening = Task.Run(() => Listen(pipe));
     }
 
     async Task Listen(string pipe)
@@ -50,7 +51,8 @@ sealed class FakeEngine : IDisposable
         }
     }
 
-    public void Dispose() => _stop.Cancel();
+    /// Returns once the waiting pipe instance is closed, so the next test finds the pipe as it left it.
+    public void Dispose() { _stop.Cancel(); _listening.Wait(); }
 }
 
 /// A loopback TCP port that answers any request with an HTTP status line, as a web container would.

@@ -157,22 +157,13 @@ public class StoreTests : DocaTemp
         var c = store.Read();
         Assert.True(c.Initialized);
         Assert.Equal(["/r"], c.Roots);
-        Assert.Equal(new Override("r", "d"), c.Overrides["/r/a"]);
-        Assert.Equal(new Launch("run", at), c.Out["/r/a"]);
+        // The maps are looked up in another case: Read rebuilds them case-insensitive.
+        Assert.Equal(new Override("r", "d"), c.Overrides["/R/A"]);
+        Assert.Equal(new Launch("run", at), c.Out["/R/A"]);
         var json = JsonNode.Parse(File.ReadAllText(File_))!.AsObject();
         Assert.Equal(["initialized", "roots", "overrides", "out"], json.Select(kv => kv.Key));
         Assert.Equal("run", (string?)json["out"]!["/r/a"]!["action"]);
         Assert.NotNull(json["overrides"]!["/r/a"]!["debug"]);
-    }
-
-    [Fact]
-    public void DocaStore_KeysCaseInsensitiveAfterRead()
-    {
-        var store = new Store(File_);
-        store.Update(c => { c.Overrides["/Src/A"] = new Override("r", "d"); c.Out["/Src/A"] = new Launch("run", DateTime.Now); });
-        var c = store.Read();
-        Assert.True(c.Overrides.ContainsKey("/src/a"));
-        Assert.True(c.Out.ContainsKey("/SRC/A"));
     }
 
     [Fact]
