@@ -178,7 +178,7 @@ public partial class Tray : GlassPanel
         {
             if (!_cards.TryGetValue(entry.Key, out var card))
             {
-                card = new Card(entry.S.Id, entry.Pc);
+                card = new Card(entry.S.Id, entry.Pc) { Opacity = 0, IsHitTestVisible = false };
                 card.DismissClicked += Dismiss;
                 card.PullClicked += (c, chatOnly) => _ = Pull(c.Pc, c.Id, c.ProjectName, chatOnly, c.Busy);
                 card.SnipClicked += c => { if (c.Pid is int pid) _ = Snip(pid); };

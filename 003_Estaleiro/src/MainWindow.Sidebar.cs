@@ -174,10 +174,11 @@ public partial class MainWindow
     {
         if ((sender as FrameworkElement)?.DataContext is not AccountQuotaRow row) return;
         e.Handled = true;
-        Menu((FrameworkElement)sender,
-        [
-            ("Entrar de novo…", () => { if (_sessions.Accounts.Find(row.Name) is { } a) Select(_sessions.OpenLogin(a)); }),
-            ("Configurar contas…", () => OpenSettings("Contas")),
-        ]);
+        var items = new List<(string, Action)>();
+        // The default account has no login tab (Rotation.ForLogin never returns it).
+        if (_sessions.Accounts.Find(row.Name) is { IsDefault: false } a)
+            items.Add(("Entrar de novo…", () => Select(_sessions.OpenLogin(a))));
+        items.Add(("Configurar contas…", () => OpenSettings("Contas")));
+        Menu((FrameworkElement)sender, items);
     }
 }

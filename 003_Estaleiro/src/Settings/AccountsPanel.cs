@@ -78,9 +78,10 @@ public sealed class AccountsPanel : StackPanel
                 });
             body.Children.Add(SettingsUi.Row(current, gauges));
 
-            var buttons = new List<UIElement> { SettingsUi.Button("Entrar de novo…", () => Login(a)) };
+            var buttons = new List<UIElement>();
             if (!a.IsDefault)
             {
+                buttons.Add(SettingsUi.Button("Entrar de novo…", () => Login(a)));
                 if (!a.Ativa) buttons.Add(SettingsUi.Button("Reativar", () => Reactivate(a)));
                 int i = normal.FindIndex(x => x.Nome == a.Nome);
                 if (i > 0) buttons.Add(SettingsUi.Button("Subir", () => Move(a.Nome, -1)));
