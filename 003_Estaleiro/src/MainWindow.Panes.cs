@@ -21,7 +21,7 @@ public partial class MainWindow
     // code.cmd on PATH, looked up once: files open in the editor, or else in the Explorer.
     private static readonly bool CodeAvailable = (Environment.GetEnvironmentVariable("PATH") ?? "")
         .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-        .Any(d => { try { return File.Exists(Path.Combine(d, "code.cmd")); } catch (ArgumentException) { return false; } });
+        .Any(d => File.Exists(Path.Combine(d, "code.cmd")));
     // The newest files each project touched, without repeats.
     private readonly Dictionary<string, List<string>> _touched = new(StringComparer.OrdinalIgnoreCase);
     // The selected project's agents and their avatar seeds, read on selection and on Changed.

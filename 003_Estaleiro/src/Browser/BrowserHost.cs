@@ -67,45 +67,35 @@ public sealed class BrowserHost : IBrowserBackend, IDisposable
 
     private async Task<int> StartAsync()
     {
-        try
+        // A free loopback port, released at once for the browser to take.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var environment = await CoreWebView2Environment.CreateAsync(null, DataDir,
+            new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--remote-debugging-port=" + port });
+        environment.BrowserProcessExited += (sender, _) => Exited(sender);
+        _helper ??= new Window();
+        var hidden = await environment.CreateCoreWebView2ControllerAsync(new WindowInteropHelper(_helper).EnsureHandle());
+        hidden.IsVisible = false;
+        hidden.CoreWebView2.Navigate("about:blank");
+        var info = TargetInfo(await hidden.CoreWebView2.CallDevToolsProtocolMethodAsync("Target.getTargetInfo", "{}"));
+        _environment = environment;
+        _hidden = hidden;
+        _hiddenTargetId = info.GetProperty("targetId").GetString();
+        _defaultContextId = info.TryGetProperty("browserContextId", out var context) ? context.GetString() : null;
+        // The port is handed out only once the browser answers on it.
+        for (int attempt = 0; ; attempt++)
         {
-            // A free loopback port, released at once for the browser to take.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var environment = await CoreWebView2Environment.CreateAsync(null, DataDir,
-                new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--remote-debugging-port=" + port });
-            environment.BrowserProcessExited += (sender, _) => Exited(sender);
-            _helper ??= new Window();
-            var hidden = await environment.CreateCoreWebView2ControllerAsync(new WindowInteropHelper(_helper).EnsureHandle());
-            hidden.IsVisible = false;
-            hidden.CoreWebView2.Navigate("about:blank");
-            var info = TargetInfo(await hidden.CoreWebView2.CallDevToolsProtocolMethodAsync("Target.getTargetInfo", "{}"));
-            _environment = environment;
-            _hidden = hidden;
-            _hiddenTargetId = info.GetProperty("targetId").GetString();
-            _defaultContextId = info.TryGetProperty("browserContextId", out var context) ? context.GetString() : null;
-            // The port is handed out only once the browser answers on it.
-            for (int attempt = 0; ; attempt++)
+            try
             {
-                try
-                {
-                    await Http.GetStringAsync($"http://127.0.0.1:{port}/json/version");
-                    return port;
-                }
-                catch (Exception e) when (e is HttpRequestException or TaskCanceledException && attempt < 50)
-                {
-                    await Task.Delay(200);
-                }
+                await Http.GetStringAsync($"http://127.0.0.1:{port}/json/version");
+                return port;
             }
-        }
-        catch
-        {
-            // A start that failed is not kept, so the next request tries again.
-            lock (_gate)
-                _started = null;
-            throw;
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException && attempt < 50)
+            {
+                await Task.Delay(200);
+            }
         }
     }
 

@@ -147,13 +147,7 @@ public sealed class WhatsAppHost
 
     private nint Hidden => new WindowInteropHelper(_helper ??= new Window()).EnsureHandle();
 
-    private Task<CoreWebView2Controller> Page()
-    {
-        // A page that failed to open is made again on the next call.
-        if (_page is { IsFaulted: true })
-            _page = null;
-        return _page ??= CreatePage();
-    }
+    private Task<CoreWebView2Controller> Page() => _page ??= CreatePage();
 
     private async Task<CoreWebView2Controller> CreatePage()
     {
