@@ -33,7 +33,7 @@ try {
     if ($LASTEXITCODE -ne 0) { throw 'O git pull --ff-only não deu certo.' }
 
     # Built apart first, so a failed build leaves that app's installed copy as it was.
-    $temp = Join-Path ([IO.Path]::GetTempPath()) 'PowerClaude-atualizar'
+    $temp = Join-Path ([IO.Path]::GetTempPath()) 'atualizar'
     $prontos = @()
     foreach ($app in $apps.Keys) {
         Write-Host "Compilando $app..."

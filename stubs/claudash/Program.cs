@@ -1,5 +1,5 @@
 // Stand-in for the Claudash server and the Balsa daemon, which are not in this repository. Serves Farol's
-// `Claudash` client on http://localhost:7333 (the REST surface E1-E13), building sessions from what Claude
+// `Claudash` client on http://localhost:7333 (every route it calls), building sessions from what Claude
 // Code's status line and hooks post with curl. Balsa name and peers are kept in a small JSON file; pull copies
 // nothing, it only answers the folder to continue in.
 using System.Diagnostics;
@@ -22,9 +22,10 @@ public sealed class Server : IDisposable
     static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
+    static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
     readonly int _port;
     readonly string _dataFile;
-    readonly Func<long> _now;
     readonly HttpListener _listener = new();
     readonly object _lock = new();
 
@@ -49,11 +50,10 @@ public sealed class Server : IDisposable
         public double? LastCopy { get; set; }
     }
 
-    public Server(int port = 7333, string? dataFile = null, Func<long>? nowMs = null)
+    public Server(int port = 7333, string? dataFile = null)
     {
         _port = port;
         _dataFile = dataFile ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claudash", "stand-in.json");
-        _now = nowMs ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         try { _config = JsonSerializer.Deserialize<Config>(File.ReadAllText(_dataFile), Json) ?? new(); }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { _config = new(); }
         _listener.Prefixes.Add($"http://localhost:{port}/");
@@ -150,7 +150,7 @@ public sealed class Server : IDisposable
     // Today's total restarts at local midnight.
     void NewDay()
     {
-        var day = DateTimeOffset.FromUnixTimeMilliseconds(_now()).LocalDateTime.Date;
+        var day = DateTimeOffset.FromUnixTimeMilliseconds(Now()).LocalDateTime.Date;
         if (day != _day) { _day = day; _today = 0; }
     }
 
@@ -159,7 +159,7 @@ public sealed class Server : IDisposable
     {
         lock (_lock)
         {
-            var now = _now();
+            var now = Now();
             foreach (var s in _sessions)
             {
                 if (Num(s, "pid") is { } pid && !Alive((int)pid)) SetStatus(s, "ended", now);
@@ -216,7 +216,7 @@ public sealed class Server : IDisposable
         if (Str(j, "session_id") is not { } id) return Error(400, "session_id ausente");
         lock (_lock)
         {
-            var now = _now();
+            var now = Now();
             var s = Record(id, now, out _);
             var cwd = Str(j, "cwd") ?? Str(j, "workspace", "current_dir");
             Folder(s, cwd);
@@ -266,7 +266,7 @@ public sealed class Server : IDisposable
         if (Str(j, "session_id") is not { } id) return Error(400, "session_id ausente");
         lock (_lock)
         {
-            var now = _now();
+            var now = Now();
             var s = Record(id, now, out var created);
             Folder(s, Str(j, "cwd"));
             Signal(s, pid, now);
@@ -321,7 +321,7 @@ public sealed class Server : IDisposable
         {
             if (_sessions.FirstOrDefault(s => Str(s, "session_id") == id) is not { } s) return Error(404, "sessão desconhecida");
             s["levada"] = new JsonObject { ["para"] = Str(j, "para") };
-            s["atualizada"] = _now();
+            s["atualizada"] = Now();
             return new Reply(204);
         }
     }
@@ -395,7 +395,7 @@ public sealed class Server : IDisposable
         lock (_lock)
         {
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-            _codes[token] = _now() + CodeMs;
+            _codes[token] = Now() + CodeMs;
             var json = JsonSerializer.Serialize(new { name = _config.Name, address = Address, token });
             return Ok(new { code = Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_') });
         }
@@ -446,7 +446,7 @@ public sealed class Server : IDisposable
     {
         lock (_lock)
         {
-            if (Str(j, "token") is not { } token || !_codes.Remove(token, out var until) || until < _now())
+            if (Str(j, "token") is not { } token || !_codes.Remove(token, out var until) || until < Now())
                 return Error(403, "código expirado ou desconhecido");
             if (Str(j, "name") is not { } name || Str(j, "address") is not { } address) return Error(400, "JSON inválido");
             AddPeer(name, address);
@@ -471,7 +471,7 @@ public sealed class Server : IDisposable
         }
     }
 
-    // A peer's own list (E1), or null when it does not answer in time.
+    // A peer's own GET /sessions list, or null when it does not answer in time.
     static async Task<JsonArray?> SessionsOf(string address, double seconds)
     {
         try
@@ -498,7 +498,7 @@ public sealed class Server : IDisposable
                 var peer = peers[i];
                 if (lists[i] is { } list)
                 {
-                    peer.LastCopy = _now();
+                    peer.LastCopy = Now();
                     _copies[peer.Name] = list;
                 }
                 pcs.Add(new JsonObject
