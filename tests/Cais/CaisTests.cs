@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Cais;
+using Tests.Core;
 using Xunit;
 
 namespace Tests.Cais;
@@ -39,15 +40,6 @@ public class DockerTests : IDisposable
     {
         using var engine = Serving(Linux, boxes);
         return (await Docker.Read(cfg))!;
-    }
-
-    static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     [Fact]
@@ -89,7 +81,7 @@ public class DockerTests : IDisposable
     public async Task Docker_Read_KeepsOnlyWebContainers()
     {
         var snap = await Read(new Config(),
-            Box("silent", null, "Up", Port(FreePort())),
+            Box("silent", null, "Up", Port(Scratch.FreePort())),
             Box("udp", null, "Up", Port(_web.Port, type: "udp"), new { PrivatePort = 80, Type = "tcp" }),
             Box("web", null, "Up", Port(_web2.Port)));
         Assert.Equal("Web", Assert.Single(snap.Sites).Name);

@@ -11,24 +11,23 @@ public class AgentsTests
     static AgentDefinition Def(string name, string body = "Corpo.", string? tools = null, string description = "D") =>
         new(name, description, null, tools, body, []);
 
-    // CORE-J9
     [Fact]
     public void PersonaStore_ListFindSaveRenameDelete()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var store = new PersonaStore(t.P("personas"));
         Assert.Empty(store.List());
         store.Save(Def("bia", "Oi.\n\n" + PersonaStore.MemoryNote(store.Dir("bia"))));
-        t.W("personas/ana/persona.md", "---\nname: outro-nome\ndescription: A\n---\n\nTexto\n");
-        t.Mk("personas/sem-arquivo");
-        t.W("personas/.lixeira/velha/persona.md", "x");
+        t.Put("personas/ana/persona.md", "---\nname: outro-nome\ndescription: A\n---\n\nTexto\n");
+        t.Sub("personas/sem-arquivo");
+        t.Put("personas/.lixeira/velha/persona.md", "x");
         Assert.Equal(["ana", "bia"], store.List().Select(d => d.Name));
         Assert.Equal("ana", store.Find("ana")!.Name);            // the folder name wins
         Assert.True(Directory.Exists(store.MemoryOf("bia")));
         Assert.Throws<InvalidOperationException>(() => store.Save(Def("ana")));   // new over an existing one
         Assert.Throws<InvalidOperationException>(() => store.Save(Def("Nome Ruim")));
 
-        t.W("personas/bia/memoria/nota.md", "lembrar");
+        t.Put("personas/bia/memoria/nota.md", "lembrar");
         store.Save(store.Find("bia")! with { Name = "carla" }, oldName: "bia");
         Assert.False(Directory.Exists(store.Dir("bia")));
         Assert.Equal("lembrar", File.ReadAllText(t.P("personas/carla/memoria/nota.md")));
@@ -45,9 +44,9 @@ public class AgentsTests
     [Fact]
     public void PersonaStore_PromoteDemoteImport()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var store = new PersonaStore(t.P("personas"));
-        var sub = t.W("proj/.claude/agents/revisor.md", "---\nname: revisor\ndescription: Revisa\n---\n\nRevise tudo.\n");
+        var sub = t.Put("proj/.claude/agents/revisor.md", "---\nname: revisor\ndescription: Revisa\n---\n\nRevise tudo.\n");
         var promoted = store.Promote(sub);
         Assert.Equal("Revise tudo.\n\n" + PersonaStore.MemoryNote(store.Dir("revisor")), promoted.Body);
         Assert.Equal("Revisa", store.Find("revisor")!.Description);
@@ -60,29 +59,28 @@ public class AgentsTests
         Assert.Equal("Revise tudo.", back.Body);
         Assert.Throws<InvalidOperationException>(() => store.Demote("revisor", t.P("outro")));
 
-        t.W("fonte/AGENTS.md", "Regra A\r\n");
-        t.W("fonte/CLAUDE.md", "Regra C");
-        t.W("fonte/memoria/sub/m.md", "m");
+        t.Put("fonte/AGENTS.md", "Regra A\r\n");
+        t.Put("fonte/CLAUDE.md", "Regra C");
+        t.Put("fonte/memoria/sub/m.md", "m");
         var imported = store.Import(t.P("fonte"), "nova");
         Assert.Equal("Importada de fonte", imported.Description);
         Assert.Equal("Regra A\n\nRegra C\n\n" + PersonaStore.MemoryNote(store.Dir("nova")), imported.Body);
         Assert.Equal("m", File.ReadAllText(t.P("personas/nova/memoria/sub/m.md")));
-        Assert.Throws<InvalidOperationException>(() => store.Import(t.Mk("vazia"), "outra"));
+        Assert.Throws<InvalidOperationException>(() => store.Import(t.Sub("vazia"), "outra"));
     }
 
-    // CORE-J10
     [Fact]
     public void AgentCatalog_Order_Shadowing_SaveDelete()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var store = new PersonaStore(t.P("personas"));
         store.Save(Def("ana"));
         store.Save(Def("zeca"));
         var proj = t.P("proj");
-        t.W("proj/.claude/agents/Revisor.md", "---\nname: Revisor\ndescription: P\n---\nx");
-        t.W("proj/.claude/agents/sub/beta.md", "sem frontmatter");
-        t.W("global/revisor.md", "---\nname: revisor\ndescription: G\n---\nx");
-        t.W("global/alfa.md", "---\nname: alfa\ndescription: G\n---\nx");
+        t.Put("proj/.claude/agents/Revisor.md", "---\nname: Revisor\ndescription: P\n---\nx");
+        t.Put("proj/.claude/agents/sub/beta.md", "sem frontmatter");
+        t.Put("global/revisor.md", "---\nname: revisor\ndescription: G\n---\nx");
+        t.Put("global/alfa.md", "---\nname: alfa\ndescription: G\n---\nx");
         var links = new Dictionary<string, List<string>> { ["ANA"] = [proj + "/"] };
         var all = AgentCatalog.For(proj, t.P("global"), store, links);
         Assert.Equal([("ana", AgentScope.Persona), ("beta", AgentScope.Projeto), ("Revisor", AgentScope.Projeto), ("alfa", AgentScope.Global)],
@@ -99,7 +97,6 @@ public class AgentsTests
         Assert.False(File.Exists(Path.Combine(dir, "renomeado.md")));
     }
 
-    // CORE-J11
     [Fact]
     public void AgentDefinition_Parse_ToMarkdown_RoundTrip()
     {
@@ -135,8 +132,8 @@ public class AgentsTests
         Assert.Equal("---\r\nname: a\r\n---\r\n\r\nnovo\r\ntexto\r\n", AgentFrontmatter.ReplaceBody("---\r\nname: a\r\n---\r\nvelho\r\n", "novo\ntexto\n\n"));
         Assert.Throws<InvalidOperationException>(() => AgentFrontmatter.ReplaceBody("sem", "x"));
 
-        using var t = new BTemp();
-        var f = t.W("a.md");
+        using var t = new Scratch();
+        var f = t.Put("a.md");
         File.WriteAllBytes(f, [0xEF, 0xBB, 0xBF, .. "---\nname: a\n---\nx\n"u8]);
         var stamp = AgentFrontmatter.StampOf(f);
         AgentFrontmatter.Save(f, s => AgentFrontmatter.ReplaceBody(s, "y"), stamp);
@@ -146,7 +143,6 @@ public class AgentsTests
         Assert.DoesNotContain("perdido", File.ReadAllText(f));
     }
 
-    // CORE-J12
     [Fact]
     public void AgentArgs_RoleAvatarOptions()
     {
@@ -182,20 +178,19 @@ public class AgentsTests
         Assert.Equal([0, -1, 5, 1], new[] { " ", "inherit", "max", "LOW" }.Select(AgentOptions.EffortPosition));
     }
 
-    // CORE-J13
     [Fact]
     public void Teams_RootOf_DirFor_Read_CommonParent()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         string[] roots = [t.P("emp"), t.P("emp/sub")];
         Assert.Equal(t.P("emp/sub"), Teams.RootOf(t.P("emp/sub/x"), roots));
         Assert.Equal(t.P("emp"), Teams.RootOf(t.P("emp/x/"), roots));
         Assert.Null(Teams.RootOf(t.P("emp2/x"), roots));    // same prefix, other folder
 
-        t.W("top/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("top/emp/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("top/emp/a/.claude/agents/orquestrador.md", "---\nname: orquestrador\ntools: Read\n---\n" + Teams.ApprovalMarker);
-        t.W("top/emp/a/.claude/agents/dev.md", "---\nname: Dev\n---\nx");
+        t.Put("top/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("top/emp/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("top/emp/a/.claude/agents/orquestrador.md", "---\nname: orquestrador\ntools: Read\n---\n" + Teams.ApprovalMarker);
+        t.Put("top/emp/a/.claude/agents/dev.md", "---\nname: Dev\n---\nx");
         string[] company = [t.P("top/emp")];
         Assert.Equal(t.P("top/emp/a"), Teams.DirFor(t.P("top/emp/a/b/c"), company));
         Assert.Equal(t.P("top/emp"), Teams.DirFor(t.P("top/emp/z"), company));
@@ -213,7 +208,6 @@ public class AgentsTests
         Assert.Null(Teams.CommonParent(roots));               // Unix paths start with the separator
     }
 
-    // CORE-J18
     [Fact]
     public void PersonaLinks_LinkUnlinkRenameRemove()
     {
@@ -236,11 +230,10 @@ public class AgentsTests
         Assert.Empty(map);
     }
 
-    // CORE-J19
     [Fact]
     public void Central_PersonaBadgeUnread()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var store = new PersonaStore(t.P("personas"));
         var seeded = CentralPersona.Ensure(store);
         Assert.Equal(("central", "opus"), (seeded.Name, seeded.Model));

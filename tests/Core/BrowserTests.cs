@@ -134,7 +134,6 @@ public class BrowserTests : IDisposable
         return (res.StatusCode, await res.Content.ReadAsStringAsync());
     }
 
-    // CORE-J41
     [Fact]
     public void Start_PreferredFree_Else_FallsBack()
     {
@@ -206,47 +205,43 @@ public class BrowserTests : IDisposable
         using var ws = new ClientWebSocket();
         await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{_proxy.Port}/devtools/browser/b1"), default);
 
-        // createTarget in the default context (or none): opened by the backend, answered here.
+        // createTarget with no context, or in the default one: opened by the backend, answered here.
         await Send(ws, """{"id":1,"method":"Target.createTarget","params":{"url":"https://a.example"}}""");
         Assert.Equal("""{"id":1,"result":{"targetId":"T1"}}""", await Receive(ws));
-        Assert.Equal(CdpRules.TargetCreated("T1", "https://a.example", "CTX"), await Receive(ws));
-        await Send(ws, """{"id":2,"method":"Target.createTarget","params":{"url":"u","browserContextId":"OUTRO"}}""");
-        Assert.Equal("""{"id":2,"result":{"de":"navegador"}}""", await Receive(ws));
-        await Send(ws, """{"id":3,"method":"Browser.close"}""");
-        Assert.Equal("""{"id":3,"result":{}}""", await Receive(ws));
-        await Send(ws, """{"id":4,"method":"Target.closeTarget","params":{"targetId":"T1"}}""");
-        Assert.Equal("""{"id":4,"result":{"success":true}}""", await Receive(ws));
-        await Send(ws, """{"id":5,"method":"Target.closeTarget","params":{"targetId":"P9"}}""");
-        Assert.Equal("""{"id":5,"result":{"de":"navegador"}}""", await Receive(ws));
-        await Send(ws, """{"id":6,"method":"Target.getTargets"}""");
-        Assert.Equal("""{"id":6,"result":{"targetInfos":[{"targetId":"P1"}]}}""", await Receive(ws));
-        await Send(ws, """{"id":7,"sessionId":"S","method":"Browser.close"}""");
-        Assert.Equal("""{"id":7,"result":{"de":"navegador"}}""", await Receive(ws));
+        Assert.Equal("""{"method":"Target.targetCreated","params":{"targetInfo":{"targetId":"T1","type":"page","title":"","url":"https://a.example","attached":false,"canAccessOpener":false,"browserContextId":"CTX"}}}""",
+            await Receive(ws));
+        await Send(ws, """{"id":2,"method":"Target.createTarget","params":{"url":"https://b.example","browserContextId":"CTX"}}""");
+        Assert.Equal("""{"id":2,"result":{"targetId":"T2"}}""", await Receive(ws));
+        Assert.Equal("""{"method":"Target.targetCreated","params":{"targetInfo":{"targetId":"T2","type":"page","title":"","url":"https://b.example","attached":false,"canAccessOpener":false,"browserContextId":"CTX"}}}""",
+            await Receive(ws));
+        await Send(ws, """{"id":3,"method":"Target.createTarget","params":{"url":"u","browserContextId":"OUTRO"}}""");
+        Assert.Equal("""{"id":3,"result":{"de":"navegador"}}""", await Receive(ws));
+        await Send(ws, """{"id":4,"method":"Browser.close"}""");
+        Assert.Equal("""{"id":4,"result":{}}""", await Receive(ws));
+        await Send(ws, """{"id":5,"method":"Target.closeTarget","params":{"targetId":"T1"}}""");
+        Assert.Equal("""{"id":5,"result":{"success":true}}""", await Receive(ws));
+        await Send(ws, """{"id":6,"method":"Target.closeTarget","params":{"targetId":"P9"}}""");
+        Assert.Equal("""{"id":6,"result":{"de":"navegador"}}""", await Receive(ws));
+        await Send(ws, """{"id":7,"method":"Target.getTargets"}""");
+        Assert.Equal("""{"id":7,"result":{"targetInfos":[{"targetId":"P1"}]}}""", await Receive(ws));
+        await Send(ws, """{"id":8,"sessionId":"S","method":"Browser.close"}""");
+        Assert.Equal("""{"id":8,"result":{"de":"navegador"}}""", await Receive(ws));
 
-        Assert.Equal([2, 5, 6, 7], _browser.Messages.Select(m => (int)JsonNode.Parse(m)!["id"]!));
-        Assert.Equal(["new https://a.example", "close T1", "close P9"], _backend.Calls);
+        Assert.Equal([3, 6, 7, 8], _browser.Messages.Select(m => (int)JsonNode.Parse(m)!["id"]!));
+        Assert.Equal(["new https://a.example", "new https://b.example", "close T1", "close P9"], _backend.Calls);
     }
 
-    [Fact]
-    public void CdpRules_TargetCreated_Json()
-    {
-        Assert.Equal("""{"method":"Target.targetCreated","params":{"targetInfo":{"targetId":"T","type":"page","title":"","url":"u","attached":false,"canAccessOpener":false,"browserContextId":"C"}}}""",
-            CdpRules.TargetCreated("T", "u", "C"));
-        Assert.DoesNotContain("browserContextId", CdpRules.TargetCreated("T", "u", null));
-    }
-
-    // CORE-J42
     [Fact]
     public void BrowserPlugin_Prepare()
     {
-        using var t = new BTemp();
-        t.W("alvo/velho.txt", "x");
-        Assert.Null(BrowserPlugin.Prepare(t.Mk("sem-plugin"), t.P("alvo"), "http://e"));
+        using var t = new Scratch();
+        t.Put("alvo/velho.txt", "x");
+        Assert.Null(BrowserPlugin.Prepare(t.Sub("sem-plugin"), t.P("alvo"), "http://e"));
         Assert.True(File.Exists(t.P("alvo/velho.txt")));
 
-        t.W("tpl/.claude-plugin/plugin.json", """{"url":"{{NAVEGADOR}}","d":"{{DADOS}}"}""");
-        t.W("tpl/skills/s/SKILL.MD", "Use {{NAVEGADOR}}.");
-        t.W("tpl/bin/run.sh", "{{NAVEGADOR}}");
+        t.Put("tpl/.claude-plugin/plugin.json", """{"url":"{{NAVEGADOR}}","d":"{{DADOS}}"}""");
+        t.Put("tpl/skills/s/SKILL.MD", "Use {{NAVEGADOR}}.");
+        t.Put("tpl/bin/run.sh", "{{NAVEGADOR}}");
         var tokens = new Dictionary<string, string> { [BrowserPlugin.Token] = "http://127.0.0.1:9", [BrowserPlugin.DataToken] = "/dados" };
         Assert.Equal(t.P("alvo"), BrowserPlugin.Prepare(t.P("tpl"), t.P("alvo"), tokens));
         Assert.Equal("""{"url":"http://127.0.0.1:9","d":"/dados"}""", File.ReadAllText(t.P("alvo/.claude-plugin/plugin.json")));
@@ -262,15 +257,15 @@ public class BrowserTests : IDisposable
                       "https://www.google.com/search?q=como%20fazer", "https://www.google.com/search?q=palavra"],
             new[] { "  ", "about:blank", "https://x.com", "localhost:3000/a", "exemplo.com.br/p?q=1", "app.localhost", "como fazer", "palavra" }.Select(BrowserUrl.Normalize));
 
-        using var t = new BTemp();
-        var a = t.Mk("a");
-        var b = t.Mk("b");
-        var npm = t.W("appdata/npm/dev-browser.cmd");
+        using var t = new Scratch();
+        var a = t.Sub("a");
+        var b = t.Sub("b");
+        var npm = t.Put("appdata/npm/dev-browser.cmd");
         Assert.Equal(npm, DevBrowser.Locate($"{a};\"{b}\"", t.P("appdata")));
-        var cmd = t.W("b/dev-browser.cmd");
-        var exe = t.W("b/dev-browser.exe");
+        var cmd = t.Put("b/dev-browser.cmd");
+        var exe = t.Put("b/dev-browser.exe");
         Assert.Equal(exe, DevBrowser.Locate($"{a};\"{b}\"", t.P("appdata")));
-        t.W("a/dev-browser.cmd");
+        t.Put("a/dev-browser.cmd");
         Assert.Equal(t.P("a/dev-browser.cmd"), DevBrowser.Locate($"{a};{b}", t.P("appdata")));
         Assert.Null(DevBrowser.Locate("", t.P("nada")));
 

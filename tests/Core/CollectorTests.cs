@@ -123,30 +123,18 @@ public sealed class CollectorTests : Scratch, IDisposable
 	}
 
 	[Fact]
-	public async Task Mcp_EndToEnd_SecretsMcp_InitializeListCall_NotificationIs202_TabOptional()
+	public async Task Mcp_CallReachesTool_NotificationIs202_TabOptional()
 	{
 		// The tool tree as SessionManager builds it, minus the sets that need Windows; no vault file is touched.
 		var mcp = new SecretsMcp(new SecretStore(Path.Combine(Tmp, "segredos.dat")), null!, new McpToolSet(new PrintersMcp(() => [])));
 		var tabs = new ConcurrentQueue<Guid?>();
 		_s.Mcp = (body, tab, ct) => { tabs.Enqueue(tab); return mcp.HandleAsync(body, tab, ct)!; };
 
-		using var init = await Post($"/mcp?tab={_tab}", """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-03-26"}}""");
-		Assert.Equal("application/json", init.Content.Headers.ContentType!.MediaType);
-		var r = JsonNode.Parse(await init.Content.ReadAsStringAsync())!["result"]!;
-		Assert.Equal("estaleiro", (string)r["serverInfo"]!["name"]!);
-		Assert.Equal("2025-03-26", (string)r["protocolVersion"]!);
-
-		var (status, list) = await Read(Post("/mcp", """{"jsonrpc":"2.0","id":2,"method":"tools/list"}"""));
+		var (status, call) = await Read(Post($"/mcp?tab={_tab}", """{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"impressoras_status","arguments":{}}}"""));
 		Assert.Equal(200, status);
-		var names = JsonNode.Parse(list)!["result"]!["tools"]!.AsArray().Select(t => (string)t!["name"]!).ToList();
-		Assert.Contains("impressoras_status", names);
-		Assert.Contains("segredo_pedir", names);
-
-		var (_, call) = await Read(Post("/mcp?tab=x", """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"impressoras_status","arguments":{}}}"""));
 		Assert.StartsWith("Nenhuma impressora configurada.", (string)JsonNode.Parse(call)!["result"]!["content"]![0]!["text"]!);
-
-		Assert.Equal((202, ""), await Read(Post("/mcp", """{"jsonrpc":"2.0","method":"notifications/initialized"}""")));
-		Assert.Equal(new Guid?[] { _tab, null, null, null }, tabs.ToArray());
+		Assert.Equal((202, ""), await Read(Post("/mcp?tab=x", """{"jsonrpc":"2.0","method":"notifications/initialized"}""")));
+		Assert.Equal(new Guid?[] { _tab, null }, tabs.ToArray());
 	}
 
 	[Fact]

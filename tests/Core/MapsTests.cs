@@ -5,14 +5,13 @@ namespace Tests.Core;
 
 public class MapsTests
 {
-    // CORE-J43
     [Fact]
     public void Allowed_NotHome()
     {
         // The drive-root branch compares "C:" with "C:"; a Unix root trims to "" and has no such
         // pair, so only the profile branch runs here.
-        using var t = new BTemp();
-        var home = t.Mk("home");
+        using var t = new Scratch();
+        var home = t.Sub("home");
         Assert.False(ProjectMap.Allowed(home + "/", home));
         Assert.True(ProjectMap.Allowed(t.P("home/proj"), home));
     }
@@ -20,20 +19,20 @@ public class MapsTests
     [Fact]
     public void Prepare_WritesIgnoreAndGitExclude_Once()
     {
-        using var t = new BTemp();
-        var p = t.Mk("p");
+        using var t = new Scratch();
+        var p = t.Sub("p");
         ProjectMap.Prepare(p);
         Assert.StartsWith("# Criado pelo Estaleiro", File.ReadAllText(t.P("p/.graphifyignore")));
         Assert.False(Directory.Exists(t.P("p/.git")));
 
         File.WriteAllText(t.P("p/.graphifyignore"), "meu\n");
-        t.W("p/.git/info/exclude", "*.log\n  graphify-out/  ");
+        t.Put("p/.git/info/exclude", "*.log\n  graphify-out/  ");
         ProjectMap.Prepare(p);
         ProjectMap.Prepare(p);
         Assert.Equal("meu\n", File.ReadAllText(t.P("p/.graphifyignore")));
         Assert.Equal("*.log\n  graphify-out/  \n.graphifyignore\n", File.ReadAllText(t.P("p/.git/info/exclude")));
 
-        t.Mk("q/.git");
+        t.Sub("q/.git");
         ProjectMap.Prepare(t.P("q"));
         Assert.Equal("graphify-out/\n.graphifyignore\n", File.ReadAllText(t.P("q/.git/info/exclude")));
     }
@@ -55,10 +54,10 @@ public class MapsTests
         Assert.Equal(["Foo", "Bar"], s.Hubs);
         Assert.Null(ProjectMap.ParseReport("sem tamanho", built));
 
-        using var t = new BTemp();
+        using var t = new Scratch();
         Assert.Null(ProjectMap.ReadSummary(t.P()));
         Assert.False(ProjectMap.Exists(t.P()));
-        t.W("graphify-out/GRAPH_REPORT.md", report);
+        t.Put("graphify-out/GRAPH_REPORT.md", report);
         Assert.Equal(1234, ProjectMap.ReadSummary(t.P())!.Nodes);
 
         string Age(TimeSpan since) => ProjectMap.SessionContext("p", s, built + since);
@@ -75,15 +74,15 @@ public class MapsTests
     [Fact]
     public void Locate_PathThenNewestPython()
     {
-        using var t = new BTemp();
-        t.W("app/Python/Python39/Scripts/graphify.exe");
-        t.W("app/Python/Python312/Scripts/graphify.exe");
-        t.W("app/Python/Python313x/Scripts/graphify.exe");
-        t.W("local/Programs/Python/Python312/Scripts/graphify.exe");       // a tie: appData wins
+        using var t = new Scratch();
+        t.Put("app/Python/Python39/Scripts/graphify.exe");
+        t.Put("app/Python/Python312/Scripts/graphify.exe");
+        t.Put("app/Python/Python313x/Scripts/graphify.exe");
+        t.Put("local/Programs/Python/Python312/Scripts/graphify.exe");       // a tie: appData wins
         Assert.Equal(t.P("app/Python/Python312/Scripts/graphify.exe"), ProjectMap.Locate("", t.P("app"), t.P("local")));
-        var local313 = t.W("local/Programs/Python/Python313/Scripts/graphify.exe");
+        var local313 = t.Put("local/Programs/Python/Python313/Scripts/graphify.exe");
         Assert.Equal(local313, ProjectMap.Locate(t.P("vazio"), t.P("app"), t.P("local")));
-        var onPath = t.W("bin/graphify.exe");
+        var onPath = t.Put("bin/graphify.exe");
         Assert.Equal(onPath, ProjectMap.Locate($"{t.P("vazio")};{t.P("bin")}", t.P("app"), t.P("local")));
         Assert.Null(ProjectMap.Locate("", null, null));
     }
@@ -91,8 +90,8 @@ public class MapsTests
     [Fact]
     public void Compact_MaxNodes()
     {
-        using var t = new BTemp();
-        var f = t.W("graph.json", """
+        using var t = new Scratch();
+        var f = t.Put("graph.json", """
             {"nodes":[{"id":"a","label":"A","source_file":"a.cs","source_location":"L12","community":1},
                       {"id":"b","label":"B"},{"id":"c","label":"C"},{"id":"d"},{"label":"sem id"}],
              "links":[{"source":"a","target":"b"},{"source":"b","target":"a"},{"source":"a","target":"c"},
@@ -104,6 +103,6 @@ public class MapsTests
         Assert.Equal(new MapNode("a", "A", "a.cs", 12, 1, 3), v.Nodes[0]);
         Assert.Equal(("d", -1), (ProjectMap.Compact(f, 9).Nodes[3].Label, ProjectMap.Compact(f, 9).Nodes[3].Community));
         Assert.Equal([(0, 1), (0, 2)], v.Edges.OrderBy(e => e));
-        Assert.Empty(ProjectMap.Compact(t.W("g2.json", """{"nodes":[{"id":"x"}],"edges":[]}"""), 5).Edges);
+        Assert.Empty(ProjectMap.Compact(t.Put("g2.json", """{"nodes":[{"id":"x"}],"edges":[]}"""), 5).Edges);
     }
 }

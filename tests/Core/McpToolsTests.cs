@@ -35,11 +35,10 @@ public class McpToolsTests
 
     static string TextOf(JsonNode result) => (string)result["content"]![0]!["text"]!;
 
-    // CORE-J20
     [Fact]
     public async Task SecretsMcp_Protocol_Routing_Errors()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var mcp = new SecretsMcp(new SecretStore(t.P("segredos.dat")), new FakePrompt());
         var init = await Rpc(mcp, """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2024-11-05"}}""");
         Assert.Equal(("2024-11-05", "estaleiro", 1), ((string)init["result"]!["protocolVersion"]!, (string)init["result"]!["serverInfo"]!["name"]!, (int)init["id"]!));
@@ -60,7 +59,7 @@ public class McpToolsTests
     [Fact]
     public async Task SecretsMcp_ChainedSets_FirstAndErrorsNameTool()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var mcp = new SecretsMcp(new SecretStore(t.P("segredos.dat")), new FakePrompt(), new McpToolSet(new FakeTools(), new PrintersMcp(() => [])));
         var names = ((JsonArray)(await Rpc(mcp, """{"id":4,"method":"tools/list"}"""))["result"]!["tools"]!).Select(x => (string)x!["name"]!).ToList();
         Assert.Equal(["segredo_pedir", "segredo_salvar", "segredos_listar", "segredo_remover", "x_ok", "segredos_listar", "impressoras_status"], names);
@@ -77,7 +76,7 @@ public class McpToolsTests
     [Fact]
     public async Task SecretsMcp_Pedir_InvalidName_Cancelled_NothingSaved()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var prompt = new FakePrompt();
         var mcp = new SecretsMcp(new SecretStore(t.P("segredos.dat")), prompt);
         var bad = (await Rpc(mcp, Call("segredo_pedir", """{"nome":"PATH"}""")))["result"]!;
@@ -93,7 +92,6 @@ public class McpToolsTests
         Assert.Equal("Não há segredo chamado X.", TextOf((await Rpc(mcp, Call("segredo_remover", """{"nome":"X"}""")))["result"]!));
     }
 
-    // CORE-J21
     [Fact]
     public void SecretStore_Validate_Rules()
     {
@@ -111,11 +109,10 @@ public class McpToolsTests
         Assert.Null(SecretStore.ValidateValue(new string('x', 32000)));
     }
 
-    // CORE-J22
     [Fact]
     public async Task WhatsApp_Contatos_Salvar_Enviar()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var contacts = new WhatsAppContacts(t.P("wa/contatos.json"));
         var prompt = new FakePrompt();
         var sent = new List<(string, string)>();
@@ -174,7 +171,6 @@ public class McpToolsTests
         Assert.NotNull(WhatsAppContacts.Validate("X", "98765-4321", false));
     }
 
-    // CORE-J23
     [Fact]
     public async Task PrintersMcp_Status()
     {
@@ -189,11 +185,10 @@ public class McpToolsTests
             TextOf(await mcp.CallAsync("impressoras_status", [], null, default)));
     }
 
-    // CORE-J24
     [Fact]
     public async Task CentralMcp_Listar_Acionar()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var delivered = new List<(string, string, string)>();
         Exception? deliverFails = null;
         var mcp = new CentralMcp(() => [t.P("emp"), t.P("solo")], (dir, agent, text) =>
@@ -206,17 +201,17 @@ public class McpToolsTests
         JsonObject A(string pasta, string pedido = "faça", string? agente = null) =>
             agente is null ? new() { ["pasta"] = pasta, ["pedido"] = pedido } : new() { ["pasta"] = pasta, ["pedido"] = pedido, ["agente"] = agente };
 
-        t.W("emp/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("emp/.claude/agents/executor.md", "---\nname: executor\ntools: Read\n---\nx");
-        t.W("emp/.claude/agents/leitor.md", "---\nname: leitor\ntools: Read, Grep\n---\nx");
-        t.W("emp/.claude/agents/escritor.md", "---\nname: escritor\ntools: Read, Write\n---\nx");
-        t.W("emp/loja/package.json", "{}");
-        t.W("solo/a/.claude/agents/orquestrador.md", "---\nname: orquestrador\ntools: Read\n---\nsem marca");
+        t.Put("emp/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("emp/.claude/agents/executor.md", "---\nname: executor\ntools: Read\n---\nx");
+        t.Put("emp/.claude/agents/leitor.md", "---\nname: leitor\ntools: Read, Grep\n---\nx");
+        t.Put("emp/.claude/agents/escritor.md", "---\nname: escritor\ntools: Read, Write\n---\nx");
+        t.Put("emp/loja/package.json", "{}");
+        t.Put("solo/a/.claude/agents/orquestrador.md", "---\nname: orquestrador\ntools: Read\n---\nsem marca");
 
         Assert.Equal(Estaleiro.Core.Agents.ProjectsReport.Build([t.P("emp"), t.P("solo")]), TextOf(await Call("projetos_listar", [])));
         Assert.StartsWith("Falta o argumento pasta.", TextOf(await Call("equipe_acionar", [])));
         Assert.Contains("está fora das pastas de projetos", TextOf(await Call("equipe_acionar", A(t.P("outra")))));
-        Assert.Contains("não tem equipe", TextOf(await Call("equipe_acionar", A(t.Mk("solo/b")))));
+        Assert.Contains("não tem equipe", TextOf(await Call("equipe_acionar", A(t.Sub("solo/b")))));
         Assert.Contains("ainda não pede aprovação do plano", TextOf(await Call("equipe_acionar", A(t.P("solo/a")))));
         Assert.Contains("não tem o agente nada", TextOf(await Call("equipe_acionar", A(t.P("emp"), agente: "nada"))));
         foreach (var refused in new[] { "executor", "escritor" })
@@ -239,7 +234,7 @@ public class McpToolsTests
     [Fact]
     public async Task CentralMcp_Criar()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var created = new List<(string, string)>();
         var result = "";
         var mcp = new CentralMcp(() => [t.P("emp")], (_, _, _) => Task.FromResult(""), (parent, name) =>
@@ -249,8 +244,8 @@ public class McpToolsTests
         });
         async Task<string> Criar(string parent, string name) =>
             TextOf(await mcp.CallAsync("projeto_criar", new JsonObject { ["pasta_mae"] = parent, ["nome"] = name }, null, default));
-        t.Mk("emp");
-        t.Mk("emp/existe");
+        t.Sub("emp");
+        t.Sub("emp/existe");
 
         Assert.Equal(NewProjectMessage(t.P("emp"), "a/b"), await Criar(t.P("emp"), "a/b"));
         Assert.Equal(NewProjectMessage(t.P("emp"), "existe"), await Criar(t.P("emp"), "existe"));

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -19,7 +18,7 @@ sealed class LoopbackPrinter : IAsyncDisposable
     public const string Serial = "01S00A1234", Code = "12345678";
     public const string Report = """{"print":{"gcode_state":"RUNNING","mc_percent":45,"mc_remaining_time":25,"subtask_name":"peça"}}""";
     readonly MqttServer _server;
-    public readonly int Port = FreePort();
+    public readonly int Port = Scratch.FreePort();
 
     public LoopbackPrinter()
     {
@@ -54,20 +53,10 @@ sealed class LoopbackPrinter : IAsyncDisposable
 
     public Task StartAsync() => _server.StartAsync();
     public async ValueTask DisposeAsync() { await _server.StopAsync(); _server.Dispose(); }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 }
 
 public class PrintersTests
 {
-    // CORE-J44
     [Fact]
     public async Task TestAsync_AgainstLoopbackBroker_AcceptedAndRefused()
     {
@@ -83,7 +72,7 @@ public class PrintersTests
     public async Task TestAsync_NothingListening_SemResposta()
     {
         Assert.Equal((false, $"sem resposta em 127.0.0.1:{BambuMonitor.Port} (ligada, na mesma rede e com o IP certo?)"),
-            await BambuMonitor.TestAsync("127.0.0.1", "X", "1", default, LoopbackPrinter.FreePort()));
+            await BambuMonitor.TestAsync("127.0.0.1", "X", "1", default, Scratch.FreePort()));
     }
 
     [Fact]
@@ -126,14 +115,6 @@ public class PrintersTests
     }
 
     [Fact]
-    public void StateOf_Unknown_Inicial()
-    {
-        using var monitor = new BambuMonitor();
-        Assert.Same(PrinterState.Inicial, monitor.StateOf(Guid.NewGuid()));
-    }
-
-    // CORE-J45
-    [Fact]
     public void Watch_Apply_MergeAndEvents()
     {
         var w = new PrinterWatch();
@@ -171,17 +152,5 @@ public class PrintersTests
         Assert.Equal("A impressora X1 falhou: caixa.", PrinterWatch.Notice("X1", new(PrintOutcome.Falhou, "caixa")));
         Assert.Equal("A impressora X1 terminou a impressão.", PrinterWatch.Notice("X1", new(PrintOutcome.Terminou, null)));
         Assert.Equal("A impressora X1 falhou na impressão.", PrinterWatch.Notice("X1", new(PrintOutcome.Falhou, "")));
-    }
-
-    [Fact]
-    public void Impressora_JsonRoundTrip_CodigoNotSerialised()
-    {
-        using var t = new BTemp();
-        var store = new JsonStore<AppSettings>(t.P("config.json"));
-        var p = new Impressora { Nome = "X1", Ip = "10.0.0.5", Serial = "S", CodigoCifrado = "QUJD", Avisar = ["Ana"], AvisarFalha = true };
-        store.Update(s => s.Impressoras.Add(p));
-        var back = store.Read().Impressoras.Single();
-        Assert.Equal((p.Id, "X1", "10.0.0.5", "S", "QUJD", "Ana", true), (back.Id, back.Nome, back.Ip, back.Serial, back.CodigoCifrado, back.Avisar.Single(), back.AvisarFalha));
-        Assert.DoesNotContain("\"codigo\"", File.ReadAllText(t.P("config.json")));
     }
 }

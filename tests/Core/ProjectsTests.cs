@@ -5,47 +5,28 @@ using Xunit;
 
 namespace Tests.Core;
 
-/// <summary>A temp folder for one test; paths are written with '/' and mapped to the platform.</summary>
-sealed class BTemp : IDisposable
-{
-    public readonly string Dir = Directory.CreateTempSubdirectory("core-b-").FullName;
-    public string P(string rel = "") => rel.Length == 0 ? Dir : Path.Combine([Dir, .. rel.Split('/')]);
-    public string W(string rel, string text = "")
-    {
-        var f = P(rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(f)!);
-        File.WriteAllText(f, text);
-        return f;
-    }
-    public string Mk(string rel) => Directory.CreateDirectory(P(rel)).FullName;
-    public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
-
-    public const string Orchestrator = "---\nname: orquestrador\ndescription: Coordena\ntools: Read, AskUserQuestion\n---\n\nPlano.\n<!-- estaleiro:aprova-plano -->\n";
-}
-
 public class ProjectsTests
 {
-    // CORE-J51
     [Fact]
     public void Scan_TreeOfProjects_MarkersSkipsPruneOrder()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         Assert.Null(ProjectScanner.Scan(t.P("nada"), 3));
-        var empty = ProjectScanner.Scan(t.Mk("vazia"), 3)!;
+        var empty = ProjectScanner.Scan(t.Sub("vazia"), 3)!;
         Assert.False(empty.IsProject);
         Assert.Empty(empty.Children);
 
-        t.W("r/web/package.json", "{}");
-        t.W("r/lib/.git", "gitdir: x");            // a .git file counts
-        t.W("r/grupo/Zeta/Zeta.csproj");
-        t.W("r/grupo/alfa/pyproject.toml");
-        t.W("r/b/pubspec.yaml");
-        t.W("r/solta/nota.txt");                     // no marker, no project below: dropped
-        t.W("r/node_modules/x/package.json", "{}");
-        t.W("r/bin/y/package.json", "{}");
-        t.W("r/.oculta/package.json", "{}");
-        t.W("r/fundo/d2/d3/package.json", "{}");     // depth 3: inspected
-        t.W("r/longe/d2/d3/d4/package.json", "{}");  // depth 4: not reached
+        t.Put("r/web/package.json", "{}");
+        t.Put("r/lib/.git", "gitdir: x");            // a .git file counts
+        t.Put("r/grupo/Zeta/Zeta.csproj");
+        t.Put("r/grupo/alfa/pyproject.toml");
+        t.Put("r/b/pubspec.yaml");
+        t.Put("r/solta/nota.txt");                     // no marker, no project below: dropped
+        t.Put("r/node_modules/x/package.json", "{}");
+        t.Put("r/bin/y/package.json", "{}");
+        t.Put("r/.oculta/package.json", "{}");
+        t.Put("r/fundo/d2/d3/package.json", "{}");     // depth 3: inspected
+        t.Put("r/longe/d2/d3/d4/package.json", "{}");  // depth 4: not reached
         var tree = ProjectScanner.Scan(t.P("r"), 3)!;
 
         Assert.Equal("r", tree.Name);
@@ -58,7 +39,7 @@ public class ProjectsTests
         Assert.Equal(t.P("r/grupo/alfa"), grupo.Children[0].Path);
 
         // Pre-order, root included when it is a project.
-        t.W("r/.git/HEAD");
+        t.Put("r/.git/HEAD");
         var withRoot = ProjectScanner.Scan(t.P("r"), 3)!;
         Assert.Equal(["r", "b", "lib", "web", "d3", "alfa", "Zeta"], ProjectFiles.Projects(withRoot).Select(p => p.Name));
     }
@@ -66,15 +47,15 @@ public class ProjectsTests
     [Fact]
     public void ProjectFiles_SkillsPluginsFirstLine()
     {
-        using var t = new BTemp();
-        t.W("p/.claude/skills/revisar/SKILL.md");
-        t.W("p/.claude/skills/Bau/SKILL.md");
-        t.W("p/.claude/skills/sem-arquivo/README.md");
-        t.W("p/.claude/skills/.oculta/SKILL.md");
+        using var t = new Scratch();
+        t.Put("p/.claude/skills/revisar/SKILL.md");
+        t.Put("p/.claude/skills/Bau/SKILL.md");
+        t.Put("p/.claude/skills/sem-arquivo/README.md");
+        t.Put("p/.claude/skills/.oculta/SKILL.md");
         Assert.Equal(["Bau", "revisar"], ProjectFiles.Skills(t.P("p")));
         Assert.Empty(ProjectFiles.Skills(t.P("nada")));
 
-        t.W("p/.claude/settings.json", """{"model":"x","enabledPlugins":{"a@m":true,"b@m":false,"c@m":"true"}}""");
+        t.Put("p/.claude/settings.json", """{"model":"x","enabledPlugins":{"a@m":true,"b@m":false,"c@m":"true"}}""");
         Assert.Equal(["a@m"], ProjectFiles.Plugins(t.P("p")));
         var states = ProjectFiles.ReadPluginStates(t.P("p"), out var error);
         Assert.Null(error);
@@ -84,17 +65,16 @@ public class ProjectsTests
         Assert.Null(error);
         foreach (var bad in new[] { "{nope", "[]", """{"enabledPlugins":[]}""" })
         {
-            t.W("q/.claude/settings.json", bad);
+            t.Put("q/.claude/settings.json", bad);
             Assert.Empty(ProjectFiles.ReadPluginStates(t.P("q"), out error));
             Assert.Equal("não deu para ler os plugins do .claude\\settings.json", error);
         }
 
         Assert.Null(ProjectFiles.FirstLine(t.P("p")));
-        t.W("p/CLAUDE.md", "\n---\n   \n## Loja Online \nresto\n");
+        t.Put("p/CLAUDE.md", "\n---\n   \n## Loja Online \nresto\n");
         Assert.Equal("Loja Online", ProjectFiles.FirstLine(t.P("p")));
     }
 
-    // CORE-J52
     [Fact]
     public void NewProject_ValidateName_Rules()
     {
@@ -107,10 +87,10 @@ public class ProjectsTests
     [Fact]
     public void NewProject_Validate_ParentMissing_TargetExists()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         Assert.NotNull(NewProject.Validate(t.P("falta"), "app"));
-        t.Mk("emp/pasta");
-        t.W("emp/arquivo");
+        t.Sub("emp/pasta");
+        t.Put("emp/arquivo");
         Assert.NotNull(NewProject.Validate(t.P("emp"), "pasta"));
         Assert.NotNull(NewProject.Validate(t.P("emp"), "arquivo"));
         Assert.NotNull(NewProject.Validate(t.P("emp"), "a|b"));
@@ -120,8 +100,8 @@ public class ProjectsTests
     [Fact]
     public void NewProject_Create_FolderAndGitInit()
     {
-        using var t = new BTemp();
-        t.Mk("emp");
+        using var t = new Scratch();
+        t.Sub("emp");
         var r = NewProject.Create(t.P("emp"), "app", null);
         Assert.Equal(new NewProjectResult(t.P("emp/app"), true, null), r);
         Assert.True(Directory.Exists(t.P("emp/app/.git")));
@@ -140,16 +120,15 @@ public class ProjectsTests
         Assert.Equal(new NewProjectResult(t.P("emp/c"), false, null), failing);
     }
 
-    // CORE-J14
     [Fact]
     public void ProjectOverview_OwnInheritedNoTeam()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         string[] roots = [t.P("emp")];
-        t.W("emp/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("emp/loja/.claude/agents/dev.md", "---\nname: dev\ndescription: D\n---\n\nx\n");
-        t.W("emp/crm/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("emp/crm/CLAUDE.md", "# CRM\n");
+        t.Put("emp/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("emp/loja/.claude/agents/dev.md", "---\nname: dev\ndescription: D\n---\n\nx\n");
+        t.Put("emp/crm/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("emp/crm/CLAUDE.md", "# CRM\n");
 
         var own = ProjectOverview.Read(t.P("emp/crm"), roots);
         Assert.Equal(TeamSource.Propria, own.TeamSource);
@@ -164,7 +143,7 @@ public class ProjectsTests
         Assert.Equal(["dev"], inherited.ProjectAgents.Select(a => a.Def.Name));
         Assert.Equal(t.P("emp/loja/.claude/agents/dev.md"), inherited.ProjectAgents[0].Path);
 
-        var none = ProjectOverview.Read(t.Mk("fora"), roots);
+        var none = ProjectOverview.Read(t.Sub("fora"), roots);
         Assert.Equal(TeamSource.Nenhuma, none.TeamSource);
         Assert.Null(none.TeamDir);
         Assert.Empty(none.Errors);
@@ -173,11 +152,11 @@ public class ProjectsTests
     [Fact]
     public void ProjectOverview_Memory_NewestFirst_Limit_Plans()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         for (var i = 0; i < 101; i++)
-            File.SetLastWriteTimeUtc(t.W($"p/memoria/n{i:000}.md", "x"), start.AddMinutes(i));
-        File.SetLastWriteTimeUtc(t.W("p/memoria/planos/plano.md", "xx"), start.AddDays(1));
+            File.SetLastWriteTimeUtc(t.Put($"p/memoria/n{i:000}.md", "x"), start.AddMinutes(i));
+        File.SetLastWriteTimeUtc(t.Put("p/memoria/planos/plano.md", "xx"), start.AddDays(1));
         var info = ProjectOverview.Read(t.P("p"), []);
         Assert.Equal(102, info.MemoryTotal);
         Assert.Equal(ProjectOverview.MemoryLimit, info.Memory.Count);
@@ -192,35 +171,34 @@ public class ProjectsTests
     [Fact]
     public void ProjectOverview_TeamSkillsPlugins_ProjectWins_TeamErrorSuffixed()
     {
-        using var t = new BTemp();
-        t.W("emp/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("emp/.claude/skills/DEV/SKILL.md");
-        t.W("emp/.claude/skills/doc/SKILL.md");
-        t.W("emp/.claude/settings.json", "{ruim");
-        t.W("emp/p/.claude/skills/dev/SKILL.md");
-        t.W("emp/p/.claude/settings.json", """{"enabledPlugins":{"x@m":false}}""");
-        t.W("emp/p/skills-lock.json", "{}");
+        using var t = new Scratch();
+        t.Put("emp/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("emp/.claude/skills/DEV/SKILL.md");
+        t.Put("emp/.claude/skills/doc/SKILL.md");
+        t.Put("emp/.claude/settings.json", "{ruim");
+        t.Put("emp/p/.claude/skills/dev/SKILL.md");
+        t.Put("emp/p/.claude/settings.json", """{"enabledPlugins":{"x@m":false}}""");
+        t.Put("emp/p/skills-lock.json", "{}");
         var info = ProjectOverview.Read(t.P("emp/p"), [t.P("emp")]);
         Assert.Equal([new OverviewSkill("dev", FileOrigin.Projeto), new OverviewSkill("doc", FileOrigin.Equipe)], info.Skills);
         Assert.Equal([new OverviewPlugin("x@m", false, FileOrigin.Projeto)], info.Plugins);
         Assert.Equal(["não deu para ler os plugins do .claude\\settings.json da equipe"], info.Errors);
         Assert.True(info.HasSkillsLock);
 
-        t.W("emp/.claude/settings.json", """{"enabledPlugins":{"X@M":true,"y@m":true}}""");
+        t.Put("emp/.claude/settings.json", """{"enabledPlugins":{"X@M":true,"y@m":true}}""");
         info = ProjectOverview.Read(t.P("emp/p"), [t.P("emp")]);
         Assert.Equal([new OverviewPlugin("x@m", false, FileOrigin.Projeto), new OverviewPlugin("y@m", true, FileOrigin.Equipe)], info.Plugins);
     }
 
-    // CORE-J15
     [Fact]
     public void CompanyOverview_GroupsByTeam_RootFirst_WithoutTeam()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         Assert.False(CompanyOverview.Read(t.P("falta"), [t.P("falta")]).Found);
 
-        t.W("emp/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("emp/crm/.git/HEAD");
-        t.W("emp/crm/.claude/agents/orquestrador.md", BTemp.Orchestrator);
+        t.Put("emp/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("emp/crm/.git/HEAD");
+        t.Put("emp/crm/.claude/agents/orquestrador.md", Scratch.Orchestrator);
         var onlyOwn = CompanyOverview.Read(t.P("emp"), [t.P("emp")]);
         // The root team comes first even when no project resolves to it.
         Assert.Equal([t.P("emp"), t.P("emp/crm")], onlyOwn.Teams.Select(x => x.Dir));
@@ -228,8 +206,8 @@ public class ProjectsTests
         Assert.Empty(onlyOwn.Teams[0].Projects);
         Assert.Equal(["orquestrador"], onlyOwn.Teams[0].Agents.Select(a => a.Def.Name));
 
-        t.W("emp/api/package.json", "{}");
-        t.W("emp/web/package.json", "{}");
+        t.Put("emp/api/package.json", "{}");
+        t.Put("emp/web/package.json", "{}");
         var info = CompanyOverview.Read(t.P("emp"), [t.P("emp")]);
         Assert.Equal([t.P("emp"), t.P("emp/crm")], info.Teams.Select(x => x.Dir));
         Assert.Equal(["api", "web"], info.Teams[0].Projects.Select(p => p.Name));
@@ -237,26 +215,25 @@ public class ProjectsTests
         Assert.False(info.Teams[1].IsRoot);
         Assert.Empty(info.WithoutTeam);
 
-        t.W("solo/a/package.json", "{}");
+        t.Put("solo/a/package.json", "{}");
         var loose = CompanyOverview.Read(t.P("solo"), [t.P("solo")]);
         Assert.Empty(loose.Teams);
         Assert.Equal(["a"], loose.WithoutTeam.Select(p => p.Name));
     }
 
-    // CORE-J16
     [Fact]
     public void ProjectsReport_ExactText_MissingRootPlaceholder()
     {
-        using var t = new BTemp();
+        using var t = new Scratch();
         var emp = t.P("emp");
         var app = t.P("emp/app");
-        t.W("emp/.claude/agents/orquestrador.md", BTemp.Orchestrator);
-        t.W("emp/.claude/skills/Dev/SKILL.md");
-        t.W("emp/CLAUDE.md", "# Empresa X\n");
-        t.W("emp/app/.git/HEAD");
-        t.W("emp/app/.claude/skills/dev/SKILL.md");
-        t.W("emp/app/.claude/settings.json", """{"enabledPlugins":{"a@m":true,"b@m":false}}""");
-        t.W("solo/s/package.json", "{}");
+        t.Put("emp/.claude/agents/orquestrador.md", Scratch.Orchestrator);
+        t.Put("emp/.claude/skills/Dev/SKILL.md");
+        t.Put("emp/CLAUDE.md", "# Empresa X\n");
+        t.Put("emp/app/.git/HEAD");
+        t.Put("emp/app/.claude/skills/dev/SKILL.md");
+        t.Put("emp/app/.claude/settings.json", """{"enabledPlugins":{"a@m":true,"b@m":false}}""");
+        t.Put("solo/s/package.json", "{}");
         var missing = t.P("falta");
         var text = ProjectsReport.Build([emp, t.P("solo"), missing]);
         Assert.Equal(
@@ -266,7 +243,6 @@ public class ProjectsTests
             $"# falta — {missing}\n(pasta não encontrada)\n", text);
     }
 
-    // CORE-J17
     [Fact]
     public void ProjectEdits_SetPlugin_RemoveLockEntry()
     {

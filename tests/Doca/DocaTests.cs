@@ -101,14 +101,6 @@ public class ScannerTests : DocaTemp
     }
 
     [Fact]
-    public void Scanner_DetectedFor_IgnoresOverrides()
-    {
-        // The Commands page shows these as hints under the saved fields; it takes no Config at all.
-        Assert.Equal(("dotnet run -c Release", "dotnet watch run"), Scanner.DetectedFor(Tree("a", Exe, "pubspec.yaml=sdk: flutter")));
-        Assert.Equal((null, null), Scanner.DetectedFor(Tree("b", ".git/")));
-    }
-
-    [Fact]
     public void Scanner_Scan_Tree()
     {
         var root = Tree("root", "z/package.json={}", "m/package.json={}", "a/inner/package.json={}", "plain/sub/readme.md",

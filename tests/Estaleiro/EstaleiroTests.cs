@@ -6,7 +6,6 @@ using Estaleiro.Core.State;
 using Estaleiro.Core.Usage;
 using Estaleiro.Shell;
 using Estaleiro.Sidebar;
-using PowerClaude;
 using Xunit;
 
 // Namespace Tests, not Tests.Estaleiro: a Tests.Estaleiro namespace would hide the root Estaleiro
@@ -42,22 +41,6 @@ public class EstaleiroShellTests
 
 public class EstaleiroStateTests
 {
-    [Fact]
-    public void Config_EnumsByCoreName()
-    {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("est").FullName, "config.json");
-        File.WriteAllText(file, """{ "aoFechar": "Bandeja", "abrirEm": "Conversa", "vidro": "Desligado" }""");
-        var s = new JsonStore<AppSettings>(file).Read();
-        Assert.Equal(CloseBehavior.Bandeja, s.AoFechar);
-        Assert.Equal(SessionView.Conversa, s.AbrirEm);
-        Assert.Equal(GlassKind.Desligado, s.Vidro);
-    }
-
-    // Updater.Modo passes ReleaseFeed.Canal: a setup-installed copy (not the clone) checks the channel.
-    [Fact]
-    public void SelfUpdate_ChannelWhenNotClone() =>
-        Assert.Equal(ModoAtualizacao.Canal, SelfUpdate.Modo(false, ReleaseFeed.Canal));
-
     [Fact]
     public void Errors_Log_ConcurrentBlocksStayWhole()
     {

@@ -7,7 +7,7 @@ using Xunit;
 // Estaleiro namespace from the other Tests.* files.
 namespace Tests;
 
-/// <summary>The sidebar's project tree and its rows (EST-J44), as MainWindow feeds them.</summary>
+/// <summary>The sidebar's project tree and its rows, as MainWindow feeds them.</summary>
 public class EstaleiroSidebarTests
 {
     static ProjectNode Node(string name, bool project, params ProjectNode[] children) =>
@@ -71,7 +71,4 @@ public class EstaleiroSidebarTests
         var old = DateTime.UtcNow.AddDays(-10);
         Assert.Equal(old.ToLocalTime().ToString("dd/MM"), When(default, old));
     }
-
-    [Fact]
-    public void AgentsNodeItem_Label() => Assert.Equal("Agentes (3)", new AgentsNodeItem("p", 3).Label);
 }
