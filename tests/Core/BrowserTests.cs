@@ -126,9 +126,9 @@ public class BrowserTests : IDisposable
 
     static Task Send(WebSocket ws, string text) => ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default);
 
-    async Task<(HttpStatusCode, string)> Get(string path, string? host = null)
+    async Task<(HttpStatusCode, string)> Get(string path, string? host = null, HttpMethod? method = null)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, _proxy.Endpoint + path);
+        using var req = new HttpRequestMessage(method ?? HttpMethod.Get, _proxy.Endpoint + path);
         if (host is not null) req.Headers.Host = host;
         using var res = await Http.SendAsync(req);
         return (res.StatusCode, await res.Content.ReadAsStringAsync());
@@ -165,10 +165,13 @@ public class BrowserTests : IDisposable
             Assert.Equal($"ws://{host}/devtools/page/P1", (string)list[0]!["webSocketDebuggerUrl"]!);
         }
 
-        var created = JsonNode.Parse((await Get("/json/new?" + Uri.EscapeDataString("https://x.com/a?b=1"))).Item2)!;
+        // A tab opens only by PUT; a web page's plain GET, or its preflight, opens nothing.
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await Get("/json/new?https://evil.example")).Item1);
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await Get("/json/new", null, HttpMethod.Options)).Item1);
+        var created = JsonNode.Parse((await Get("/json/new?" + Uri.EscapeDataString("https://x.com/a?b=1"), null, HttpMethod.Put)).Item2)!;
         Assert.Equal(("T1", "https://x.com/a?b=1", $"ws://{host}/devtools/page/T1"),
             ((string)created["id"]!, (string)created["url"]!, (string)created["webSocketDebuggerUrl"]!));
-        Assert.Equal("about:blank", (string)JsonNode.Parse((await Get("/json/new")).Item2)!["url"]!);
+        Assert.Equal("about:blank", (string)JsonNode.Parse((await Get("/json/new", null, HttpMethod.Put)).Item2)!["url"]!);
 
         Assert.Equal((HttpStatusCode.OK, "Target is closing"), await Get("/json/close/T1"));
         Assert.Equal((HttpStatusCode.OK, "Target is closing (navegador)"), await Get("/json/close/P9"));

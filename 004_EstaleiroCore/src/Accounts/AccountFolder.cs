@@ -73,7 +73,9 @@ public static class AccountFolder
         {
             var dest = Path.Combine(plugins, name);
             var rel = Path.Combine("plugins", name);
-            if (profile.PluginsLocais) Copy(Path.Combine(defaultDir, "plugins", name), dest, rel, manifest, copied);
+            var source = Path.Combine(defaultDir, "plugins", name);
+            // A copy whose source has left the default goes too, as root markdown does.
+            if (profile.PluginsLocais && File.Exists(source)) Copy(source, dest, rel, manifest, copied);
             else if (manifest.Remove(rel) && File.Exists(dest)) { File.Delete(dest); removed.Add(dest); }
         }
 

@@ -37,7 +37,7 @@ public sealed record OrgPolicy(
         string plug = Path.Combine(configDir, "plugins", "synced");
         foreach (string id in Files(plug, "manifest.json"))
         {
-            if (Load(id) is not { } doc || !doc.RootElement.TryGetProperty("plugins", out JsonElement plugins)
+            if (Load(id) is not { } doc || !doc.TryGetProperty("plugins", out JsonElement plugins)
                 || plugins.ValueKind != JsonValueKind.Array) continue;
 
             foreach (JsonElement o in plugins.EnumerateArray())
@@ -70,17 +70,17 @@ public sealed record OrgPolicy(
         // Only the top-level key names are kept, sorted ordinally; nested values are never
         // inspected.
         if (Load(Path.Combine(configDir, "remote-settings.json")) is { } rs
-            && rs.RootElement.ValueKind == JsonValueKind.Object)
-            settings.AddRange(rs.RootElement.EnumerateObject().Select(p => p.Name).Order(StringComparer.Ordinal));
+            && rs.ValueKind == JsonValueKind.Object)
+            settings.AddRange(rs.EnumerateObject().Select(p => p.Name).Order(StringComparer.Ordinal));
 
         List<string> restrictions = [];
         string? notice = null;
         if (Load(Path.Combine(configDir, "policy-limits.json")) is { } pl
-            && pl.RootElement.ValueKind == JsonValueKind.Object)
+            && pl.ValueKind == JsonValueKind.Object)
         {
             // Only entries whose "allowed" is literally false count; a missing "allowed", true, or
             // a non-boolean value is not a restriction.
-            if (pl.RootElement.TryGetProperty("restrictions", out JsonElement res)
+            if (pl.TryGetProperty("restrictions", out JsonElement res)
                 && res.ValueKind == JsonValueKind.Object)
                 foreach (JsonProperty r in res.EnumerateObject())
                     if (r.Value.ValueKind == JsonValueKind.Object
@@ -91,7 +91,7 @@ public sealed record OrgPolicy(
                             ? r.Name[6..].Replace('_', ' ')
                             : r.Name.Replace('_', ' '));
             // Stays null when the key is absent or not a string, which is what IsEmpty checks for.
-            notice = Str(pl.RootElement, "monitoring_notice");
+            notice = Str(pl, "monitoring_notice");
         }
 
         return new OrgPolicy([.. required], [.. accountPlugins], [.. accountSkills], settings, restrictions, notice);
@@ -110,11 +110,16 @@ public sealed record OrgPolicy(
     private static IEnumerable<string> Files(string dir, string name)
         => Dirs(dir).Select(d => Path.Combine(d, name)).Where(File.Exists);
 
-    private static JsonDocument? Load(string file)
+    private static JsonElement? Load(string file)
     {
-        // Returns null on a parse failure; the JsonDocument returned is never disposed by the
-        // callers.
-        try { return File.Exists(file) ? JsonDocument.Parse(File.ReadAllText(file)) : null; }
+        // Returns null on a parse failure; the document is disposed here and its root is returned
+        // as a clone that owns its own copy of the data.
+        try
+        {
+            if (!File.Exists(file)) return null;
+            using var doc = JsonDocument.Parse(File.ReadAllText(file));
+            return doc.RootElement.Clone();
+        }
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { return null; }
     }
 

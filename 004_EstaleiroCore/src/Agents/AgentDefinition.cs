@@ -83,7 +83,12 @@ public sealed partial record AgentDefinition(
                 // give "Read, Grep".
                 while (i + 1 < delim && lines[i + 1].TrimStart().StartsWith('-'))
                     items.Add(Unquote(lines[++i].TrimStart()[1..].Trim()));
-                rest = string.Join(", ", items);
+                // Otherwise a plain value written on the indented lines below is folded into one
+                // line, as YAML reads it: "\n  a\n  b" gives "a b".
+                var list = items.Count > 0;
+                while (!list && i + 1 < delim && (lines[i + 1].StartsWith(' ') || lines[i + 1].StartsWith('\t')))
+                    items.Add(lines[++i].Trim());
+                rest = string.Join(list ? ", " : " ", items);
             }
             else if (rest[0] is '"' or '\'')
             {
@@ -162,7 +167,7 @@ public sealed partial record AgentDefinition(
         // written bare.
         var quoted = v.Length > 0
             && (v.Contains(": ") || v.Contains(" #")
-                || v[0] is '!' or '"' or '%' or '&' or '\'' or '*' or '>' or '@' or '[' or '`' or '{' or '|'
+                || v[0] is '!' or '#' or '"' or '%' or '&' or '\'' or '*' or '>' or '@' or '[' or '`' or '{' or '|'
                 || v != v.Trim());
         if (!quoted) return v.Replace('\n', ' ');
         // The backslash is escaped first; otherwise the backslashes added for quotes and newlines

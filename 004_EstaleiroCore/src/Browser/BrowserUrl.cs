@@ -22,9 +22,10 @@ public static class BrowserUrl
 
         if (!t.Contains(' '))
         {
-            // "localhost:3000/x" gives host "localhost". An IPv6 literal splits at its first colon
-            // and so never equals "[::1]".
-            var host = t.Split('/', '?', '#')[0].Split(':')[0];
+            // "localhost:3000/x" gives host "localhost"; "[::1]:3000" gives "[::1]", the IPv6
+            // literal up to its closing bracket.
+            var authority = t.Split('/', '?', '#')[0];
+            var host = authority.StartsWith('[') ? authority[..(authority.IndexOf(']') + 1)] : authority.Split(':')[0];
             var local = host is "localhost" or "127.0.0.1" or "[::1]"
                 || host.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase);
             if ((local || host.Contains('.'))

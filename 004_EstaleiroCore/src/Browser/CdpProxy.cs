@@ -144,6 +144,14 @@ public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
                 return;
             }
 
+            // As a real browser does: a tab opens only by PUT, which a web page cannot send to
+            // another site without a preflight that is refused here, and every other route is GET.
+            if (parts[0] != (path == "/json/new" ? "PUT" : "GET"))
+            {
+                await Respond(stream, 405, "");
+                return;
+            }
+
             int status;
             string body;
             try
@@ -478,7 +486,7 @@ public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
     {
         var body = Encoding.UTF8.GetBytes(text);
         var head =
-            $"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 400 ? "Bad Request" : status == 404 ? "Not Found" : "Internal Server Error")}\r\n" +
+            $"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 400 ? "Bad Request" : status == 404 ? "Not Found" : status == 405 ? "Method Not Allowed" : "Internal Server Error")}\r\n" +
             $"Content-Type: {(text.StartsWith('{') || text.StartsWith('[') ? "application/json; charset=UTF-8" : "text/plain; charset=utf-8")}\r\n" +
             $"Content-Length: {body.Length}\r\n" +
             "Connection: close\r\n\r\n";

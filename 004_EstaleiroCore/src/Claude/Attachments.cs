@@ -27,7 +27,7 @@ public static partial class Attachments
 		if (name.Length > 100) // teto de 100 caracteres, preservando a extensão
 		{
 			var ext = Path.GetExtension(name);
-			name = name[..(100 - ext.Length)] + ext;
+			name = ext.Length < 100 ? name[..(100 - ext.Length)] + ext : name[..100];
 		}
 		return name;
 	}

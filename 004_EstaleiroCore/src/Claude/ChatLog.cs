@@ -27,9 +27,10 @@ public static class ChatLog
     DateOnly? day = null;
     foreach (var item in items)
     {
-      // Stamp is called for every item so the remembered day advances even for kinds that do not
-      // print it.
-      var stamp = Stamp(item.At, ref day);
+      // Stamp is called only for items that print it, so the remembered day is the last one shown
+      // and a day change is never skipped.
+      var shown = item.Kind is not (ChatKind.Assistant or ChatKind.Tool) || previous is not (ChatKind.Assistant or ChatKind.Tool);
+      var stamp = shown ? Stamp(item.At, ref day) : "";
       switch (item.Kind)
       {
         case ChatKind.User:

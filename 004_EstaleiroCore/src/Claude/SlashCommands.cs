@@ -174,7 +174,13 @@ public static partial class SlashCommands
 
     private static string? FirstLine(string file)
     {
-        try { return File.ReadLines(file).Select(l => l.Trim().TrimStart('#').Trim()).FirstOrDefault(l => l.Length > 0 && l != "---"); }
+        try
+        {
+            var lines = File.ReadLines(file).Select(l => l.Trim()).ToList();
+            // A closed frontmatter block is skipped, so the label comes from the body.
+            var body = lines.Count > 0 && lines[0] == "---" ? lines.FindIndex(1, l => l == "---") + 1 : 0;
+            return lines.Skip(body).Select(l => l.TrimStart('#').Trim()).FirstOrDefault(l => l.Length > 0 && l != "---");
+        }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
 

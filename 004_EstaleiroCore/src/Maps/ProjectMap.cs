@@ -36,7 +36,7 @@ public static partial class ProjectMap
         // Trailing separators are trimmed on both sides so "C:\" and "C:" (or "/home/u/" and
         // "/home/u") compare equal.
         var full = Path.GetFullPath(project).TrimEnd('\\', '/');
-        var root = Path.GetPathRoot(full)?.TrimEnd('\\', '/');
+        var root = Path.GetPathRoot(Path.GetFullPath(project))?.TrimEnd('\\', '/');
         // The root comparison is case-sensitive, unlike the profile comparison below.
         if (full == root) return false;
         return !string.Equals(full, Path.GetFullPath(userProfile).TrimEnd('\\', '/'),

@@ -142,9 +142,8 @@ public sealed class SessionWork
                     var job = Find(id);
                     if (job is null)
                     {
-                        // Tarefa que so aparece na resposta do Agent/Task.
-                        job = new Job(id, e.SubagentType ?? "subagente", e.Description);
-                        _jobs.Add(job);
+                        // Tarefa que so aparece na resposta do Agent/Task; o anuncio dela sai da fila.
+                        job = Begin(id, e.SubagentType ?? "subagente");
                         // A resposta sincrona so volta quando o trabalho termina;
                         // em segundo plano ele segue rodando.
                         if (!e.AsyncAgent)
