@@ -39,7 +39,7 @@ public sealed class ProjectSettingsWindow : Window
     private Grid? _agentsHost;
     private TextBlock? _agentsNote;
     private UIElement? _customAgents;
-    private bool _loading, _building;
+    private bool _loading, _building, _reloadAgain;
     private ProjectOverviewInfo? _info;
     private CompanyInfo? _company;
     private string? _loadError;
@@ -124,7 +124,7 @@ public sealed class ProjectSettingsWindow : Window
         _building = false;
         Render(true);
         // Every activation re-reads the disk, so edits made outside the window show up when the
-        // user comes back. Reload ignores the call while a read is still running.
+        // user comes back. A call while a read is still running reads again once it ends.
         Activated += (_, _) => Reload();
         Closed += (_, _) => _defaultAgents?.Shutdown();
         Reload();
@@ -133,10 +133,10 @@ public sealed class ProjectSettingsWindow : Window
     // ------------------------------------------------------------ nav / layout
 
     /// <summary>Lê tudo em background e aplica o resultado de uma vez na tela. Um pedido
-    /// de recarregar enquanto uma leitura corre é ignorado.</summary>
+    /// de recarregar enquanto uma leitura corre faz ler de novo quando ela acaba.</summary>
     private async void Reload()
     {
-        if (_loading) return;
+        if (_loading) { _reloadAgain = true; return; }
         _loading = true;
         try
         {
@@ -167,6 +167,9 @@ public sealed class ProjectSettingsWindow : Window
             Render(toTop: false);
         }
         finally { _loading = false; }
+        // The read may have started before a change it must show (a skill removed after its
+        // confirmation closed), so a request made meanwhile reads once more.
+        if (_reloadAgain) { _reloadAgain = false; Reload(); }
     }
 
     private void Render(bool toTop)

@@ -253,7 +253,7 @@ public sealed class WhatsAppPanel : StackPanel
             // DateTime.Now is used only to report the elapsed seconds, rounded to whole seconds by
             // the "0" format.
             var started = DateTime.Now;
-            var result = await _page.SendAsync(to, _testText.Text);
+            var result = await _page.SendAsync(to, text);
             var (sent, label) = WhatsAppSend.Describe(result);
             ShowTest(sent, label + "\n[" + result.Trim() + "] em " + (DateTime.Now - started).TotalSeconds.ToString("0") + " s. Os passos ficam em whatsapp\\ultimo-envio.txt.");
         }
