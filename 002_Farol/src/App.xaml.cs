@@ -141,7 +141,11 @@ public partial class App : Application
     public static bool Autostart
     {
         // Only the presence of the value counts, not whether it points at the current exe.
-        get => Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue("Farol") is not null;
+        get
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(RunKey);
+            return key?.GetValue("Farol") is not null;
+        }
         set
         {
             using var key = Registry.CurrentUser.CreateSubKey(RunKey)!;

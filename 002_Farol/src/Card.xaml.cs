@@ -96,6 +96,9 @@ namespace Farol
         public void Busy(bool busy, string problem = null)
         {
             _busy = busy;
+            // Busy buttons take no hover, and MouseLeave skips them while busy, so the hover tint
+            // of the click that made them busy is cleared here.
+            if (busy) { Ui.Tint((SolidColorBrush)Pull.Background, Ui.Color("Btn")); Ui.Tint((SolidColorBrush)ChatOnly.Background, Ui.Color("Btn")); }
             PullText.Text = busy ? "Puxando…" : "Puxar";
             Pull.Opacity = ChatOnly.Opacity = busy ? 0.6 : 1;
             // Clearing _remark forces the next ShowRemark to rebuild its runs even when the label
