@@ -93,7 +93,11 @@ public partial class App : Application
     public static bool Autostart
     {
         // Only the value's presence counts, not whether its path points at this executable.
-        get => Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue("Doca") != null;
+        get
+        {
+            using var k = Registry.CurrentUser.OpenSubKey(RunKey);
+            return k?.GetValue("Doca") != null;
+        }
         set
         {
             using var k = Registry.CurrentUser.CreateSubKey(RunKey)!;
