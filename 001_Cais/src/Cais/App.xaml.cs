@@ -86,7 +86,11 @@ public partial class App : Application
     /// Autostart = valor nomeado no Run key, lido do registro a cada vez.
     public static bool Autostart
     {
-        get => Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue("Cais") != null;
+        get
+        {
+            using var k = Registry.CurrentUser.OpenSubKey(RunKey);
+            return k?.GetValue("Cais") != null;
+        }
         set
         {
             using var k = Registry.CurrentUser.CreateSubKey(RunKey)!;
