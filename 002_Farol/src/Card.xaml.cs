@@ -56,8 +56,9 @@ namespace Farol
             Root.MouseLeave += (_, _) => Ui.Tint(_bg, Ui.Color("Card"));
 
             Button(Dismiss, () => DismissClicked?.Invoke(this), () => !_confirming);
-            Button(Pull, () => PullClicked?.Invoke(this, false), () => !_busy);
-            Button(ChatOnly, () => PullClicked?.Invoke(this, true), () => !_busy);
+            // A busy card takes no second pull: it would resume the same session twice.
+            Button(Pull, () => { if (!_busy) PullClicked?.Invoke(this, false); }, () => !_busy);
+            Button(ChatOnly, () => { if (!_busy) PullClicked?.Invoke(this, true); }, () => !_busy);
             Button(Snip, () => SnipClicked?.Invoke(this), () => true);
 
             Snip.Background = new SolidColorBrush(Ui.Color("Btn"));
