@@ -112,8 +112,8 @@ public class AgentsTests
 
         var quoted = def with { Description = "a: b \"c\"\nd" };
         Assert.Equal(quoted.Description, AgentDefinition.Parse(quoted.ToMarkdown(), "x").Description);
-        var below = AgentDefinition.Parse("---\nname: rev\ndescription:\n  Revisa\n  código\nmodel: opus\n---\nCorpo", "x");
-        Assert.Equal(("Revisa código", "opus"), (below.Description, below.Model));
+        var below = AgentDefinition.Parse("---\nname: rev\ndescription:\n  Revisa\n  código\nmodel: 'opus' # rápido\ntools: Read\n---\nCorpo", "x");
+        Assert.Equal(("Revisa código", "opus", "Read"), (below.Description, below.Model, below.Tools));
         Assert.Empty(below.Extra);
         Assert.Equal(("arquivo", "só corpo"), (AgentDefinition.Parse("só corpo", "arquivo").Name, AgentDefinition.Parse("só corpo", "arquivo").Body));
         Assert.True(AgentDefinition.IsValidName("dev-2"));

@@ -93,6 +93,9 @@ public sealed partial record AgentDefinition(
             else if (rest[0] is '"' or '\'')
             {
                 // escalar entre aspas, que pode dar a volta à linha sem avisar.
+                // A comment after the closing quote is cut first, so the keys below stay keys.
+                if (QuotedThenComment().Match(rest) is { Success: true } m)
+                    rest = m.Groups[1].Value;
                 while (!Closed(rest) && i + 1 < delim)
                     rest = rest + " " + lines[++i].Trim();
             }
@@ -140,7 +143,7 @@ public sealed partial record AgentDefinition(
 
     /// <summary>Um escalar entre aspas está fechado quando acaba na mesma aspa e, entre aspas duplas, essa aspa não vem escapada.</summary>
     private static bool Closed(string v)
-        => v.Length >= 2 && v[^1] == v[0] && (v[0] == '\'' || v[^2] != '\\');
+        => v.Length >= 2 && v[^1] == v[0] && (v[0] == '\'' || (v.Length - 1 - v[..^1].TrimEnd('\\').Length) % 2 == 0);
 
     private static string Unquote(string v)
     {
@@ -177,4 +180,7 @@ public sealed partial record AgentDefinition(
 
     [GeneratedRegex("^[a-z0-9][a-z0-9-]{0,63}$")]
     private static partial Regex NameRule();
+
+    [GeneratedRegex("""^("(?:[^"\\]|\\.)*"|'(?:[^']|'')*')\s+#""")]
+    private static partial Regex QuotedThenComment();
 }
