@@ -490,7 +490,7 @@ public class SlashCommandsTests : Scratch
         Put("proj/.claude/commands/sub/x.md", "\n# Título do x\n");
         Put("proj/.claude/commands/clear.md");
         Put("user/commands/deploy.md", "---\ndescription: Pessoal\n---");
-        Put("user/skills/zeta/SKILL.md", "---\nname: zeta\ndescription: Primeira frase bem longa aqui. Segunda frase.\n---");
+        Put("user/skills/zeta/SKILL.md", "---\nname: zeta\ndescription: >\n  Primeira frase bem longa aqui.\n  Segunda frase.\n---");
         Sub("user/skills/semskill");
         var all = SlashCommands.For(Project, null, User, null);
         Assert.Equal(all.OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Select(c => c.Name), all.Select(c => c.Name));

@@ -155,12 +155,17 @@ public static partial class SlashCommands
         // Frontmatter counts only if the very first line is ---.
         if (head.Length == 0 || head[0].Trim() != "---") return (null, null);
         string? name = null, description = null;
-        foreach (var raw in head.Skip(1))
+        foreach (var (raw, at) in head.Select((l, n) => (l, n)).Skip(1))
         {
             if (raw.Trim() == "---") break;
             var m = Field().Match(raw);
             if (!m.Success) continue;
             var value = m.Groups[2].Value.Trim();
+            // A block value ("description: >" or "|") or one written below the key is the indented
+            // lines that follow, folded into one line.
+            if (value is "" or "|" or ">" or "|-" or ">-" or "|+" or ">+")
+                value = string.Join(' ', head.Skip(at + 1).TakeWhile(l => l.StartsWith(' ') || l.StartsWith('\t') || l.Trim().Length == 0)
+                    .Select(l => l.Trim()).Where(l => l.Length > 0));
             // Only matching outer quotes are removed, and only \" is unescaped; a single-quoted
             // value keeps doubled '' as is.
             if (value.Length >= 2 && (value[0] == '"' && value[^1] == '"' || value[0] == '\'' && value[^1] == '\''))
