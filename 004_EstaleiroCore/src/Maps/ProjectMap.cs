@@ -35,8 +35,9 @@ public static partial class ProjectMap
     {
         // Trailing separators are trimmed on both sides so "C:\" and "C:" (or "/home/u/" and
         // "/home/u") compare equal.
-        var full = Path.GetFullPath(project).TrimEnd('\\', '/');
-        var root = Path.GetPathRoot(Path.GetFullPath(project))?.TrimEnd('\\', '/');
+        var path = Path.GetFullPath(project);
+        var full = path.TrimEnd('\\', '/');
+        var root = Path.GetPathRoot(path)?.TrimEnd('\\', '/');
         // The root comparison is case-sensitive, unlike the profile comparison below.
         if (full == root) return false;
         return !string.Equals(full, Path.GetFullPath(userProfile).TrimEnd('\\', '/'),
