@@ -8,13 +8,13 @@ Set-Location $PSScriptRoot
 $programas = Join-Path $env:LOCALAPPDATA 'Programs'
 $apps = [ordered]@{
     Farol     = '002_Farol\Farol.csproj'
-    Cais      = '001_Cais\Cais.csproj'
+    Cais      = 'Cais\Cais.csproj'
     Doca      = '005_Doca\Doca.csproj'
     Estaleiro = '003_Estaleiro\Estaleiro.csproj'
 }
 # What Estaleiro is built from: the same paths Farol (Updates.EstaleiroBehind) and Estaleiro
 # (Updater.Check) compare with versao.txt.
-$doEstaleiro = '003_Estaleiro', '004_EstaleiroCore', '001_Cais/src/PowerClaude/FarolDock.cs',
+$doEstaleiro = '003_Estaleiro', '004_EstaleiroCore', 'Cais/src/PowerClaude/FarolDock.cs',
                '005_Doca/src/PowerClaude/FarolLook.cs', 'Directory.Build.props'
 $falhas = @()
 
