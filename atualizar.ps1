@@ -7,7 +7,7 @@ $ErrorActionPreference = 'Stop'
 Set-Location $PSScriptRoot
 $programas = Join-Path $env:LOCALAPPDATA 'Programs'
 $apps = [ordered]@{
-    Farol     = '002_Farol\Farol.csproj'
+    Farol     = 'Farol\Farol.csproj'
     Cais      = 'Cais\Cais.csproj'
     Doca      = '005_Doca\Doca.csproj'
     Estaleiro = '003_Estaleiro\Estaleiro.csproj'

@@ -116,7 +116,7 @@ public class FarolTextTests
     [Fact]
     public void Parts_NumberedFolders_And_Shared()
     {
-        Assert.Equal(["Farol"], Updates.Parts(["002_Farol/src/Bar.xaml.cs"]));
+        Assert.Equal(["Farol"], Updates.Parts(["Farol/src/Bar.xaml.cs"]));
         Assert.Equal(["Cais"], Updates.Parts(["Cais/src/Cais/Docker.cs"]));
         Assert.Equal(["Estaleiro"], Updates.Parts(["003_Estaleiro/src/App.cs", "004_EstaleiroCore/src/State/SelfUpdate.cs"]));
         Assert.Equal(["Farol", "Cais", "Doca", "Estaleiro"], Updates.Parts(["005_Doca/src/PowerClaude/FarolLook.cs"]));
@@ -127,7 +127,7 @@ public class FarolTextTests
     public void Parts_IgnoresOthers_TrimsCr()
     {
         Assert.Empty(Updates.Parts(["README.md", "tests/Farol/FarolTests.cs", "stubs/claudash/Program.cs", ""]));
-        Assert.Equal(["Farol"], Updates.Parts(["002_Farol/x.cs\r"]));
+        Assert.Equal(["Farol"], Updates.Parts(["Farol/x.cs\r"]));
     }
 
     [Fact]

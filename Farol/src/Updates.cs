@@ -105,7 +105,7 @@ static class Updates
         // Any change to a shared file (a src/PowerClaude/ folder) marks all four tools, but never Claudash.
         bool shared = change.Any(f => f.Contains("/src/PowerClaude/"));
         var parts = new List<string>();
-        foreach (var (part, folders) in new[] { ("Farol", new[] { "002_Farol/" }), ("Cais", ["Cais/"]), ("Doca", ["005_Doca/"]),
+        foreach (var (part, folders) in new[] { ("Farol", new[] { "Farol/" }), ("Cais", ["Cais/"]), ("Doca", ["005_Doca/"]),
                                                 ("Estaleiro", ["003_Estaleiro/", "004_EstaleiroCore/"]) })
             if (shared || change.Any(f => folders.Any(f.StartsWith))) parts.Add(part);
         if (change.Any(f => f.StartsWith("Claudash/"))) parts.Add("Claudash e Balsa");
