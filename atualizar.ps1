@@ -10,11 +10,11 @@ $apps = [ordered]@{
     Farol     = 'Farol\Farol.csproj'
     Cais      = 'Cais\Cais.csproj'
     Doca      = '005_Doca\Doca.csproj'
-    Estaleiro = '003_Estaleiro\Estaleiro.csproj'
+    Estaleiro = 'Estaleiro\Estaleiro.csproj'
 }
 # What Estaleiro is built from: the same paths Farol (Updates.EstaleiroBehind) and Estaleiro
 # (Updater.Check) compare with versao.txt.
-$doEstaleiro = '003_Estaleiro', '004_EstaleiroCore', 'Cais/src/PowerClaude/FarolDock.cs',
+$doEstaleiro = 'Estaleiro', '004_EstaleiroCore', 'Cais/src/PowerClaude/FarolDock.cs',
                '005_Doca/src/PowerClaude/FarolLook.cs', 'Directory.Build.props'
 $falhas = @()
 

@@ -99,7 +99,7 @@ internal static class Siblings
     /// </summary>
     public static ImageSource? Icon(string app, double pixels)
     {
-        var path = Path.Combine(Root, app switch { "Doca" => "005_Doca", "Estaleiro" => "003_Estaleiro", _ => app }, app + ".ico");
+        var path = Path.Combine(Root, app switch { "Doca" => "005_Doca", _ => app }, app + ".ico");
         if (File.Exists(path)) return Frame(new Uri(path), pixels);
         if (!Installed(app)) return null;
         // The extracted icon is disposed after conversion.

@@ -295,9 +295,9 @@ public sealed class CollectorTests : Scratch, IDisposable
 	{
 		// The template lives in the checkout; walk up from the test assembly to find it.
 		for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-			if (Directory.Exists(Path.Combine(d.FullName, "003_Estaleiro", "plugin")))
-				return Path.Combine(d.FullName, "003_Estaleiro", "plugin");
-		throw new DirectoryNotFoundException("003_Estaleiro/plugin");
+			if (Directory.Exists(Path.Combine(d.FullName, "Estaleiro", "plugin")))
+				return Path.Combine(d.FullName, "Estaleiro", "plugin");
+		throw new DirectoryNotFoundException("Estaleiro/plugin");
 	}
 
 	[Fact]
