@@ -14,7 +14,7 @@ $apps = [ordered]@{
 }
 # What Estaleiro is built from: the same paths Farol (Updates.EstaleiroBehind) and Estaleiro
 # (Updater.Check) compare with versao.txt.
-$doEstaleiro = 'Estaleiro', '004_EstaleiroCore', 'Cais/src/PowerClaude/FarolDock.cs',
+$doEstaleiro = 'Estaleiro', 'EstaleiroCore', 'Cais/src/PowerClaude/FarolDock.cs',
                '005_Doca/src/PowerClaude/FarolLook.cs', 'Directory.Build.props'
 $falhas = @()
 

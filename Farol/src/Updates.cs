@@ -106,7 +106,7 @@ static class Updates
         bool shared = change.Any(f => f.Contains("/src/PowerClaude/"));
         var parts = new List<string>();
         foreach (var (part, folders) in new[] { ("Farol", new[] { "Farol/" }), ("Cais", ["Cais/"]), ("Doca", ["005_Doca/"]),
-                                                ("Estaleiro", ["Estaleiro/", "004_EstaleiroCore/"]) })
+                                                ("Estaleiro", ["Estaleiro/", "EstaleiroCore/"]) })
             if (shared || change.Any(f => folders.Any(f.StartsWith))) parts.Add(part);
         if (change.Any(f => f.StartsWith("Claudash/"))) parts.Add("Claudash e Balsa");
         return parts;
@@ -116,7 +116,7 @@ static class Updates
     /// that touched it.
     static async Task<bool> EstaleiroBehind()
     {
-        var changed = await Git("log", "-1", "--format=%H", "--", "Estaleiro", "004_EstaleiroCore",
+        var changed = await Git("log", "-1", "--format=%H", "--", "Estaleiro", "EstaleiroCore",
             "Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props");
         // With no commit touching these paths, the installed copy is not counted as behind.
         if (string.IsNullOrEmpty(changed)) return false;

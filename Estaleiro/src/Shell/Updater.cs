@@ -65,9 +65,9 @@ internal sealed class Updater
             // "@{u}" fails when no upstream is set, Git then returns null, and the second call
             // reads HEAD alone. Only commits that touch what Estaleiro is built from count: its two
             // folders, the shared files it links and the shared build settings (as atualizar.ps1).
-            string? latest = await Git("log", "-1", "--format=%H", "HEAD", "@{u}", "--", "Estaleiro", "004_EstaleiroCore",
+            string? latest = await Git("log", "-1", "--format=%H", "HEAD", "@{u}", "--", "Estaleiro", "EstaleiroCore",
                                 "Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props")
-                          ?? await Git("log", "-1", "--format=%H", "HEAD", "--", "Estaleiro", "004_EstaleiroCore",
+                          ?? await Git("log", "-1", "--format=%H", "HEAD", "--", "Estaleiro", "EstaleiroCore",
                                 "Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs",
                                 "Directory.Build.props"); // sem remoto configurado, vale o próprio HEAD
             bool behind = SelfUpdate.Behind(SelfUpdate.Installed(AppContext.BaseDirectory), latest);
