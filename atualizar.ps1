@@ -9,13 +9,13 @@ $programas = Join-Path $env:LOCALAPPDATA 'Programs'
 $apps = [ordered]@{
     Farol     = 'Farol\Farol.csproj'
     Cais      = 'Cais\Cais.csproj'
-    Doca      = '005_Doca\Doca.csproj'
+    Doca      = 'Doca\Doca.csproj'
     Estaleiro = 'Estaleiro\Estaleiro.csproj'
 }
 # What Estaleiro is built from: the same paths Farol (Updates.EstaleiroBehind) and Estaleiro
 # (Updater.Check) compare with versao.txt.
 $doEstaleiro = 'Estaleiro', 'EstaleiroCore', 'Cais/src/PowerClaude/FarolDock.cs',
-               '005_Doca/src/PowerClaude/FarolLook.cs', 'Directory.Build.props'
+               'Doca/src/PowerClaude/FarolLook.cs', 'Directory.Build.props'
 $falhas = @()
 
 try {

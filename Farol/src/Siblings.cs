@@ -94,12 +94,12 @@ internal static class Siblings
 
     /// <summary>
     /// The sibling's own artwork — its .ico beside its project in the checkout's
-    /// numbered folder — else the icon extracted from its exe. Null when
+    /// folder of the same name — else the icon extracted from its exe. Null when
     /// the sibling is not installed at all.
     /// </summary>
     public static ImageSource? Icon(string app, double pixels)
     {
-        var path = Path.Combine(Root, app switch { "Doca" => "005_Doca", _ => app }, app + ".ico");
+        var path = Path.Combine(Root, app, app + ".ico");
         if (File.Exists(path)) return Frame(new Uri(path), pixels);
         if (!Installed(app)) return null;
         // The extracted icon is disposed after conversion.

@@ -105,7 +105,7 @@ static class Updates
         // Any change to a shared file (a src/PowerClaude/ folder) marks all four tools, but never Claudash.
         bool shared = change.Any(f => f.Contains("/src/PowerClaude/"));
         var parts = new List<string>();
-        foreach (var (part, folders) in new[] { ("Farol", new[] { "Farol/" }), ("Cais", ["Cais/"]), ("Doca", ["005_Doca/"]),
+        foreach (var (part, folders) in new[] { ("Farol", new[] { "Farol/" }), ("Cais", ["Cais/"]), ("Doca", ["Doca/"]),
                                                 ("Estaleiro", ["Estaleiro/", "EstaleiroCore/"]) })
             if (shared || change.Any(f => folders.Any(f.StartsWith))) parts.Add(part);
         if (change.Any(f => f.StartsWith("Claudash/"))) parts.Add("Claudash e Balsa");
@@ -117,7 +117,7 @@ static class Updates
     static async Task<bool> EstaleiroBehind()
     {
         var changed = await Git("log", "-1", "--format=%H", "--", "Estaleiro", "EstaleiroCore",
-            "Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props");
+            "Cais/src/PowerClaude/FarolDock.cs", "Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props");
         // With no commit touching these paths, the installed copy is not counted as behind.
         if (string.IsNullOrEmpty(changed)) return false;
         try

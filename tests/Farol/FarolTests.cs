@@ -119,7 +119,7 @@ public class FarolTextTests
         Assert.Equal(["Farol"], Updates.Parts(["Farol/src/Bar.xaml.cs"]));
         Assert.Equal(["Cais"], Updates.Parts(["Cais/src/Cais/Docker.cs"]));
         Assert.Equal(["Estaleiro"], Updates.Parts(["Estaleiro/src/App.cs", "EstaleiroCore/src/State/SelfUpdate.cs"]));
-        Assert.Equal(["Farol", "Cais", "Doca", "Estaleiro"], Updates.Parts(["005_Doca/src/PowerClaude/FarolLook.cs"]));
+        Assert.Equal(["Farol", "Cais", "Doca", "Estaleiro"], Updates.Parts(["Doca/src/PowerClaude/FarolLook.cs"]));
         Assert.Equal(["Claudash e Balsa"], Updates.Parts(["Claudash/docker-compose.yml"]));
     }
 

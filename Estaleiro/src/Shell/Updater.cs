@@ -66,9 +66,9 @@ internal sealed class Updater
             // reads HEAD alone. Only commits that touch what Estaleiro is built from count: its two
             // folders, the shared files it links and the shared build settings (as atualizar.ps1).
             string? latest = await Git("log", "-1", "--format=%H", "HEAD", "@{u}", "--", "Estaleiro", "EstaleiroCore",
-                                "Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props")
+                                "Cais/src/PowerClaude/FarolDock.cs", "Doca/src/PowerClaude/FarolLook.cs", "Directory.Build.props")
                           ?? await Git("log", "-1", "--format=%H", "HEAD", "--", "Estaleiro", "EstaleiroCore",
-                                "Cais/src/PowerClaude/FarolDock.cs", "005_Doca/src/PowerClaude/FarolLook.cs",
+                                "Cais/src/PowerClaude/FarolDock.cs", "Doca/src/PowerClaude/FarolLook.cs",
                                 "Directory.Build.props"); // sem remoto configurado, vale o próprio HEAD
             bool behind = SelfUpdate.Behind(SelfUpdate.Installed(AppContext.BaseDirectory), latest);
             // Changed fires only when the state flips, so a pending update is not announced again
