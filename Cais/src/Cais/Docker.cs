@@ -145,9 +145,9 @@ static class Docker
             var siblings = up.Count(o => o.Project is not null && o.Project == c.Project);
             // For example, project "my-app" with two web services gives "My App · web"; only the
             // project name is prettified.
-            var verb = c.Project is null ? Pretty(c.Name) : siblings > 1 ? $"{Pretty(c.Project)} · {c.Service}" : Pretty(c.Project);
-            var named = string.IsNullOrWhiteSpace(o?.Name) ? verb : o!.Name!.Trim();
-            return new Site(key, c.Id, named, verb, c.Name, c.Project, c.WorkingDir, c.State, c.Status, c.Health, o?.Path, urls);
+            var defaultName = c.Project is null ? Pretty(c.Name) : siblings > 1 ? $"{Pretty(c.Project)} · {c.Service}" : Pretty(c.Project);
+            var named = string.IsNullOrWhiteSpace(o?.Name) ? defaultName : o!.Name!.Trim();
+            return new Site(key, c.Id, named, defaultName, c.Name, c.Project, c.WorkingDir, c.State, c.Status, c.Health, o?.Path, urls);
         }).OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase).ToList(), cs.Count);
     }
 
