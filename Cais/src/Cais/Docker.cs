@@ -142,7 +142,7 @@ static class Docker
             }
             // A compose service is named after its project, with the service
             // added when the project has several; a configured name wins.
-            var siblings = up.Count(o => o.Project is not null && o.Project == c.Project);
+            var siblings = up.Count(other => other.Project is not null && other.Project == c.Project);
             // For example, project "my-app" with two web services gives "My App · web"; only the
             // project name is prettified.
             var defaultName = c.Project is null ? Pretty(c.Name) : siblings > 1 ? $"{Pretty(c.Project)} · {c.Service}" : Pretty(c.Project);
