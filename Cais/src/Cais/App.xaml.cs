@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using PowerClaude;
 using Application = System.Windows.Application;
-using TrayMenu = System.Windows.Controls.ContextMenu;
+using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Cursor = System.Windows.Forms.Cursor;
 
@@ -109,7 +109,7 @@ public partial class App : Application
     // menu fica junto à aba; sem (inclusive um "menu" com coordenadas ilegíveis), no cursor.
     private void ShowTrayMenu(FarolDock.Anchor? anchor = null)
     {
-        var menu = new TrayMenu();
+        var menu = new ContextMenu();
         if (_flyout!.Last?.Sites is { Count: > 0 } sites)
         {
             foreach (var site in sites)
