@@ -68,8 +68,8 @@ static class Launcher
                     and not NetworkInterfaceType.Tunnel &&
                 // A virtual adapter can carry the default route (VMware); it is never the subnet a phone is on.
                 !virtualNames.Any(v =>
-                    n.Name.Contains(v, System.StringComparison.OrdinalIgnoreCase) ||
-                    n.Description.Contains(v, System.StringComparison.OrdinalIgnoreCase)))
+                    n.Name.Contains(v, StringComparison.OrdinalIgnoreCase) ||
+                    n.Description.Contains(v, StringComparison.OrdinalIgnoreCase)))
             .Select(n => n.GetIPProperties())
             .Where(p => p.GatewayAddresses.Any(g =>
                 g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)))

@@ -11,7 +11,7 @@ public sealed class Row
 
     public string Sub { get; init; } = "";
     public string Tip { get; init; } = "";
-    public required System.Windows.Media.Brush Dot { get; init; }
+    public required Brush Dot { get; init; }
     /// <summary>
     /// Stays empty for a site that serves one port, so the row shows no badges.
     /// </summary>

@@ -40,8 +40,8 @@ static class Diagnostics
                 var text = source is Exception ex ? ex.ToString() : source?.ToString() ?? "(null)";
                 var block = new StringBuilder()
                     .Append("============ ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" - ").Append(kind).Append('\n')
-                    .Append("Cais ").Append(App.Version).Append(" [").Append(System.Environment.Version).Append("] on ")
-                    .Append(System.Environment.OSVersion).Append('\n')
+                    .Append("Cais ").Append(App.Version).Append(" [").Append(Environment.Version).Append("] on ")
+                    .Append(Environment.OSVersion).Append('\n')
                     .AppendLine(text);
                 File.AppendAllText(Path, block.Append('\n').ToString());
             }

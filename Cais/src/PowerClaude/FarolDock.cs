@@ -128,14 +128,14 @@ sealed class FarolDock
         // The window follows its content's height from then on, capped by MaxHeight.
         if (sizeWindow) w.SizeToContent = SizeToContent.Height;
         var width = w.Width - m.Left - m.Right;
-        var scale = System.Windows.PresentationSource.FromVisual(w)?.CompositionTarget.TransformToDevice.M11 ?? 1.0;
+        var scale = PresentationSource.FromVisual(w)?.CompositionTarget.TransformToDevice.M11 ?? 1.0;
         var work = SystemParameters.WorkArea;
         // Without an anchor the panel sits 12 DIPs inside the bottom-right corner of the primary
         // work area.
         var p = anchor is not null ? Place(anchor, width, height, scale) : new WpfPoint(work.Right - width - 12, work.Bottom - height - 12);
         if (glaze)
         {
-            if (FarolLook.Backdrop(new Rect(p, new System.Windows.Size(width, height)), scale) is ImageBrush s) glass.Background = s;
+            if (FarolLook.Backdrop(new Rect(p, new Size(width, height)), scale) is ImageBrush s) glass.Background = s;
             else glass.SetResourceReference(Border.BackgroundProperty, "PanelGround");
         }
         // Placement is computed for the frame, so the frame margin is subtracted to position the
