@@ -161,23 +161,23 @@ public class DockerTests : IDisposable
 public class CaisStoreTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("cais").FullName;
-    string File_ => Path.Combine(_dir, "Cais", "config.json");
+    string ConfigFile => Path.Combine(_dir, "Cais", "config.json");
 
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void CaisStore_RoundTrip()
     {
-        var store = new Store(File_);
+        var store = new Store(ConfigFile);
         store.Update(c => { c.Initialized = true; c.Sites["k"] = new Custom("N", null!, 8080); });
-        var json = JsonNode.Parse(File.ReadAllText(File_))!;
+        var json = JsonNode.Parse(File.ReadAllText(ConfigFile))!;
         Assert.True((bool)json["initialized"]!);
         Assert.Equal(["name", "path", "port"], json["sites"]!["k"]!.AsObject().Select(kv => kv.Key));
         var c = store.Read();
         Assert.True(c.Initialized);
         Assert.Equal(new Custom("N", null!, 8080), c.Sites["k"]);
         // Update created the missing folder and left no .tmp behind.
-        Assert.Equal(["config.json"], Directory.GetFiles(Path.GetDirectoryName(File_)!).Select(Path.GetFileName));
+        Assert.Equal(["config.json"], Directory.GetFiles(Path.GetDirectoryName(ConfigFile)!).Select(Path.GetFileName));
     }
 
     [Fact]
@@ -185,8 +185,8 @@ public class CaisStoreTests : IDisposable
     {
         foreach (var text in new string?[] { null, "{not json" })
         {
-            if (text != null) { Directory.CreateDirectory(Path.GetDirectoryName(File_)!); File.WriteAllText(File_, text); }
-            var c = new Store(File_).Read();
+            if (text != null) { Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!); File.WriteAllText(ConfigFile, text); }
+            var c = new Store(ConfigFile).Read();
             Assert.False(c.Initialized);
             Assert.Empty(c.Sites);
         }
