@@ -70,12 +70,12 @@ internal static partial class Scanner
         });
 
         // A folder with no stack gets all-null commands and false flags.
-        var (run, debug, canRun, canDebug) = stacks.Length > 0 ? Commands(dir, stacks, cfg) : default;
+        var (run, debug, runOverridden, debugOverridden) = stacks.Length > 0 ? Commands(dir, stacks, cfg) : default;
 
         var leaf = Path.GetFileName(dir);
         // Path.GetFileName of "C:\" is empty, so a drive root falls back to the full path as its
         // name.
-        return new Node(leaf is { Length: > 0 } ? leaf : dir, dir, stacks.Length > 0, stacks, run, debug, canRun, canDebug, kids);
+        return new Node(leaf is { Length: > 0 } ? leaf : dir, dir, stacks.Length > 0, stacks, run, debug, runOverridden, debugOverridden, kids);
     }
 
     /// <summary>Usa o nome da raiz também, para a árvore não mostrar a letra da unidade.</summary>
@@ -89,10 +89,10 @@ internal static partial class Scanner
     public static Item Item(DirectoryInfo d, Config cfg)
     {
         var stacks = Detect(d.FullName);
-        var (run, debug, canRun, canDebug) = stacks.Length > 0 ? Commands(d.FullName, stacks, cfg) : default;
+        var (run, debug, runOverridden, debugOverridden) = stacks.Length > 0 ? Commands(d.FullName, stacks, cfg) : default;
         // The last value only asks whether a visible, non-skipped subfolder exists, without
         // scanning deeper.
-        return new Item(DisplayName(d.FullName), d.FullName, stacks.Length > 0, stacks, run, debug, canRun, canDebug, d.LastWriteTime, SubDirs(d.FullName).Any());
+        return new Item(DisplayName(d.FullName), d.FullName, stacks.Length > 0, stacks, run, debug, runOverridden, debugOverridden, d.LastWriteTime, SubDirs(d.FullName).Any());
     }
 
     public static IEnumerable<string> SubDirs(string dir)
