@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Arq = System.IO.Path;
 
 namespace Doca
 {
@@ -56,7 +55,7 @@ namespace Doca
                 // read and write form one step.
                 var c = Read();
                 change(c);
-                Directory.CreateDirectory(Arq.GetDirectoryName(_file)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
                 var tmp = _file + ".tmp";
                 File.WriteAllText(tmp, JsonSerializer.Serialize(c, Json));
                 // Writing to ".tmp" and then moving over the target keeps the settings file whole
@@ -73,7 +72,7 @@ namespace Doca
             // "C:\Src2".
             return full != null && Read().Roots.Any(r =>
                 full.Equals(r, StringComparison.OrdinalIgnoreCase) ||
-                full.StartsWith(r.TrimEnd(Arq.DirectorySeparatorChar) + Arq.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                full.StartsWith(r.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
