@@ -11,7 +11,7 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using PowerClaude;
 using Application = System.Windows.Application;
-using TrayMenu = System.Windows.Controls.ContextMenu;
+using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using FontFamily = System.Windows.Media.FontFamily;
 using Clipboard = System.Windows.Forms.Clipboard;
@@ -121,7 +121,7 @@ public partial class App : Application
     // Com anchor (vindo do dock), o menu é posicionado junto à aba; sem, no cursor.
     private void ShowTrayMenu(PowerClaude.FarolDock.Anchor? anchor = null)
     {
-        var menu = new TrayMenu();
+        var menu = new ContextMenu();
         var cfg = Store.Read();
         List<KeyValuePair<string, Launch>> recent =
         [
