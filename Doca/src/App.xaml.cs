@@ -27,7 +27,7 @@ public partial class App : Application
     private Mutex? _single;
     private EventWaitHandle? _showSignal;
     private NotifyIcon? _tray;
-    private PowerClaude.FarolDock? _dock;
+    private FarolDock? _dock;
     private Flyout? _flyout;
     [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
     [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool AllowSetForegroundWindow(int processId);
@@ -62,7 +62,7 @@ public partial class App : Application
         _tray.MouseUp += (_, m) => { if (m.Button == MouseButtons.Left) _flyout.Toggle(); else if (m.Button == MouseButtons.Right) ShowTrayMenu(); };
         // While the dock is visible the tray icon is hidden. When the dock goes away, the flyout
         // drops its anchor so it opens in the normal place again.
-        _dock = new PowerClaude.FarolDock("Doca", visible => { _tray.Visible = visible; if (visible) _flyout!.DockAnchor = null; }, anchor => { _flyout!.DockAnchor = anchor; _flyout.Toggle(); }, anchor => ShowTrayMenu(anchor));
+        _dock = new FarolDock("Doca", visible => { _tray.Visible = visible; if (visible) _flyout!.DockAnchor = null; }, anchor => { _flyout!.DockAnchor = anchor; _flyout.Toggle(); }, anchor => ShowTrayMenu(anchor));
         if (!Store.Read().Initialized)
         {
             Autostart = true; // primeira execução já marca o autostart
@@ -119,7 +119,7 @@ public partial class App : Application
 
     // Menu da bandeja: até seis locais recentes com suas ações, depois os itens gerais.
     // Com anchor (vindo do dock), o menu é posicionado junto à aba; sem, no cursor.
-    private void ShowTrayMenu(PowerClaude.FarolDock.Anchor? anchor = null)
+    private void ShowTrayMenu(FarolDock.Anchor? anchor = null)
     {
         var menu = new ContextMenu();
         var cfg = Store.Read();
@@ -168,7 +168,7 @@ public partial class App : Application
         // scale; for example, at 150% it is about 0.667.
         var xform = System.Windows.Interop.HwndSource.FromHwnd(_flyout!.Handle)!.CompositionTarget!.TransformFromDevice;
         if (anchor != null)
-            PowerClaude.FarolDock.PlaceMenu(menu, anchor, xform.M11);
+            FarolDock.PlaceMenu(menu, anchor, xform.M11);
         else
         {
             // WPF posiciona menu em unidades independentes de dispositivo. Transforma a posição.
@@ -186,7 +186,7 @@ public partial class App : Application
                 // Without foreground focus, a menu opened from the tray may not close when the
                 // user clicks elsewhere.
                 SetForegroundWindow(src.Handle);
-                PowerClaude.FarolDock.BringToTop(src.Handle);
+                FarolDock.BringToTop(src.Handle);
             }
         };
         menu.IsOpen = true;
