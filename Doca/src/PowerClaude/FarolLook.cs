@@ -10,7 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using WpfBitmap = System.Windows.Media.Imaging.BitmapImage;
 using D = System.Drawing;
 using D2 = System.Drawing.Drawing2D;
 
@@ -267,7 +266,7 @@ internal static class FarolLook
             using var ms = new MemoryStream();
             big.Save(ms, D.Imaging.ImageFormat.Png);
             ms.Position = 0;
-            var img = new WpfBitmap();
+            var img = new BitmapImage();
             img.BeginInit();
             img.CacheOption = BitmapCacheOption.OnLoad; // lê tudo já: o stream é descartado logo
             img.StreamSource = ms;
