@@ -158,7 +158,7 @@ public partial class Flyout : Window
         // renderização. A chave inclui o tema porque os pincéis das linhas dependem dele.
         var sig = string.Join("\n", rows.Select(r => $"{r.Name}|{r.Path}|{r.Sub}|{r.Glyph}|"
             + $"{r.IsHeader}|{r.HasChildren}|{r.IsProject}|{r.CanRun}|{r.CanDebug}|"
-            + $"{(r.Dot as System.Windows.Media.SolidColorBrush)?.Color}"))
+            + $"{(r.Dot as SolidColorBrush)?.Color}"))
             + Application.Current.ThemeMode.Value;
         // A non-null select always forces a redraw, so the selection and scroll target get applied
         // even when the content is unchanged.
@@ -226,7 +226,7 @@ public partial class Flyout : Window
             Glyph = "\uE8B7",     // ícone de pasta; a cor diferencia projeto de pasta comum
             GlyphBrush = Res(i.IsProject ? "AccentTextFillColorPrimaryBrush" : "TextFillColorSecondaryBrush"),
             Dot = stack != null && Stacks.TryGetValue(stack, out var st)
-                ? new System.Windows.Media.SolidColorBrush(st.Color) : null
+                ? new SolidColorBrush(st.Color) : null
         };
     }
 
