@@ -495,7 +495,7 @@ public partial class Flyout : Window
 
     // ----- Comandos… / + locais -------------------------------------------
 
-    private static string Null(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    private static string NullIfBlank(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     /// <summary>
     /// Comandos da pasta: campo vazio fica com o detectado; os dois vazios apagam a entrada.
@@ -520,7 +520,7 @@ public partial class Flyout : Window
         if (_editingPath is not { } path) return;
         App.Store.Update(c =>
         {
-            var ov = new Override(Null(RunBox.Text), Null(DebugBox.Text));
+            var ov = new Override(NullIfBlank(RunBox.Text), NullIfBlank(DebugBox.Text));
             // Both fields blank removes the entry, so detection applies again. One blank keeps the
             // detected command for that field.
             if (ov.Run == null && ov.Debug == null) c.Overrides.Remove(path);
