@@ -31,9 +31,9 @@ public partial class Bar : Window
     private readonly Machine _machine = new();
     private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly DispatcherTimer _poll = new() { Interval = TimeSpan.FromMilliseconds(800) };
-    private readonly DispatcherTimer _showTimer = new() { Interval = TimeSpan.FromMilliseconds(120) };
-    private readonly DispatcherTimer _hideTimer = new() { Interval = TimeSpan.FromMilliseconds(450) };
-    private readonly DispatcherTimer _autoTimer = new() { Interval = TimeSpan.FromMilliseconds(8000) };
+    private readonly DispatcherTimer _showTimer = new() { Interval = TimeSpan.FromMilliseconds(ShowMs) };
+    private readonly DispatcherTimer _hideTimer = new() { Interval = TimeSpan.FromMilliseconds(HideMs) };
+    private readonly DispatcherTimer _autoTimer = new() { Interval = TimeSpan.FromMilliseconds(AutoMs) };
     private readonly DispatcherTimer _updateTimer = new() { Interval = TimeSpan.FromMinutes(5) };
 
     private const double Radius = 8, Peek = 3, Thick = 30;
