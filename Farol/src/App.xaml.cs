@@ -34,16 +34,16 @@ public partial class App : Application
     public static bool Snapshotting { get; private set; }
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    private System.Threading.Mutex? _single;
+    private Mutex? _single;
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         // Only the first process owns the named mutex. Every later process gets dono as false.
-        _single = new System.Threading.Mutex(true, @"Farol.SingleInstance", out var dono);
+        _single = new Mutex(true, @"Farol.SingleInstance", out var dono);
         // Every instance creates or opens this event. The owner waits on it, and a second instance
         // only signals it.
-        var mostrar = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Farol.Show");
+        var mostrar = new EventWaitHandle(false, EventResetMode.AutoReset, @"Farol.Show");
 
         if (!dono)
         {
@@ -63,7 +63,7 @@ public partial class App : Application
         barra.Show();
 
         // Segunda instância sinalizou: abrir os ajustes
-        System.Threading.ThreadPool.RegisterWaitForSingleObject(mostrar,
+        ThreadPool.RegisterWaitForSingleObject(mostrar,
             (_, _) => Dispatcher.Invoke(() => OpenSettings()), null, -1, false);
 
         if (e.Args.Contains("--settings")) OpenSettings();

@@ -176,7 +176,7 @@ namespace Farol
             CostSub.Text = s.Num("cost", "duration_ms") is { } d ? "Duração · " + Claudash.Dur(d) : "sem dados";
         }
 
-        private void ShowRemark(string label, string text, System.Windows.Media.Color? color)
+        private void ShowRemark(string label, string text, Color? color)
         {
             // The label and text are joined into one key so the inlines are rebuilt only when
             // either part changes; e.g. "Não deu|timeout".

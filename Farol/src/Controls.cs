@@ -28,7 +28,7 @@ sealed class Ring : Grid
             StrokeDashArray = new DoubleCollection { _circ, _circ + 2 },
             StrokeDashOffset = _circ,
             Stroke = new SolidColorBrush(Ui.Tone("work")),
-            RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+            RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new RotateTransform(-90), Opacity = 0
         };
         Children.Add(_arc);

@@ -6,7 +6,7 @@ namespace Farol;
 /// <summary>
 /// Windows' own performance counters, read through the PDH API.
 /// </summary>
-internal sealed class Pdh : System.IDisposable
+internal sealed class Pdh : IDisposable
 {
     /// <summary>
     /// _counter stays zero when opening the query or adding the counter fails, which is what Ok

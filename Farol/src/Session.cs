@@ -39,7 +39,7 @@ namespace Farol
         /// </summary>
         public List<Session> List(string name) =>
             At(new[] { name }) is { ValueKind: JsonValueKind.Array } e
-                ? new List<Session>(System.Linq.Enumerable.Select(e.EnumerateArray(), x => new Session(x)))
+                ? new List<Session>(e.EnumerateArray().Select(x => new Session(x)))
                 : new List<Session>();
     }
 

@@ -133,8 +133,8 @@ public partial class Settings : Window
         App.Restart();
     }
 
-    internal static async System.Threading.Tasks.Task Run(
-        System.Windows.Controls.TextBlock status, Func<System.Threading.Tasks.Task<string>> action)
+    internal static async Task Run(
+        TextBlock status, Func<Task<string>> action)
     {
         status.Foreground = Ui.Brush("Muted");
         status.Text = "Um momento…";
@@ -142,7 +142,7 @@ public partial class Settings : Window
         catch (Exception e) when (e is BalsaException or IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
             status.Text = $"Não deu: {e.Message}";
-            status.Foreground = new System.Windows.Media.SolidColorBrush(Ui.Tone("alert"));
+            status.Foreground = new SolidColorBrush(Ui.Tone("alert"));
         }
     }
 

@@ -97,7 +97,7 @@ static class Terminal
         // The window can close between the read and the raise, and a cli can be killed behind an
         // attach that is still in flight; either way there is nothing left to do.
         catch (Exception e) when (e is ElementNotAvailableException or InvalidOperationException
-            or ArgumentException or System.Runtime.InteropServices.COMException or
+            or ArgumentException or COMException or
             System.ComponentModel.Win32Exception) { }
     });
 
@@ -130,7 +130,7 @@ static class Terminal
             }
         }
         catch (Exception e) when (e is ElementNotAvailableException or InvalidOperationException
-            or ArgumentException or System.Runtime.InteropServices.COMException or
+            or ArgumentException or COMException or
             System.ComponentModel.Win32Exception) { }
     });
 

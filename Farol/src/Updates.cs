@@ -24,7 +24,7 @@ static class Updates
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Programs", "Estaleiro", "Estaleiro.exe");
 
-    public sealed record Pending(int Commits, List<string> Parts, string Last, PowerClaude.ReleaseFeed.Manifesto? Feed = null);
+    public sealed record Pending(int Commits, List<string> Parts, string Last, ReleaseFeed.Manifesto? Feed = null);
 
     public static Pending? Current { get; private set; }
     public static DateTime? CheckedAt { get; private set; }
