@@ -246,14 +246,14 @@ public partial class BalsaPanel : GlassPanel
 // compartilhado com o Doca e pode ter chaves que esta tela nem conhece.
 static class Env
 {
-    static string? File_ => Claudash.Dir is {} d ? System.IO.Path.Combine(d, ".env") : null;
+    static string? FilePath => Claudash.Dir is {} d ? Path.Combine(d, ".env") : null;
 
     public static Dictionary<string, string> Read()
     {
         var values = new Dictionary<string, string>();
-        var path = File_;
-        if (path is null || !System.IO.File.Exists(path)) return values;
-        foreach (var line in System.IO.File.ReadAllLines(path))
+        var path = FilePath;
+        if (path is null || !File.Exists(path)) return values;
+        foreach (var line in File.ReadAllLines(path))
         {
             var eq = line.IndexOf('=');
             // Only lines with a non-empty key before the first '=' count, and lines starting with
@@ -266,11 +266,11 @@ static class Env
 
     public static void Write(Dictionary<string, string> values)
     {
-        var path = File_;
+        var path = FilePath;
         // With no Claudash folder there is no .env to write, so nothing is saved. ApplyEnv still
         // goes on to run compose.
         if (path is null) return;
-        var lines = System.IO.File.Exists(path) ? System.IO.File.ReadAllLines(path).ToList() : [];
+        var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : [];
         foreach (var (key, value) in values)
         {
             // Matches on the exact prefix "KEY=" after leading spaces. A line written as "KEY = v"
@@ -282,6 +282,6 @@ static class Env
         }
         // Rewrites the whole file. Unknown keys, comments and blank lines keep their order, and
         // changed keys keep their position.
-        System.IO.File.WriteAllLines(path, lines);
+        File.WriteAllLines(path, lines);
     }
 }
