@@ -118,7 +118,7 @@ namespace Farol
         {
             // Only local cards take a pid, and only a positive one; zero, a negative or a missing
             // number leaves Pid null, which also hides Snip.
-            Pid = Pc == null && s.Num("pid") is { } pid && pid > 0 ? (int?)(int)pid : null;
+            Pid = Pc == null && s.Num("pid") is { } pid && pid > 0 ? (int)pid : null;
             Cwd = Pc == null ? s.Str("cwd") : null;
             Root.Cursor = Pid.HasValue ? Cursors.Hand : null;
             Snip.Visibility = Pid.HasValue ? Visibility.Visible : Visibility.Collapsed;

@@ -108,13 +108,12 @@ public partial class Tray : GlassPanel
         // Working/waiting always count as live. Done/idle count as live only if the most recent
         // timestamp is under half a day (43,200,000 ms) old. Any other status goes to the "older
         // chats" list.
-        var signal = s.Str(["status"]) switch
+        return s.Str(["status"]) switch
         {
             "working" or "waiting" => true,
             "done" or "idle" => now - (s.Num(["last_signal_ts"]) ?? s.Num(["status_ts"]) ?? s.Num(["atualizada"]) ?? 0) < DayMs / 2,
             _ => false,
         };
-        return signal;
     }
 
     internal string? Render(Claudash.Snapshot? snap, List<Claudash.Pc>? pcs = null)
