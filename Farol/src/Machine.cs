@@ -47,13 +47,13 @@ sealed class Machine
         // No engine at all is no reading, not zero.
         if (_gpu.Ok)
         {
-            var perGpu = _gpu.Read()
+            var perType = _gpu.Read()
                 .GroupBy(e => e.Name[(e.Name.LastIndexOf("engtype_", StringComparison.Ordinal) + 8)..])
                 .Select(g => g.Sum(e => e.Value))
                 .ToList();
             // Example: 3D engines at 40 and 70 and a copy engine at 10 give sums of 110 and 10,
             // reported as 100.
-            Gpu = perGpu.Count > 0 ? (int)Math.Round(Math.Min(100, perGpu.Max())) : null;
+            Gpu = perType.Count > 0 ? (int)Math.Round(Math.Min(100, perType.Max())) : null;
         }
     }
 
