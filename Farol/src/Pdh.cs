@@ -25,7 +25,7 @@ internal sealed class Pdh : IDisposable
     // header, not numbers to argue with.
     private const uint
         FormatDouble = 0x00000200,
-        New = 1;                 // PDH_CSTATUS_NEW_DATA
+        NewData = 1;             // PDH_CSTATUS_NEW_DATA
     private const int MoreData = unchecked((int)0x800007D2);   // PDH_MORE_DATA
 
     public Pdh(string englishPath)
@@ -70,7 +70,7 @@ internal sealed class Pdh : IDisposable
             {
                 var item = Marshal.PtrToStructure<PDH_FMT_COUNTERVALUE_ITEM>(buffer + i * rowSize);
                 // Status 0 (valid) and 1 (new data) are kept. Every other status is dropped.
-                if (item.CStatus <= New)
+                if (item.CStatus <= NewData)
                     rows.Add((Marshal.PtrToStringUni(item.Name) ?? "", item.Value));
             }
         }
