@@ -114,7 +114,7 @@ public class FarolTextTests
     }
 
     [Fact]
-    public void Parts_NumberedFolders_And_Shared()
+    public void Parts_PartFolders_And_Shared()
     {
         Assert.Equal(["Farol"], Updates.Parts(["Farol/src/Bar.xaml.cs"]));
         Assert.Equal(["Cais"], Updates.Parts(["Cais/src/Cais/Docker.cs"]));
