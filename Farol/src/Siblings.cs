@@ -17,7 +17,7 @@ namespace Farol;
 /// </summary>
 internal static class Siblings
 {
-    // The installed root, stamped at build time as assembly metadata.
+    // The checkout root, stamped at build time as assembly metadata.
     private static readonly string Root = typeof(Siblings).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == "PowerClaudeDir")?.Value ?? "";
