@@ -218,7 +218,7 @@ public static partial class ProjectMap
     public static MapView Compact(string graphFile, int maxNodes)
     {
         using var stream = File.OpenRead(graphFile);
-        using var doc = System.Text.Json.JsonDocument.Parse(stream);
+        using var doc = JsonDocument.Parse(stream);
         var root = doc.RootElement;
         var nodes = root.GetProperty("nodes");
         // Both "links" and "edges" are accepted; with neither, links stays default and its
@@ -229,7 +229,7 @@ public static partial class ProjectMap
 
         var degree = new Dictionary<string, int>(StringComparer.Ordinal);
         var edges = new List<(string a, string b)>();
-        if (links.ValueKind == System.Text.Json.JsonValueKind.Array)
+        if (links.ValueKind == JsonValueKind.Array)
             foreach (var ln in links.EnumerateArray())
             {
                 var s = Str(ln, "source");
@@ -273,8 +273,8 @@ public static partial class ProjectMap
         return new MapView(all.Count, edges.Count, kept, pairs.ToArray());
     }
 
-    private static string? Str(System.Text.Json.JsonElement e, string key) =>
-        e.TryGetProperty(key, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String
+    private static string? Str(JsonElement e, string key) =>
+        e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString()
             : null;
 

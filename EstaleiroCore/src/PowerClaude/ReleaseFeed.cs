@@ -150,9 +150,9 @@ public static class ReleaseFeed
     {
         // The informational version is read first because it can carry a pre-release suffix that
         // Comparar understands.
-        var attr = System.Reflection.Assembly.GetEntryAssembly()?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var attr = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(attr)) return attr;
-        var assembly = System.Reflection.Assembly.GetEntryAssembly();
+        var assembly = Assembly.GetEntryAssembly();
         // ToString(3) gives "major.minor.build", which TryParse accepts.
         return assembly?.GetName().Version?.ToString(3) ?? "0.0.0";
     }

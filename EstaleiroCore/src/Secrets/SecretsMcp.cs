@@ -25,7 +25,7 @@ public sealed class SecretsMcp
     }
 
     /// <summary>Entrega um pedido (JSON-RPC 2.0) e devolve a resposta, ou null quando e uma notificacao. tab e a aba de quem pediu (para a caixa do pedido abrir na janela certa); null quando nao veio.</summary>
-    public async Task<string> HandleAsync(string body, Guid? tab, System.Threading.CancellationToken ct)
+    public async Task<string> HandleAsync(string body, Guid? tab, CancellationToken ct)
     {
         JsonNode request;
         try
@@ -95,7 +95,7 @@ public sealed class SecretsMcp
         }
     }
 
-    private async Task<JsonObject> CallAsync(string tool, JsonObject args, Guid? tab, System.Threading.CancellationToken ct)
+    private async Task<JsonObject> CallAsync(string tool, JsonObject args, Guid? tab, CancellationToken ct)
     {
         // The name is trimmed, so " GITHUB_TOKEN " is treated as GITHUB_TOKEN; a missing or
         // non-string nome becomes null.

@@ -36,6 +36,6 @@ public static class AppPaths
     /// <summary>O arquivo desta conta: os textos vêm dele.</summary>
     public static string SettingsFor(Account a) => Path.Combine(Root, "settings",
         a.IsDefault
-            ? Accounts.AccountFolders.FolderName(a.Nome, []) + ".json"
-            : "conta-" + Accounts.AccountFolders.FolderName(Path.GetFileName(a.Pasta.TrimEnd('\\')), []) + ".json");
+            ? AccountFolders.FolderName(a.Nome, []) + ".json"
+            : "conta-" + AccountFolders.FolderName(Path.GetFileName(a.Pasta.TrimEnd('\\')), []) + ".json");
 }
