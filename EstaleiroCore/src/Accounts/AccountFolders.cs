@@ -27,10 +27,10 @@ public static class AccountFolders
 		if (baseName.Length == 0)
 			baseName = "conta";
 
-		var taken_ = new HashSet<string>(taken, StringComparer.OrdinalIgnoreCase);
+		var takenSet = new HashSet<string>(taken, StringComparer.OrdinalIgnoreCase);
 		var candidate = baseName;
 		// Suffixes start at 2: with "conta" and "conta-2" taken, the result is "conta-3".
-		for (var n = 2; taken_.Contains(candidate); n++)
+		for (var n = 2; takenSet.Contains(candidate); n++)
 			candidate = $"{baseName}-{n}";
 		return candidate;
 	}

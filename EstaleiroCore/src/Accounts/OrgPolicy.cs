@@ -35,9 +35,9 @@ public sealed record OrgPolicy(
         SortedSet<string> accountPlugins = new(StringComparer.OrdinalIgnoreCase);
 
         string plug = Path.Combine(configDir, "plugins", "synced");
-        foreach (string id in Files(plug, "manifest.json"))
+        foreach (string manifest in Files(plug, "manifest.json"))
         {
-            if (Load(id) is not { } doc || !doc.TryGetProperty("plugins", out JsonElement plugins)
+            if (Load(manifest) is not { } doc || !doc.TryGetProperty("plugins", out JsonElement plugins)
                 || plugins.ValueKind != JsonValueKind.Array) continue;
 
             foreach (JsonElement o in plugins.EnumerateArray())

@@ -114,11 +114,11 @@ public sealed partial record AgentDefinition(
         var body = string.Join('\n', lines.Skip(delim + 1)).Trim();
         map.TryGetValue("model", out var model);
         map.TryGetValue("tools", out var tools);
-        map.TryGetValue("name", out var namev);
+        map.TryGetValue("name", out var name);
         // A missing or empty name falls back to the file name; "inherit" and an empty model both
         // become null, so ToMarkdown leaves model out.
         return new AgentDefinition(
-            namev is { Length: > 0 } ? namev : fallbackName,
+            name is { Length: > 0 } ? name : fallbackName,
             map.GetValueOrDefault("description") ?? "",
             model is { Length: > 0 } && !model.Equals("inherit", StringComparison.OrdinalIgnoreCase) ? model : null,
             tools is { Length: > 0 } ? tools : null,

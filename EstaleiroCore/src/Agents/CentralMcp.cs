@@ -186,8 +186,8 @@ public sealed class CentralMcp : IMcpTools
         var created = await _createProject(parent, name);
         if (created.EndsWith(NoGitMarker, StringComparison.Ordinal))
         {
-            var git = created[..^NoGitMarker.Length];
-            return Reply("Projeto criado em " + git + ", mas sem git: a pasta só aparece como projeto quando tiver um .git ou um marcador de projeto. Rode git init nela.");
+            var path = created[..^NoGitMarker.Length];
+            return Reply("Projeto criado em " + path + ", mas sem git: a pasta só aparece como projeto quando tiver um .git ou um marcador de projeto. Rode git init nela.");
         }
         return Reply("Projeto criado em " + created + ".");
     }
