@@ -60,9 +60,9 @@ public static class AskQuestions
 		foreach (var q in questions)
 		{
 			// Answers are trimmed, and a blank answer counts as missing.
-			if (!answers.TryGetValue(q.Question, out var ans) || ans.Trim() is not { Length: > 0 } the)
+			if (!answers.TryGetValue(q.Question, out var ans) || ans.Trim() is not { Length: > 0 } trimmed)
 				return null;
-			picked[q.Question] = the;
+			picked[q.Question] = trimmed;
 		}
 		// O input ORIGINAL — não o round-trip do record. updatedInput SUBSTITUI o input
 		// que a tool roda: reserializar perderia campos fora do nosso modelo.

@@ -97,7 +97,7 @@ public sealed partial class ChatFeed(string file)
       var type = Str(m, "type");
       // Lines without uuid get a fresh one, so they can never be merged with another bubble by Id.
       var uuid = Str(m, "uuid") ?? Guid.NewGuid().ToString();
-      var at = DateTimeOffset.TryParse(Str(m, "timestamp"), out var at2) ? at2 : (DateTimeOffset?)null;
+      var at = DateTimeOffset.TryParse(Str(m, "timestamp"), out var parsed) ? parsed : (DateTimeOffset?)null;
 
       switch (type)
       {
@@ -108,10 +108,10 @@ public sealed partial class ChatFeed(string file)
           Assistant(m, uuid, at, changed);
           break;
         case "attachment":
-          if (m.TryGetProperty("attachment", out var at3)
-              && Str(at3, "type") == "queued_command"
-              && (Str(at3, "commandMode") ?? "prompt") == "prompt"
-              && Str(at3, "prompt") is { Length: > 0 } prompt)
+          if (m.TryGetProperty("attachment", out var attachment)
+              && Str(attachment, "type") == "queued_command"
+              && (Str(attachment, "commandMode") ?? "prompt") == "prompt"
+              && Str(attachment, "prompt") is { Length: > 0 } prompt)
             Prompt(prompt, uuid, at, 0, changed);
           break;
         case "system":

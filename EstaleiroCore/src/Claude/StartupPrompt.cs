@@ -54,12 +54,12 @@ public sealed partial class StartupWatch
 
             // Permissões pré-aprovadas em .claude/settings.local.json passam a valer sem perguntar.
             var pre = PreApproves().Match(text);
-            var text2 = "Antes de começar, o Claude Code pergunta se você confia em " + _projectDir +
+            var body = "Antes de começar, o Claude Code pergunta se você confia em " + _projectDir +
                 ". Confiar deixa o Claude ler, editar e executar arquivos aqui e carrega as configurações da pasta.";
             if (pre.Success)
-                text2 += " Esta pasta pré-aprova " + pre.Groups[1].Value + " permissões de ferramentas " +
+                body += " Esta pasta pré-aprova " + pre.Groups[1].Value + " permissões de ferramentas " +
                          "em .claude/settings.local.json, que passam a valer sem perguntar (a lista está no terminal).";
-            return new StartupPrompt(StartupKind.Confianca, "Confiar nesta pasta?", text2,
+            return new StartupPrompt(StartupKind.Confianca, "Confiar nesta pasta?", body,
                 "Confiar nesta pasta", "Não confiar (fecha o Claude)");
         }
 

@@ -170,8 +170,8 @@ public sealed class StatusLineRelay
 		try
 		{
 			using var doc = JsonDocument.Parse(File.ReadAllText(claudeSettingsFile));
-			var sl = doc.RootElement;
-			return sl.TryGetProperty("statusLine", out var s)
+			var root = doc.RootElement;
+			return root.TryGetProperty("statusLine", out var s)
 				&& s.ValueKind == JsonValueKind.Object
 				&& s.TryGetProperty("command", out var c)
 				&& c.ValueKind == JsonValueKind.String

@@ -180,7 +180,7 @@ public static partial class ProjectMap
                 string.IsNullOrEmpty(appData) ? null : Path.Combine(appData!, "Python"),
                 string.IsNullOrEmpty(localAppData) ? null : Path.Combine(localAppData!, "Programs", "Python")
             ];
-        var leitores = new List<(int major, int root, string file)>();
+        var candidates = new List<(int major, int root, string file)>();
         for (var r = 0; r < pyRoots.Length; r++)
         {
             var pyRoot = pyRoots[r];
@@ -197,14 +197,14 @@ public static partial class ProjectMap
                             out var major))
                         continue;
                     var file = Path.Combine(versao, "Scripts", "graphify.exe");
-                    if (File.Exists(file)) leitores.Add((major, r, file));
+                    if (File.Exists(file)) candidates.Add((major, r, file));
                 }
             }
-            catch (Exception fatal) when (fatal is IOException or UnauthorizedAccessException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         // Highest number wins; on a tie the appData root (index 0) is preferred over localAppData
         // (index 1). No candidate gives null.
-        return leitores
+        return candidates
             .OrderByDescending(l => l.major)
             .ThenBy(l => l.root)
             .Select(l => l.file)

@@ -19,9 +19,9 @@ public static class UsageFormat
     // A reset at or before now yields an empty string, matching Left, rather than a countdown at
     // zero.
     if (q is null || q.ResetsAt <= now) return "";
-    var extra = q.ResetsAt.ToLocalTime();
+    var local = q.ResetsAt.ToLocalTime();
     // Days is indexed by DayOfWeek, whose Sunday is 0, so the array must start with dom.
-    return weekly ? $"reset {Days[(int)extra.DayOfWeek]} {extra:HH:mm}" : $"reset {extra:HH:mm} (em {Left(q, now)})";
+    return weekly ? $"reset {Days[(int)local.DayOfWeek]} {local:HH:mm}" : $"reset {local:HH:mm} (em {Left(q, now)})";
   }
 
   /// The countdown alone ("2h59", "4d 2h", "41min").
