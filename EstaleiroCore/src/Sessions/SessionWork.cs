@@ -159,8 +159,8 @@ public sealed class SessionWork
                 if (e.Tool is { } tool && EditTools.Contains(tool) && e.FilePath is { Length: > 0 } p)
                 {
                     // Edicao do subagente leva o tipo dele como autor; da mae, o autor vazio.
-                    if (e.FromSubagent && e.AgentId is { } ridAgent)
-                        AddEdit(p, e.AgentType ?? Find(ridAgent)?.AgentType ?? "subagente", ridAgent);
+                    if (e.FromSubagent && e.AgentId is { } subagentId)
+                        AddEdit(p, e.AgentType ?? Find(subagentId)?.AgentType ?? "subagente", subagentId);
                     else
                         AddEdit(p, Main, null);
                 }
@@ -168,7 +168,7 @@ public sealed class SessionWork
             case "SubagentStop":
                 // A stop for an unknown id is ignored: only tasks already seen are marked done,
                 // and a task that is already done is left alone so Version does not rise again.
-                if (e.AgentId is { } rid && Find(rid) is { State: not TaskState.Concluida } stopped)
+                if (e.AgentId is { } stoppedId && Find(stoppedId) is { State: not TaskState.Concluida } stopped)
                 { stopped.State = TaskState.Concluida; Version++; }
                 break;
             case "Stop":
