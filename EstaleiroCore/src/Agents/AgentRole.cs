@@ -53,7 +53,7 @@ public static class AgentRole
         // The last line is taken after trimming and skipping blank lines, so trailing whitespace
         // after the marker is accepted.
         var lastLine = after.Body.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0);
-        return lastLine != "<!-- estaleiro:aprova-plano -->"
+        return lastLine != Teams.ApprovalMarker
             ? new SaveCheck(null, "A marca <!-- estaleiro:aprova-plano --> deveria ser a última linha do texto do orquestrador.")
             : new SaveCheck(null, null);
     }

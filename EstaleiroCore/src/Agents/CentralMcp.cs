@@ -139,7 +139,7 @@ public sealed class CentralMcp : IMcpTools
         // Only the orchestrator or a read-only agent passes. "executor" is refused by name even if
         // its role were read-only.
         if (!agent.Name.Equals(Orchestrator, StringComparison.OrdinalIgnoreCase)
-            && (agent.Name.Equals("executor", StringComparison.OrdinalIgnoreCase) || !AgentRole.IsReadOnly(agent)))
+            && (agent.Name.Equals(AgentRole.ExecutorName, StringComparison.OrdinalIgnoreCase) || !AgentRole.IsReadOnly(agent)))
             return Error("Pedidos vão ao orquestrador da equipe, que mostra o plano e espera a aprovação antes do executor. Use agente \"orquestrador\" (ou omita o agente).");
 
         // When the request targets the team folder itself, the text goes unchanged. For a

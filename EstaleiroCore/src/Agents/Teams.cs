@@ -95,7 +95,7 @@ public static class Teams
 			// Sorted by name so the member list reads the same on every run regardless of file
 			// enumeration order.
 			agents.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
-			var orchestrator = agents.FirstOrDefault(a => a.Name.Equals("orquestrador", StringComparison.OrdinalIgnoreCase));
+			var orchestrator = agents.FirstOrDefault(a => a.Name.Equals(AgentRole.OrchestratorName, StringComparison.OrdinalIgnoreCase));
 			// Without an agent named orquestrador the team never approves plans.
 			return new(teamDir, agents, orchestrator is not null && ApprovesPlan(orchestrator));
 		}

@@ -1,5 +1,6 @@
 using System.Text;
 using Estaleiro.Core.Agents;
+using Estaleiro.Core.Browser;
 using Estaleiro.Core.Secrets;
 using Estaleiro.Core.Sessions;
 
@@ -83,7 +84,7 @@ public static class ClaudeCommand
         // A session without its own tab id uses the session guid, so ESTALEIRO_TAB is never empty.
         env["ESTALEIRO_TAB"] = (launch.Tab ?? launch.SessionId).ToString();
         if (!string.IsNullOrEmpty(launch.Extras?.BrowserEndpoint))
-            env["ESTALEIRO_NAVEGADOR"] = launch.Extras.BrowserEndpoint;
+            env[DevBrowser.EndpointVariable] = launch.Extras.BrowserEndpoint;
         // When no config dir is given, an inherited CLAUDE_CONFIG_DIR is also removed, so the
         // child falls back to its default profile.
         return new ProcessSpec(line, env,

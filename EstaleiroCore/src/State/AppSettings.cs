@@ -56,7 +56,7 @@ public sealed class AppSettings
     }
 
     /// <summary>A largura da coluna lateral.</summary>
-    public double LarguraLateral { get; set; } = 300;
+    public double LarguraLateral { get; set; } = SideWidth.Default;
 
     /// <summary>A largura da coluna dos agentes.</summary>
     public double LarguraAgentes { get; set; } = 300;
