@@ -10,7 +10,7 @@ public sealed class SecretsMcp
 {
     private const string Fallback = "2025-06-18";
     /// <summary>
-    /// This matches the text returned after a save, but the save branches build that text inline.
+    /// The part of every save reply that says which claude processes get the new variable.
     /// </summary>
     private const string AfterSave = "Vale para os processos claude que subirem a partir de agora (sessão nova, aba reaberta, troca de conta). Esta sessão ainda não tem a variável: para usá-la aqui, a pessoa sai do claude (/exit) e aperta Enter na aba.";
     private SecretStore _store;
@@ -119,7 +119,7 @@ public sealed class SecretsMcp
                 // Set checks both again and throws ArgumentException, which the catch in
                 // HandleAsync does not cover.
                 _store.Set(name, value);
-                return Text(name + " foi salvo no cofre do Estaleiro. Vale para os processos claude que subirem a partir de agora (sessão nova, aba reaberta, troca de conta). Esta sessão ainda não tem a variável: para usá-la aqui, a pessoa sai do claude (/exit) e aperta Enter na aba.");
+                return Text(name + " foi salvo no cofre do Estaleiro. " + AfterSave);
             }
             case "segredo_salvar":
             {
@@ -132,7 +132,7 @@ public sealed class SecretsMcp
                     && !await _prompt.ConfirmAsync("Trocar segredo", "Uma sessão quer trocar o valor de " + name + " pelo que foi escrito na conversa. Trocar?", "Trocar", tab, ct))
                     return Text("A pessoa não confirmou; " + name + " continua com o valor de antes.");
                 _store.Set(name, value);
-                return Text(name + " foi salvo no cofre do Estaleiro. Vale para os processos claude que subirem a partir de agora (sessão nova, aba reaberta, troca de conta). Esta sessão ainda não tem a variável: para usá-la aqui, a pessoa sai do claude (/exit) e aperta Enter na aba. O valor também ficou no histórico desta conversa.");
+                return Text(name + " foi salvo no cofre do Estaleiro. " + AfterSave + " O valor também ficou no histórico desta conversa.");
             }
             case "segredo_remover":
             {
