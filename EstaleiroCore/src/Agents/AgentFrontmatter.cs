@@ -67,7 +67,7 @@ public static class AgentFrontmatter
         // Set refuses to add a header block; a file without one fails rather than gaining one.
         if (end < 0) throw SemFrontmatter();
         // CRLF é detectado no arquivo inteiro.
-        var newline = content.Contains("\r\n", StringComparison.Ordinal) ? "\r" : "";
+        var cr = content.Contains("\r\n", StringComparison.Ordinal) ? "\r" : "";
         foreach (var (key, value) in values)
         {
             var found = false;
@@ -97,7 +97,7 @@ public static class AgentFrontmatter
             // in dictionary order.
             if (!found && value is not null)
             {
-                lines.Insert(end, $"{key}: {value}{newline}");
+                lines.Insert(end, $"{key}: {value}{cr}");
                 end++;
             }
         }

@@ -322,11 +322,11 @@ public sealed partial class ChatFeed(string file)
   private void Result(JsonElement block, List<ChatItem> changed)
   {
     // Results for tool calls not seen since the last reset are ignored.
-    if (Str(block, "tool_use_id") is not { } use || !_toolIndex.TryGetValue(use, out var at)) return;
+    if (Str(block, "tool_use_id") is not { } use || !_toolIndex.TryGetValue(use, out var index)) return;
     var failed = block.TryGetProperty("is_error", out var e)
         && e.ValueKind == JsonValueKind.True;
-    var item = _items[at] with { Status = failed ? "erro" : "ok" };
-    _items[at] = item;
+    var item = _items[index] with { Status = failed ? "erro" : "ok" };
+    _items[index] = item;
     changed.Add(item);
   }
 

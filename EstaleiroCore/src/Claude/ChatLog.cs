@@ -69,7 +69,7 @@ public static class ChatLog
           break;
         case ChatKind.Divider:
           b.Append("\n---\n\n");
-          if (item.Detail is { } devicon) b.Append('`').Append(devicon).Append("` ");
+          if (item.Detail is { } command) b.Append('`').Append(command).Append("` ");
           b.Append("*").Append(item.Text).Append("*").Append(stamp).Append("\n\n---\n");
           break;
       }

@@ -90,7 +90,7 @@ public sealed class BambuMonitor : IDisposable
                     Changed?.Invoke();
                     // It answered: keep listening, and try quickly again if it stops.
                     wait = TimeSpan.FromSeconds(5);
-                    if (ev is not null && _configs.TryGetValue(id, out var now)) Event?.Invoke(now, ev);
+                    if (ev is not null && _configs.TryGetValue(id, out var current)) Event?.Invoke(current, ev);
                 }, Port);
                 Set(id, watch.State with { Conectada = false, Erro = "a impressora fechou a conexão" });
             }
