@@ -9,7 +9,7 @@ public sealed class AccountProfile
 	public bool PluginsLocais { get; set; } = true;
 	public bool SkillsDaConta { get; set; } = true;
 	public bool PluginsDaConta { get; set; } = true;
-	// ADR 0009: a "Minhas" project scope started without this marker in ~/.claude.json
+	// A "Minhas" project scope started without this marker in ~/.claude.json
 	// loads no connectors at all, so the default account must opt in.
 	public bool Conectores { get; set; } = true;
 

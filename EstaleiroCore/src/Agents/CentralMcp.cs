@@ -7,7 +7,7 @@ using Estaleiro.Core.Secrets;
 
 namespace Estaleiro.Core.Agents;
 
-/// Ferramentas MCP do agente central (issues #53 e #54). Conhece o formato das raízes
+/// Ferramentas MCP do agente central. Conhece o formato das raízes
 /// de projetos e a equipe de cada pasta, para que a central acione o orquestrador certo
 /// em vez de adivinhar caminhos. Stdio, sem auth: o subprocesso é do próprio Estaleiro
 /// (ver CentralManager); por isso o cuidado da fronteira cai sobre seus argumentos.
@@ -169,12 +169,12 @@ public sealed class CentralMcp : IMcpTools
         string err;
         if (Teams.RootOf(parent, roots) != null)
         {
-            // Pasta-mãe existente dentro das raízes (issue #100 AC): pasta nova com `git init`.
+            // Pasta-mãe existente dentro das raízes: pasta nova com `git init`.
             err = NewProject.Validate(parent, name);
         }
         else if (!Directory.Exists(parent) && commonParent != null && IsDirectChild(parent, commonParent))
         {
-            // Empresa nova: uma pasta que ainda não existe, ao lado das raízes (issue #101 AC).
+            // Empresa nova: uma pasta que ainda não existe, ao lado das raízes.
             // Valida o nome da empresa no pai comum e o nome do projeto.
             err = NewProject.Validate(commonParent, Path.GetFileName(Path.GetFullPath(parent).TrimEnd('\\', '/')))
                   ?? NewProject.ValidateName(name);

@@ -2,7 +2,7 @@
 
 namespace Estaleiro.Core.Agents;
 
-/// O agente central (issue #53, #54 e #55): uma persona comum com um papel único. Conversa
+/// O agente central: uma persona comum com um papel único. Conversa
 /// com o usuário por uma aba fixa do Estaleiro, conhece empresas/projetos/equipes (MCP
 /// "estaleiro") e pode criar ou reconfigurar projetos (skills configure e buscar-skills).
 public static class CentralPersona

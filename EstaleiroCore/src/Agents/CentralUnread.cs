@@ -4,7 +4,7 @@ using Estaleiro.Core.Claude;
 namespace Estaleiro.Core.Agents;
 
 /// Quantas respostas do Claude chegaram enquanto o painel do agente central estava
-/// recolhido (issue #57). Cada item é contado uma vez só; abrir o painel zera a contagem.
+/// recolhido. Cada item é contado uma vez só; abrir o painel zera a contagem.
 public sealed class CentralUnread
 {
     /// <summary>

@@ -1,7 +1,7 @@
 #nullable disable
 namespace Estaleiro.Core.Agents;
 
-/// Vínculos persona → pastas de projeto (issues #51 e #52).
+/// Vínculos persona → pastas de projeto.
 ///
 /// A chave é o nome da persona, sem diferença de maiúsculas (o Windows e o macOS tratam a
 /// pasta "comercial" e "Comercial" como a mesma).

@@ -1,6 +1,6 @@
 namespace Estaleiro.Core.Agents;
 
-/// Gerencia a biblioteca de personas do usuário (issue #50): `<raiz>/<nome>/persona.md`,
+/// Gerencia a biblioteca de personas do usuário: `<raiz>/<nome>/persona.md`,
 /// com a memória na subpasta `memoria` ao lado. Validações e escrita atômica no mesmo
 /// estilo do PlaybookStore, para o app de Windows portar só a camada de janela.
 public sealed class PersonaStore
@@ -20,7 +20,7 @@ public sealed class PersonaStore
     public string MemoryOf(string name) => Path.Combine(Dir(name), Memory);
 
     /// A nota de memória que marca uma persona, com o caminho absoluto dela. Exigida
-    /// pelo estaleiro implantado (issue #56): só ela recebe a pasta de memória no
+    /// pelo estaleiro implantado: só ela recebe a pasta de memória no
     /// --add-dir; sem a nota o agente caía na auto-memory compartilhada do Claude.
     public static string MemoryNote(string personaDir) =>
         "## Memória\n\nSua memória persistente fica em `" + Path.Combine(personaDir, Memory) +
@@ -99,7 +99,7 @@ public sealed class PersonaStore
         return dest;
     }
 
-    /// Issue #51: sobe um subagente do projeto (.claude/agents/<nome>.md) para a biblioteca.
+    /// Sobe um subagente do projeto (.claude/agents/<nome>.md) para a biblioteca.
     /// A persona nasce com a nota de memória no corpo, como uma criada pelo editor; o arquivo
     /// original do projeto não é mexido.
     public AgentDefinition Promote(string subagentFile)
@@ -113,7 +113,7 @@ public sealed class PersonaStore
         return promoted;
     }
 
-    /// Issue #75: devolve uma persona do projeto para a equipe dele, como `.claude/agents/<nome>.md`.
+    /// Devolve uma persona do projeto para a equipe dele, como `.claude/agents/<nome>.md`.
     /// Sai sem a nota de memória (o subagente do projeto não recebe a pasta de memória); a pasta
     /// da persona fica na biblioteca, intacta.
     public string Demote(string name, string projectDir)
@@ -131,7 +131,7 @@ public sealed class PersonaStore
         return dest;
     }
 
-    /// Issue #52: importa uma persona de uma pasta com arquivo de contexto. `persona.md`
+    /// Importa uma persona de uma pasta com arquivo de contexto. `persona.md`
     /// (uma exportação do próprio Estaleiro) passa direto; `AGENTS.md`/`CLAUDE.md` viram
     /// o corpo de uma persona nova. A pasta de origem não é tocada.
     public AgentDefinition Import(string sourceDir, string name)

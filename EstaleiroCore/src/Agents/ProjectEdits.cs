@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Estaleiro.Core.Agents;
 
 /// Edições mínimas nos campos `enabledPlugins` (.claude/settings.json) e nos entries
-/// de `skills` (skills-lock.json) do projeto, preservando o resto do JSON (issue #97).
+/// de `skills` (skills-lock.json) do projeto, preservando o resto do JSON.
 public static class ProjectEdits
 {
     static readonly JsonSerializerOptions Saida = new() { WriteIndented = true };

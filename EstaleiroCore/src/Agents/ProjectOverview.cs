@@ -3,8 +3,7 @@ using Estaleiro.Core.Projects;
 namespace Estaleiro.Core.Agents;
 
 /// <summary>Tudo o que se sabe de um projeto, de cara — sem abrir coisa nenhuma: a equipe que ele
-/// usa e de onde ela vem, as memórias, as skills e os plugins, o CLAUDE.md. Sem rede
-/// (ProjectOverviewController.md §"decisões").</summary>
+/// usa e de onde ela vem, as memórias, as skills e os plugins, o CLAUDE.md. Sem rede.</summary>
 public sealed record ProjectOverviewInfo(
     string? TeamDir,
     TeamSource TeamSource,
@@ -32,7 +31,7 @@ public sealed record OverviewSkill(string Name, FileOrigin Origin);
 /// <summary>Um plugin do <c>enabledPlugins</c>, ligado ou não, e de onde ele vem.</summary>
 public sealed record OverviewPlugin(string Name, bool Enabled, FileOrigin Origin);
 
-/// <summary>Lê tudo de um projeto de uma vez (ProjectOverviewController.md). Leitura somente, saco
+/// <summary>Lê tudo de um projeto de uma vez. Leitura somente, saco
 /// vazio vira lista vazia — cada leitura fora do arquivo principal (os .md dos subagentes com o
 /// front-matter ruim eles já escondem) manda uma mensagem em <c>Errors</c>.</summary>
 public static class ProjectOverview
@@ -101,7 +100,7 @@ public static class ProjectOverview
             errors);
     }
 
-    /// <summary>Os agentes da equipe — text.md "Agentes visíveis": nome, descrição, modelo.</summary>
+    /// <summary>Os agentes da equipe: nome, descrição, modelo.</summary>
     internal static List<OverviewAgent> ReadTeamAgents(string teamDir)
     {
         var dir = AgentCatalog.ProjectAgentsDir(teamDir);
@@ -139,7 +138,7 @@ public static class ProjectOverview
     }
 
     /// <summary>Os arquivos de <c>memoria/</c>: todos descendo, mais novos primeiro, dois mil ficam
-    /// em cem (text.md §"Memórias"); o total diz quantos tinha o lugar.</summary>
+    /// em cem; o total diz quantos tinha o lugar.</summary>
     private static (List<MemoryFile> Shown, int Total) ReadMemory(string projectDir, List<string> errors)
     {
         var dir = Path.Combine(projectDir, "memoria");

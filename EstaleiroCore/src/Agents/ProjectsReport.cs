@@ -5,7 +5,7 @@ using Estaleiro.Core.Projects;
 namespace Estaleiro.Core.Agents;
 
 /// <summary>
-/// The Company's consult material (0.16): what <c>/projetos</c> prints instead of the
+/// The Company's consult material: what <c>/projetos</c> prints instead of the
 /// full tree — for every folder the user shared, the projects it holds and, for each,
 /// the team that serves it and the skills/plugins visible to it. Plain text on purpose:
 /// the orchestrator pastes it into chat verbatim, so there must be no Markdown table or

@@ -6,7 +6,7 @@ public sealed record TeamInfo(
 	bool ApprovesPlan);
 
 /// <summary>
-/// Company Teams (0.14): a project can have its own orchestrator + specialists in
+/// Company Teams: a project can have its own orchestrator + specialists in
 /// ITS root — its own Team, shown as a Company — serving that project and its
 /// children. Pure file operations that only read.
 /// </summary>
@@ -114,7 +114,7 @@ public static class Teams
 		orchestrator.ToolList.Contains("AskUserQuestion", StringComparer.OrdinalIgnoreCase);
 
 	/// <summary>
-	/// ADR 0014: the deepest folder holding every root's parent. Null = no parent.
+	/// The deepest folder holding every root's parent. Null = no parent.
 	/// </summary>
 	public static string? CommonParent(IReadOnlyList<string> roots)
 	{

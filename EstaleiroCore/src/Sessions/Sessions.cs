@@ -6,7 +6,7 @@ namespace Estaleiro.Core.Sessions;
 /// Um evento de hook, já reduzido ao que o acompanhamento usa.
 /// Agente vem do próprio evento (FromSubagent): os hooks principais e os dos
 /// subagentes fluem juntos, e é para contabilidade confiável que o Claude Code
-/// recomenda SubagentStart/SubagentStop (CCBELL-14).
+/// recomenda SubagentStart/SubagentStop.
 /// </summary>
 public sealed record HookEvent(
     string Name, string? Tool, bool FromSubagent, string? AgentId,
@@ -63,7 +63,7 @@ public sealed record HookEvent(
             Launched: launched, SessionId: Str(payload, "session_id"));
     }
 
-    // Fallback para builds sem a propriedade (CCBELL-23).
+    // Fallback para builds sem a propriedade.
     private static string Infer(string? message)
     {
         // A null message becomes empty and falls through to "other". Matching is case-insensitive
@@ -95,7 +95,7 @@ public sealed class SessionState
     public WaitReason Reason { get; private set; }
     public DateTime Since { get; private set; }
 
-    /// <summary>rate_limit no StopFailure. Só StopFailure (CCBELL-18).</summary>
+    /// <summary>rate_limit no StopFailure. Só StopFailure.</summary>
     public bool LimitHit { get; private set; }
 
     public int EventCount { get; private set; }
@@ -113,7 +113,7 @@ public sealed class SessionState
 
     /// <summary>
     /// O subagente BLOQUEADO num prompt de permissão, fixado no evento de
-    /// Notification — quem chamou por último (CCBELL-146).
+    /// Notification — quem chamou por último.
     /// </summary>
     private string? _permissionAgent;
 
