@@ -7,7 +7,7 @@ using Estaleiro.Core.Usage;
 namespace Estaleiro.Accounts;
 
 /// <summary>
-/// Shell side of the account registry (v7-F.1): reads the persisted account list and answers
+/// Shell side of the account registry: reads the persisted account list and answers
 /// the tab strip, the lead autostart and the footer switcher.
 /// </summary>
 public sealed class AccountRuntime
@@ -58,13 +58,13 @@ public sealed class AccountRuntime
         Accounts.FirstOrDefault(a => string.Equals(a.Pasta?.TrimEnd('\\'), configDir?.TrimEnd('\\'),
             System.StringComparison.OrdinalIgnoreCase)) ?? Accounts[0];
 
-    // --- launch preparation (F.6, §B.7; mirrors js/main/accounts.js preparePasta) ------------
+    // --- launch preparation ------------------------------------------------------------------
 
     /// <summary>
     /// Puts an account folder in its operational state before the agent process reads it:
     /// join the shared config tree (an existing account junctions what the folder lacks and
     /// copies `.credentials.json`; a fresh account copies the whole tree) and, unless a process
-    /// already lives there (C6), redo the identity sync + user-settings merge. The settings.json
+    /// already lives there, redo the identity sync + user-settings merge. The settings.json
     /// Estaleiro injects through <c>--settings</c> carries the sl dir and the connect-hook
     /// coordinates every tab reads per read, so switching accounts never rewrites another
     /// folder's settings. Returns that file's path for the tab's --settings argument.
@@ -72,7 +72,7 @@ public sealed class AccountRuntime
     public string PrepareForLaunch(Account a, bool accountHasLiveProcess)
     {
         // A lost copy-fallback source downgrades the account's marker and the rewrite next
-        // launch finishes the join; clones stay switchable meanwhile (VEREDICTO-PRODUTO F.6).
+        // launch finishes the join; clones stay switchable meanwhile.
         if (!a.IsDefault)
         {
             // Only non-default accounts get a folder of their own to prepare; Default always uses
@@ -82,7 +82,7 @@ public sealed class AccountRuntime
             // while it is alive.
             if (!accountHasLiveProcess)
             {
-                // §B.7.1: the identity of Default goes in as it is from Anthropic, and the extras
+                // The identity of Default goes in as it is from Anthropic, and the extras
                 // (MCP, onboarding flags) survive the overwrite of the account's old copy.
                 ClaudeJson.Sync(ClaudeJson.PathFor(Account.Default()), ClaudeJson.PathFor(a));
                 MergeUserSettings(a);
@@ -97,7 +97,7 @@ public sealed class AccountRuntime
 
     private void MergeUserSettings(Account a)
     {
-        // §B.7.2: keys the user's Default settings.json changed since the last launch come in,
+        // Keys the user's Default settings.json changed since the last launch come in,
         // the rest stays intact; when the user edited the account's copy since then, it wins.
         var own = System.IO.Path.Combine(a.Pasta!, "settings.json");
         var current = ReadText(own);
@@ -113,7 +113,7 @@ public sealed class AccountRuntime
         catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException) { return null; }
     }
 
-    // --- usage book & rotation (F.4) ---------------------------------------------------------
+    // --- usage book & rotation ---------------------------------------------------------------
 
     private readonly System.Collections.Generic.Dictionary<string, UsageSnapshot> _book;
     private readonly string _defaultDir;
@@ -122,7 +122,7 @@ public sealed class AccountRuntime
 
     public UsageSnapshot Usage(string account) => UsageBook.Current(_book, account, System.DateTimeOffset.Now);
 
-    /// <summary>Merges a StatusLine snapshot from an account's own data dir (C7: stamps from
+    /// <summary>Merges a StatusLine snapshot from an account's own data dir (stamps from
     /// hosts we no longer trust never overwrite this one) and refreshes the UI.</summary>
     public void Record(string account, UsageSnapshot u)
     {
@@ -151,7 +151,7 @@ public sealed class AccountRuntime
     private static bool Usable(Account a) => AccountIdentities.IsUsable(a, CurrentUuid);
 
     /// <summary>
-    /// The account a tab resolves for at pty spawn (§B.6.2, P4): its own choice while switchable
+    /// The account a tab resolves for at pty spawn: its own choice while switchable
     /// and unexhausted (a profile-named account always counts as switchable - it counted before
     /// this feature too), else the first rotation candidate whose folder holds an active Claude
     /// identity; no usable account anywhere: the launcher falls back to Default.
@@ -197,7 +197,7 @@ public sealed class AccountRuntime
     public System.DateTimeOffset? FirstReset() => Rotation.FirstReset(Accounts, _book, Limits, System.DateTimeOffset.Now);
 
     /// <summary>
-    /// C5: pair each named account's identity against its live folder (account-uuid, falling back
+    /// Pair each named account's identity against its live folder (account-uuid, falling back
     /// to email+org); a mismatch clears it back to "unknown" until the session is re-bound.
     /// Returns the accounts whose identity no longer matches the folder.
     /// </summary>

@@ -3,7 +3,7 @@ using Estaleiro.Core.Agents;
 namespace Estaleiro.Agents;
 
 /// <summary>
-/// The pixel avatar of an agent (§4.2 Avatar). Mirrors webviews/avatar.js, at vector resolution:
+/// The pixel avatar of an agent. Mirrors the avatar of web/agentes.js, at vector resolution:
 /// the traits value space is 6 shapes x 5 eyes x 5 mouths x 6 accessories.
 /// </summary>
 internal sealed class AvatarView : System.Windows.FrameworkElement

@@ -1,6 +1,6 @@
 namespace Estaleiro.Maps;
 
-/// <summary>The map panel's states - inclusive classes on the panel body, one at a time (<c>webviews/app.css:1638-1685</c>).</summary>
+/// <summary>The map panel's states, one at a time.</summary>
 public enum MapState
 {
     /// <summary>
