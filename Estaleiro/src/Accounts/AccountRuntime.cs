@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Estaleiro.Core.Accounts;
 using Estaleiro.Core.State;
@@ -23,18 +24,18 @@ public sealed class AccountRuntime
         _state = state;
         _port = port;
         _key = key;
-        _defaultDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".claude");
+        _defaultDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude");
         // The book is rebuilt with a case-insensitive comparer, because the persisted dictionary
         // may not keep one and account names are matched ignoring case.
-        _book = new System.Collections.Generic.Dictionary<string, UsageSnapshot>(_state.Read().Uso, System.StringComparer.OrdinalIgnoreCase);
+        _book = new Dictionary<string, UsageSnapshot>(_state.Read().Uso, StringComparer.OrdinalIgnoreCase);
         // MinValue makes the first throttled Save write at once.
-        _saved = System.DateTimeOffset.MinValue;
+        _saved = DateTimeOffset.MinValue;
     }
 
     /// <summary>Raised after anything that changes `Accounts`/`Active`: callers re-render.</summary>
-    public event System.Action? Changed;
+    public event Action? Changed;
 
-    public System.Collections.Generic.IReadOnlyList<Account> Accounts => _settings.Read().AllAccounts();
+    public IReadOnlyList<Account> Accounts => _settings.Read().AllAccounts();
     public RotationLimits Limits => _settings.Read().Limites;
 
     public Account Active
@@ -48,7 +49,7 @@ public sealed class AccountRuntime
     }
 
     public Account? Find(string name) =>
-        Accounts.FirstOrDefault(a => string.Equals(a.Nome, name, System.StringComparison.OrdinalIgnoreCase));
+        Accounts.FirstOrDefault(a => string.Equals(a.Nome, name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Trailing backslashes are ignored on both sides; a folder that matches no account maps to the
@@ -56,7 +57,7 @@ public sealed class AccountRuntime
     /// </summary>
     public Account ForConfigDir(string configDir) =>
         Accounts.FirstOrDefault(a => string.Equals(a.Pasta?.TrimEnd('\\'), configDir?.TrimEnd('\\'),
-            System.StringComparison.OrdinalIgnoreCase)) ?? Accounts[0];
+            StringComparison.OrdinalIgnoreCase)) ?? Accounts[0];
 
     // --- launch preparation ------------------------------------------------------------------
 
@@ -99,9 +100,9 @@ public sealed class AccountRuntime
     {
         // Keys the user's Default settings.json changed since the last launch come in,
         // the rest stays intact; when the user edited the account's copy since then, it wins.
-        var own = System.IO.Path.Combine(a.Pasta!, "settings.json");
+        var own = Path.Combine(a.Pasta!, "settings.json");
         var current = ReadText(own);
-        var merged = AccountSettings.MergeIntoAccount(current, ReadText(System.IO.Path.Combine(_defaultDir, "settings.json")));
+        var merged = AccountSettings.MergeIntoAccount(current, ReadText(Path.Combine(_defaultDir, "settings.json")));
         // Skipping equal text avoids touching the file's timestamp, which the merge uses to tell
         // user edits apart.
         if (merged != current) AccountSettings.WriteText(own, merged); // first launch writes the copy
@@ -109,18 +110,18 @@ public sealed class AccountRuntime
 
     private static string? ReadText(string file)
     {
-        try { return System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null; }
-        catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException) { return null; }
+        try { return File.Exists(file) ? File.ReadAllText(file) : null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
 
     // --- usage book & rotation ---------------------------------------------------------------
 
-    private readonly System.Collections.Generic.Dictionary<string, UsageSnapshot> _book;
+    private readonly Dictionary<string, UsageSnapshot> _book;
     private readonly string _defaultDir;
-    private System.DateTimeOffset _saved;
-    private static readonly System.TimeSpan SaveEvery = System.TimeSpan.FromSeconds(30);
+    private DateTimeOffset _saved;
+    private static readonly TimeSpan SaveEvery = TimeSpan.FromSeconds(30);
 
-    public UsageSnapshot Usage(string account) => UsageBook.Current(_book, account, System.DateTimeOffset.Now);
+    public UsageSnapshot Usage(string account) => UsageBook.Current(_book, account, DateTimeOffset.Now);
 
     /// <summary>Merges a StatusLine snapshot from an account's own data dir (stamps from
     /// hosts we no longer trust never overwrite this one) and refreshes the UI.</summary>
@@ -138,7 +139,7 @@ public sealed class AccountRuntime
     /// <summary>A row's terminal hit its limit (pty evidence): rotate and refresh.</summary>
     public void LimitHit(string account)
     {
-        _book[account] = Rotation.MarkLimitHit(_book.GetValueOrDefault(account), System.DateTimeOffset.Now);
+        _book[account] = Rotation.MarkLimitHit(_book.GetValueOrDefault(account), DateTimeOffset.Now);
         Save(force: true);
         Changed?.Invoke();
     }
@@ -164,7 +165,7 @@ public sealed class AccountRuntime
         return Rotate() ?? Active;
     }
 
-    public bool IsExhausted(string account) => Rotation.IsExhausted(_book.GetValueOrDefault(account), Limits, System.DateTimeOffset.Now);
+    public bool IsExhausted(string account) => Rotation.IsExhausted(_book.GetValueOrDefault(account), Limits, DateTimeOffset.Now);
 
     /// <summary>
     /// Make sure the active account can still be used; if not, switch to the next exhausted-free,
@@ -176,8 +177,8 @@ public sealed class AccountRuntime
         // The active account is kept while it is not exhausted, even if other accounts have more
         // headroom.
         if (!IsExhausted(current.Nome)) return current;
-        var next = Rotation.Next(Accounts, _book, Limits, System.DateTimeOffset.Now, Usable);
-        if (next is not null && !string.Equals(next.Nome, current.Nome, System.StringComparison.OrdinalIgnoreCase))
+        var next = Rotation.Next(Accounts, _book, Limits, DateTimeOffset.Now, Usable);
+        if (next is not null && !string.Equals(next.Nome, current.Nome, StringComparison.OrdinalIgnoreCase))
         {
             // Only persisted and announced when the account actually changes.
             _settings.Update(s => s.ContaAtiva = next.Nome);
@@ -190,20 +191,20 @@ public sealed class AccountRuntime
 
     /// <summary>The next safe, switchable account after <paramref name="account"/> (for routing a failed one elsewhere).</summary>
     public Account? NextAfter(string account) =>
-        Rotation.Next(Accounts.Where(a => !string.Equals(a.Nome, account, System.StringComparison.OrdinalIgnoreCase)).ToList(),
-                      _book, Limits, System.DateTimeOffset.Now, Usable);
+        Rotation.Next(Accounts.Where(a => !string.Equals(a.Nome, account, StringComparison.OrdinalIgnoreCase)).ToList(),
+                      _book, Limits, DateTimeOffset.Now, Usable);
 
     /// <summary>When the rotation blocks: the first reset among the exhausted, for user guidance.</summary>
-    public System.DateTimeOffset? FirstReset() => Rotation.FirstReset(Accounts, _book, Limits, System.DateTimeOffset.Now);
+    public DateTimeOffset? FirstReset() => Rotation.FirstReset(Accounts, _book, Limits, DateTimeOffset.Now);
 
     /// <summary>
     /// Pair each named account's identity against its live folder (account-uuid, falling back
     /// to email+org); a mismatch clears it back to "unknown" until the session is re-bound.
     /// Returns the accounts whose identity no longer matches the folder.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<string> CheckIdentities()
+    public IReadOnlyList<string> CheckIdentities()
     {
-        System.Collections.Generic.IReadOnlyList<string> changed = System.Array.Empty<string>();
+        IReadOnlyList<string> changed = Array.Empty<string>();
         // The lambda runs inside Update, which fills the captured result; if it never runs, the
         // empty array is returned.
         _settings.Update(s => changed = AccountIdentities.Check(s.Contas, CurrentUuid));
@@ -213,10 +214,10 @@ public sealed class AccountRuntime
     public void Save(bool force)
     {
         // A throttled Save does not move _saved, so the next Save after the window still writes.
-        if (!force && System.DateTimeOffset.Now - _saved < SaveEvery) return;
-        _saved = System.DateTimeOffset.Now;
+        if (!force && DateTimeOffset.Now - _saved < SaveEvery) return;
+        _saved = DateTimeOffset.Now;
         // UsageSnapshot instances are immutable; copy the book so the callback stands alone.
-        var copy = new System.Collections.Generic.Dictionary<string, UsageSnapshot>(_book, System.StringComparer.OrdinalIgnoreCase);
+        var copy = new Dictionary<string, UsageSnapshot>(_book, StringComparer.OrdinalIgnoreCase);
         _state.Update(s => s.Uso = copy);
     }
 }
