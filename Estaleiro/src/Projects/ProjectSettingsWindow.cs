@@ -13,7 +13,6 @@ using Estaleiro.Core.Agents;
 using Estaleiro.Core.Projects;
 using Estaleiro.Settings;
 using Estaleiro.Shell;
-using AgentIo = System.IO.File;
 
 namespace Estaleiro.Projects;
 
@@ -396,7 +395,7 @@ public sealed class ProjectSettingsWindow : Window
             p.Children.Add(SettingsUi.Card("\uE8A5", first, i.ClaudeMdPath, openMd));
         else
         {
-            openMd.IsEnabled = AgentIo.Exists(i.ClaudeMdPath);
+            openMd.IsEnabled = File.Exists(i.ClaudeMdPath);
             p.Children.Add(SettingsUi.Card("\uE8A5", "Sem CLAUDE.md", "O projeto não tem instruções próprias para o claude.", openMd));
         }
     }
@@ -527,7 +526,7 @@ public sealed class ProjectSettingsWindow : Window
         var path = Path.Combine(folder, "settings.json");
         // A missing settings.json is passed as null, so ProjectEdits.SetPlugin builds the text
         // itself. The folder is created only after that succeeds.
-        var text = ProjectEdits.SetPlugin(AgentIo.Exists(path) ? AgentIo.ReadAllText(path) : null, plugin, enabled);
+        var text = ProjectEdits.SetPlugin(File.Exists(path) ? File.ReadAllText(path) : null, plugin, enabled);
         Directory.CreateDirectory(folder);
         WriteAtomic(path, text);
     }
@@ -537,10 +536,10 @@ public sealed class ProjectSettingsWindow : Window
     {
         var tmp = path + ".tmp";
         // UTF8Encoding(false) writes no BOM.
-        AgentIo.WriteAllText(tmp, text, new UTF8Encoding(false));
+        File.WriteAllText(tmp, text, new UTF8Encoding(false));
         // The move replaces the target in one step. If the write fails, the old file stays and
         // only a stray .tmp may be left behind.
-        AgentIo.Move(tmp, path, overwrite: true);
+        File.Move(tmp, path, overwrite: true);
     }
 
     private Border SkillCard(OverviewSkill skill)
@@ -576,8 +575,8 @@ public sealed class ProjectSettingsWindow : Window
                     Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
                     Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
             var lockPath = Path.Combine(_projectDir!, "skills-lock.json");
-            if (AgentIo.Exists(lockPath))
-                WriteAtomic(lockPath, ProjectEdits.RemoveLockEntry(AgentIo.ReadAllText(lockPath), name));
+            if (File.Exists(lockPath))
+                WriteAtomic(lockPath, ProjectEdits.RemoveLockEntry(File.ReadAllText(lockPath), name));
             error.Visibility = Visibility.Collapsed;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or OperationCanceledException)
