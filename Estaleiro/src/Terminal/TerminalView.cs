@@ -85,7 +85,6 @@ public sealed class TerminalView : WpfControl
     short _cols = 120, _rows = 30;
     bool _ready;
     internal const string WallpaperHostName = "fundo.estaleiro.local";
-    const string WallpaperHost = WallpaperHostName;
 
     public (short Columns, short Rows) Size => (_cols, _rows);
 
@@ -119,7 +118,7 @@ public sealed class TerminalView : WpfControl
             CoreWebView2HostResourceAccessKind.DenyCors);
         Directory.CreateDirectory(Estaleiro.Core.State.AppPaths.Wallpapers);
         core.SetVirtualHostNameToFolderMapping(
-            WallpaperHost,
+            WallpaperHostName,
             Estaleiro.Core.State.AppPaths.Wallpapers,
             CoreWebView2HostResourceAccessKind.Allow);
 
