@@ -31,7 +31,7 @@ public sealed class ChatView : WpfControl
     {
         _web = composition ? new WebView2CompositionControl() : new WebView2();
         _web.DefaultBackgroundColor = System.Drawing.Color.FromArgb(0x14, 0x14, 0x16);
-        Content = (System.Windows.FrameworkElement)_web;
+        Content = _web;
     }
 
     /// <summary>A conversation: the already-built prompt plus the temporary display.</summary>
@@ -58,9 +58,8 @@ public sealed class ChatView : WpfControl
 
     async Task InitializeAsync()
     {
-        Microsoft.Web.WebView2.Wpf.IWebView2 web = _web;
         CoreWebView2Environment environment = await TerminalView.SharedEnvironment();
-        await web.EnsureCoreWebView2Async(environment);
+        await _web.EnsureCoreWebView2Async(environment);
 
         CoreWebView2 core = _web.CoreWebView2;
         CoreWebView2Settings s = core.Settings;
