@@ -256,10 +256,10 @@ private readonly CentralUnread _unread = new();
         if (_discarded)
             return;
         // O que é anterior à escuta entra como histórico; só o resto conta como novidade.
-        var choro = items.Where(i => i.At < _since).ToList();
-        if (choro.Count > 0)
-            _unread.Push(choro, true);
-        var novidade = choro.Count == 0 ? items : items.Where(i => !choro.Contains(i)).ToList();
+        var historico = items.Where(i => i.At < _since).ToList();
+        if (historico.Count > 0)
+            _unread.Push(historico, true);
+        var novidade = historico.Count == 0 ? items : items.Where(i => !historico.Contains(i)).ToList();
         if (novidade.Count > 0)
             _unread.Push(novidade, false);
         UpdateBadge();
@@ -331,18 +331,18 @@ private readonly CentralUnread _unread = new();
         {
             Tab.SetMirrorShown(_view, false);
         }
-        catch (Exception e1) { Errors.Log("painel do central", e1); }
+        catch (Exception ex) { Errors.Log("painel do central", ex); }
         try
         {
             _settings.Update(s => s.CentralAberto = false);
         }
-        catch (Exception e2) { Errors.Log("painel do central", e2); }
+        catch (Exception ex) { Errors.Log("painel do central", ex); }
         _failing = true;
         try
         {
             Sync(animate: false);
         }
-        catch (Exception e3) { Errors.Log("painel do central", e3); }
+        catch (Exception ex) { Errors.Log("painel do central", ex); }
         finally { _failing = false; }
 
         (_owner as MainWindow)?.ShowBarNotice("Não deu para abrir o painel do central: veja o log de erros do Estaleiro.");
