@@ -127,7 +127,7 @@ internal sealed class Updater
         {
             // The path goes inside PowerShell single quotes, where a quote is escaped by doubling
             // it, so an apostrophe in the path does not end the string.
-            string esteDono = "'" + setup.Replace("'", "''") + "'";
+            string quotedSetup = "'" + setup.Replace("'", "''") + "'";
             ProcessStartInfo begin = new("powershell.exe");
             begin.ArgumentList.Add("-NoProfile");
             begin.ArgumentList.Add("-ExecutionPolicy");
@@ -137,7 +137,7 @@ internal sealed class Updater
             begin.ArgumentList.Add("-Command");
             // Wait-Process holds off the installer until this process has exited, and
             // SilentlyContinue covers a process that is already gone.
-            begin.ArgumentList.Add($"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; & {esteDono} /SILENT /REABRIR_ESTALEIRO");
+            begin.ArgumentList.Add($"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; & {quotedSetup} /SILENT /REABRIR_ESTALEIRO");
             begin.UseShellExecute = false;
             begin.CreateNoWindow = true;
             // The Process object is disposed at once; the child keeps running on its own.
