@@ -94,7 +94,7 @@ public partial class App : Application
         _instance.ListenAsync(args =>
         {
             Reveal(SingleInstance.FocusArg(args));
-            if (args.Contains("--atualizar")) RestartToUpdate();
+            if (args.Contains(SingleInstance.UpdateArg)) RestartToUpdate();
         });
 
         _main.UpdateRequested += RestartToUpdate;
@@ -209,7 +209,7 @@ public partial class App : Application
         Quit(force: true);
     }
 
-    private async System.Threading.Tasks.Task RestartToUpdateCanal()
+    private async Task RestartToUpdateCanal()
     {
         // _baixando guards against a second download starting while one is still awaiting; the
         // finally clears it on every path, including cancel and failure.
