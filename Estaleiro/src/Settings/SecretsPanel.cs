@@ -76,7 +76,7 @@ public sealed class SecretsPanel : StackPanel
         return b;
     }
 
-    Window? Owner_ => Window.GetWindow(this);
+    Window? Owner => Window.GetWindow(this);
 
     /// <summary>
     /// Runs a store action; on a crypto, JSON or file error it logs, shows the error line and
@@ -111,14 +111,14 @@ public sealed class SecretsPanel : StackPanel
 
     void Add()
     {
-        var got = SecretDialog.Ask(Owner_, null);
+        var got = SecretDialog.Ask(Owner, null);
         if (got is null) return;
 
         var exists = false;
         // Names compare case-insensitively, so adding "github_token" over "GITHUB_TOKEN" asks
         // before replacing it.
         if (!Try(() => exists = _store.Names().Contains(got.Name, StringComparer.OrdinalIgnoreCase))) return;
-        if (exists && !Dialogs.Confirm(Owner_, "Segredo", $"Já existe {got.Name}. Trocar o valor dele?", "Trocar", "Cancelar"))
+        if (exists && !Dialogs.Confirm(Owner, "Segredo", $"Já existe {got.Name}. Trocar o valor dele?", "Trocar", "Cancelar"))
             return;
 
         // Fill runs only when the write succeeded; otherwise the list keeps its last good
@@ -133,7 +133,7 @@ public sealed class SecretsPanel : StackPanel
     void Change()
     {
         if (_list.SelectedItem is not string name) return;
-        var got = SecretDialog.Ask(Owner_, name);
+        var got = SecretDialog.Ask(Owner, name);
         if (got is null) return;
 
         // The dialog returns the fixed name unchanged, so this always overwrites the selected
@@ -144,7 +144,7 @@ public sealed class SecretsPanel : StackPanel
     void Remove()
     {
         if (_list.SelectedItem is not string name) return;
-        if (!Dialogs.Confirm(Owner_, "Remover segredo",
+        if (!Dialogs.Confirm(Owner, "Remover segredo",
                 $"Remover {name}? As sessões que subirem depois não o recebem mais.", "Remover", "Cancelar"))
             return;
 

@@ -145,7 +145,7 @@ public sealed class WhatsAppPanel : StackPanel
         Fill();
     }
 
-    private Window Owner_ => Window.GetWindow(this);
+    private Window Owner => Window.GetWindow(this);
 
     /// <summary>
     /// Only read and parse failures are caught and shown. Any other exception still propagates to
@@ -238,7 +238,7 @@ public sealed class WhatsAppPanel : StackPanel
         // Groups and contacts without a number are addressed by name alone, so the confirmation
         // shows the number only when there is one.
         var target = to.Grupo || string.IsNullOrEmpty(to.Numero) ? to.Nome : to.Nome + " (" + to.NumeroLegivel + ")";
-        if (!Dialogs.Confirm(Owner_, "Enviar pelo WhatsApp", "Enviar para " + target + ":\n\n" + text, "Enviar"))
+        if (!Dialogs.Confirm(Owner, "Enviar pelo WhatsApp", "Enviar para " + target + ":\n\n" + text, "Enviar"))
         {
             return;
         }
@@ -315,7 +315,7 @@ public sealed class WhatsAppPanel : StackPanel
 
     private void Add()
     {
-        var contact = ContactDialog.Ask(Owner_);
+        var contact = ContactDialog.Ask(Owner);
         if (contact == null)
         {
             return;
@@ -338,7 +338,7 @@ public sealed class WhatsAppPanel : StackPanel
         {
             return;
         }
-        var contact = ContactDialog.Ask(Owner_, old);
+        var contact = ContactDialog.Ask(Owner, old);
         if (contact == null)
         {
             return;
@@ -374,7 +374,7 @@ public sealed class WhatsAppPanel : StackPanel
         {
             return;
         }
-        if (!Dialogs.Confirm(Owner_, "Remover do WhatsApp", "Tirar " + selected.Nome + " da lista? As sessões deixam de poder mandar mensagem para esse contato.", "Remover"))
+        if (!Dialogs.Confirm(Owner, "Remover do WhatsApp", "Tirar " + selected.Nome + " da lista? As sessões deixam de poder mandar mensagem para esse contato.", "Remover"))
         {
             return;
         }
