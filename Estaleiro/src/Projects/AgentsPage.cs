@@ -107,7 +107,7 @@ public sealed partial class AgentsPage : UserControl
               // still matches; an agent listed in two sections keeps the last entry.
               _known[a.Path] = a;
             }
-            outSections.Add(new { title = section.Title, note = section.Note, agents = section.Agents.Select(a => (object)Card(a)).ToList() });
+            outSections.Add(new { title = section.Title, note = section.Note, agents = section.Agents.Select(a => Card(a)).ToList() });
           }
           var state = new
                       {
