@@ -529,13 +529,13 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
         Changed(nameof(Sessions));
         // Before the first load the new session is already in the list the load queues, so it is
         // only queued here once loading has happened.
-        if (_loaded && Feed(next) is { } feed) _queue.Enqueue(feed);
+        if (_loaded && Feed(next) is { } feed) _pendingFeeds.Enqueue(feed);
     }
 
     /// The transcript one session wrote into, when this session has one at all.
     private ChatFeed Feed(Guid session) => _transcripts is null ? null :
         new ChatFeed(Path.Combine(_transcripts, $"{session}.jsonl"));
-    private readonly Queue<ChatFeed> _queue = new();
+    private readonly Queue<ChatFeed> _pendingFeeds = new();
     public async void RefreshChat()
     {
         if (_transcripts == null) return;
@@ -557,11 +557,11 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
                     // Every file this tab carried reads before any event of history: each was
                     // Claude, writing its own answers at a time of its own, and only the reading
                     // puts them in order.
-                    foreach (var s in _sessions) if (Feed(s) is { } feed) _queue.Enqueue(feed);
+                    foreach (var s in _sessions) if (Feed(s) is { } feed) _pendingFeeds.Enqueue(feed);
                     // Sessions always holds at least one id, but with no transcripts folder Feed
                     // gives nothing, which RefreshChat has already returned on, so the queue isn't
                     // empty here.
-                    _feed = _queue.Dequeue();
+                    _feed = _pendingFeeds.Dequeue();
                 }
                 do
                 {
@@ -597,9 +597,9 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
                     if (changed) PushQueue();
                     // Past the process's: the dropped one never writes in again — and a session
                     // that drops before its file exists leaves the cursor where it is.
-                    if (_queue.Count > 0 && _feed == feed)
+                    if (_pendingFeeds.Count > 0 && _feed == feed)
                     {
-                        _feed = _queue.Dequeue();
+                        _feed = _pendingFeeds.Dequeue();
                         _readAgain = true;
                     }
                 } while (_readAgain);
