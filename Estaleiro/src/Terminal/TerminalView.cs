@@ -101,9 +101,8 @@ public sealed class TerminalView : WpfControl
     /// </summary>
     public async Task InitializeAsync()
     {
-        IWebView2 web = _web;
         CoreWebView2Environment environment = await SharedEnvironment();
-        await web.EnsureCoreWebView2Async(environment);
+        await _web.EnsureCoreWebView2Async(environment);
 
         CoreWebView2 core = _web.CoreWebView2;
         CoreWebView2Settings s = core.Settings;
