@@ -193,7 +193,7 @@ public sealed class AccountsPanel : StackPanel
 
     private void Login(Account a) => _main.SelectSession(_sessions.OpenLogin(a).SessionId);
 
-    /// <summary>"A ação 'reativar' da grade": the account is usable again, under the identity it holds now.</summary>
+    /// <summary>The account is usable again, under the identity it holds now.</summary>
     private void Reactivate(Account a)
     {
         var uuid = ClaudeJson.Identity(ClaudeJson.PathFor(a))?.AccountUuid;
