@@ -145,7 +145,7 @@ public sealed class SessionManager
 		}, _ui);
 		_chatPoll.Start();
 		// The drag-and-drop folder; a file would have to be removed while Claude reads it, so the date is the rule instead.
-		_ = Task.Run(() => Core.Claude.Attachments.Prune(Estaleiro.Terminal.ChatView.AttachDir, DateTimeOffset.Now, TimeSpan.FromDays(30)));
+		_ = Task.Run(() => Attachments.Prune(Estaleiro.Terminal.ChatView.AttachDir, DateTimeOffset.Now, TimeSpan.FromDays(30)));
 	}
 	public event Action<string, string>? FileTouched;
 
@@ -175,14 +175,14 @@ public sealed class SessionManager
 		try
 		{
 			// A hook that carries no parseable questions is answered with null and left to Claude.
-			if (Core.Claude.AskQuestions.Parse(hook) is not { } questions)
+			if (AskQuestions.Parse(hook) is not { } questions)
 				return null;
 			// Ask runs on the UI thread and returns a task. Its answers are awaited afterwards, so
 			// the dispatcher is not blocked while the user decides. A null result means the tab is
 			// gone or nothing is pending.
 			var pending = await _ui.InvokeAsync(() => Find(tabId)?.Ask(questions, gone));
 			var answers = pending == null ? null : await pending;
-			return answers == null ? null : Core.Claude.AskQuestions.Reply(hook, questions, answers);
+			return answers == null ? null : AskQuestions.Reply(hook, questions, answers);
 		}
 		catch (Exception e) when (e is not OutOfMemoryException) { Errors.Log("pergunta na conversa", e); return null; }
 	}
@@ -313,7 +313,7 @@ public sealed class SessionManager
 			return tab;
 		var roots = ProjectRoots();
 		// Start in the common parent of all roots, then the first root, then the user profile.
-		var start = Core.Agents.Teams.CommonParent(roots) ?? roots.FirstOrDefault() ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+		var start = Teams.CommonParent(roots) ?? roots.FirstOrDefault() ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 		var entry = new AgentEntry(CentralPersona.Ensure(Personas), AgentScope.Persona, Personas.FileOf("central"));
 		return New(start, entry, background);
 	}
@@ -344,7 +344,7 @@ public sealed class SessionManager
 		return await await _ui.InvokeAsync(async () =>
 		{
 			// A missing parent is made only as a new folder beside the existing roots; it then becomes a root itself.
-			if (!Directory.Exists(parent) && Core.Agents.Teams.CommonParent(ProjectRoots()) is { } root
+			if (!Directory.Exists(parent) && Teams.CommonParent(ProjectRoots()) is { } root
 				&& string.Equals(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(parent)), root, StringComparison.OrdinalIgnoreCase))
 			{
 				Directory.CreateDirectory(parent);
@@ -358,7 +358,7 @@ public sealed class SessionManager
 			if (result.Error != null || result.Path == null)
 				throw new InvalidOperationException(result.Error);
 			var created = result.Path;
-			await Task.Run(() => ClaudeJson.Trust(ClaudeJson.PathFor(Core.Accounts.Account.Default()), created));
+			await Task.Run(() => ClaudeJson.Trust(ClaudeJson.PathFor(Account.Default()), created));
 			ProjectsChanged?.Invoke();
 			return result.GitOk ? created : created + "\u0001sem-git";
 		});
@@ -413,7 +413,7 @@ public sealed class SessionManager
 	}
 
 	/// `claude /login` in a normal tab without sending a message. Login tabs are not saved.
-	public SessionTab OpenLogin(Core.Accounts.Account account)
+	public SessionTab OpenLogin(Account account)
 	{
 		var title = "Entrar na conta " + account.Nome;
 		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -517,10 +517,10 @@ public sealed class SessionManager
 		resume = resume && Transcripts.Exists(tab.ClaudeSession, tab.ProjectDir);
 		try
 		{
-			Core.Accounts.Account account;
+			Account account;
 			if (tab.IsLogin)
 			{
-				if (Core.Accounts.Rotation.ForLogin(Accounts.Accounts, tab.Account) is not { } loginAccount)
+				if (Rotation.ForLogin(Accounts.Accounts, tab.Account) is not { } loginAccount)
 				{
 					tab.View.WriteNotice($"A conta {tab.Account} não existe mais. Feche esta aba.");
 					return;
