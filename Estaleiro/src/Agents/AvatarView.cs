@@ -30,7 +30,7 @@ internal sealed class AvatarView : System.Windows.FrameworkElement
     {
         double w = double.IsInfinity(availableSize.Width) ? 40 : availableSize.Width;
         double h = double.IsInfinity(availableSize.Height) ? w : availableSize.Height;
-        double size = System.Math.Min(w, h);
+        double size = Math.Min(w, h);
         return new System.Windows.Size(size, size);
     }
 
@@ -41,7 +41,7 @@ internal sealed class AvatarView : System.Windows.FrameworkElement
     private static System.Windows.Media.Color Hsl(double h, double s, double l, double a = 1)
     {
         // Clamps before scaling so rounding can never push a channel past 255 or below 0.
-        static byte B(double v) => (byte)System.Math.Round(System.Math.Clamp(v, 0, 1) * 255);
+        static byte B(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
         h = (h % 360 + 360) % 360 / 360;
         s /= 100; l /= 100;
         // Standard HSL helpers: for l=0.66, s=0.68, q = 0.66+0.68-0.4488 = 0.8912 and p =
@@ -71,7 +71,7 @@ internal sealed class AvatarView : System.Windows.FrameworkElement
     {
         // Draws nothing until layout gives a positive size, which also keeps the scale below from
         // going to zero.
-        double size = System.Math.Min(ActualWidth, ActualHeight);
+        double size = Math.Min(ActualWidth, ActualHeight);
         if (size <= 0) return;
         var t = _traits;
         // Hue may be negative or above 360; the double modulo maps -20 to 340 before the palette

@@ -413,7 +413,7 @@ public sealed partial class AgentsPage : UserControl
               {
                 // Adding VerticalOffset gives the page's top in content coordinates, so the height
                 // does not change as the user scrolls.
-                var top = TransformToAncestor(sv).Transform(new System.Windows.Point(0, 0)).Y + sv.VerticalOffset;
+                var top = TransformToAncestor(sv).Transform(new Point(0, 0)).Y + sv.VerticalOffset;
                 // Example: a viewport of 800 and a top of 120 give 800 - 120 - 28 = 652; the
                 // result never drops below MinHeight (320).
                 Height = Math.Max(MinHeight, sv.ViewportHeight - top - 28);

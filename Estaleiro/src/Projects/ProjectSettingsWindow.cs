@@ -316,7 +316,7 @@ public sealed class ProjectSettingsWindow : Window
     private static void Open(string path, TextBlock? error = null)
     {
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or Win32Exception or InvalidOperationException)
         {
             // O arquivo saiu do disco entre ler o painel e abrir: mostrar, não derrubar a janela.
             if (error is not null) { error.Text = $"Não deu para abrir: {ex.Message}"; error.Visibility = Visibility.Visible; }
@@ -331,7 +331,7 @@ public sealed class ProjectSettingsWindow : Window
             Directory.CreateDirectory(dir);
             Process.Start(new ProcessStartInfo("explorer.exe", $"\"{dir}\"") { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
         {
         }
     }

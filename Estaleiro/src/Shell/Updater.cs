@@ -18,7 +18,7 @@ internal sealed class Updater
     public ReleaseFeed.Manifesto? Disponivel { get; private set; }
 
     private static readonly string Clone = typeof(Updater).Assembly
-        .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        .GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == "PowerClaudeDir")?.Value ?? "";
 
     /// <summary>
