@@ -90,7 +90,7 @@ public class TranscriptIndexTests : Scratch
 {
     const string ProjectDir = @"C:\dev\app_1";
     static string User(string text) => JsonSerializer.Serialize(new { type = "user", message = new { content = text } }) + "\n";
-    string File_(Guid id) => Path.Combine(Tmp, TranscriptIndex.EncodeDir(ProjectDir), $"{id}.jsonl");
+    string TranscriptFile(Guid id) => Path.Combine(Tmp, TranscriptIndex.EncodeDir(ProjectDir), $"{id}.jsonl");
 
     [Fact]
     public void EncodeDir_EveryNonAlnumBecomesDash()
@@ -102,7 +102,7 @@ public class TranscriptIndexTests : Scratch
         var id = Guid.NewGuid();
         var idx = new TranscriptIndex(Tmp);
         Assert.Equal(TranscriptIndex.Untitled, idx.TitleOf(id, ProjectDir));
-        var f = Put(Path.GetRelativePath(Tmp, File_(id)),
+        var f = Put(Path.GetRelativePath(Tmp, TranscriptFile(id)),
             User("<command-name>/x</command-name>") + """{"type":"user","isMeta":true,"message":{"content":"meta"}}""" + "\n" + User("  primeiro pedido\nsegunda linha") + User("depois"));
         Assert.Equal("primeiro pedido", idx.TitleOf(id, ProjectDir));
         File.AppendAllText(f, """{"type":"ai-title","aiTitle":"Da IA"}""" + "\n");
@@ -118,7 +118,7 @@ public class TranscriptIndexTests : Scratch
     {
         var id = Guid.NewGuid();
         var idx = new TranscriptIndex(Tmp);
-        var f = Put(Path.GetRelativePath(Tmp, File_(id)), User("hello"));
+        var f = Put(Path.GetRelativePath(Tmp, TranscriptFile(id)), User("hello"));
         Assert.Equal("hello", idx.TitleOf(id, ProjectDir));
         // Same length, other bytes: already consumed, not read again.
         File.WriteAllText(f, User("jello"));
@@ -137,10 +137,10 @@ public class TranscriptIndexTests : Scratch
         var idx = new TranscriptIndex(Tmp);
         Assert.Empty(idx.Recent(ProjectDir));
         Guid a = Guid.NewGuid(), b = Guid.NewGuid();
-        Put(Path.GetRelativePath(Tmp, File_(a)), User("velho"));
-        Put(Path.GetRelativePath(Tmp, File_(b)), User("novo"));
+        Put(Path.GetRelativePath(Tmp, TranscriptFile(a)), User("velho"));
+        Put(Path.GetRelativePath(Tmp, TranscriptFile(b)), User("novo"));
         Put(Path.Combine(TranscriptIndex.EncodeDir(ProjectDir), "notas.jsonl"), User("x"));
-        File.SetLastWriteTimeUtc(File_(a), DateTime.UtcNow.AddHours(-1));
+        File.SetLastWriteTimeUtc(TranscriptFile(a), DateTime.UtcNow.AddHours(-1));
         Assert.True(idx.Exists(a, ProjectDir));
         Assert.False(idx.Exists(Guid.NewGuid(), ProjectDir));
         Assert.Equal([(b, "novo"), (a, "velho")], idx.Recent(ProjectDir).Select(s => (s.Id, s.Title)));

@@ -138,12 +138,12 @@ public class ScannerTests : DocaTemp
 
 public class StoreTests : DocaTemp
 {
-    string File_ => Path.Combine(Tmp, "Doca", "config.json");
+    string ConfigFile => Path.Combine(Tmp, "Doca", "config.json");
 
     [Fact]
     public void DocaStore_RoundTrip()
     {
-        var store = new Store(File_);
+        var store = new Store(ConfigFile);
         var at = new DateTime(2026, 1, 2, 3, 4, 5);
         store.Update(c => { c.Initialized = true; c.Roots.Add("/r"); c.Overrides["/r/a"] = new Override("r", "d"); c.Out["/r/a"] = new Launch("run", at); });
         var c = store.Read();
@@ -152,7 +152,7 @@ public class StoreTests : DocaTemp
         // The maps are looked up in another case: Read rebuilds them case-insensitive.
         Assert.Equal(new Override("r", "d"), c.Overrides["/R/A"]);
         Assert.Equal(new Launch("run", at), c.Out["/R/A"]);
-        var json = JsonNode.Parse(File.ReadAllText(File_))!.AsObject();
+        var json = JsonNode.Parse(File.ReadAllText(ConfigFile))!.AsObject();
         Assert.Equal(["initialized", "roots", "overrides", "out"], json.Select(kv => kv.Key));
         Assert.Equal("run", (string?)json["out"]!["/r/a"]!["action"]);
         Assert.NotNull(json["overrides"]!["/r/a"]!["debug"]);
@@ -161,20 +161,20 @@ public class StoreTests : DocaTemp
     [Fact]
     public void DocaStore_Corrupt_BacksUpAndReadsEmpty()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(File_)!);
-        File.WriteAllText(File_, "{bad");
-        var c = new Store(File_).Read();
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
+        File.WriteAllText(ConfigFile, "{bad");
+        var c = new Store(ConfigFile).Read();
         Assert.False(c.Initialized);
         Assert.Empty(c.Roots);
-        Assert.Equal("{bad", File.ReadAllText(File_ + ".corrompido"));
+        Assert.Equal("{bad", File.ReadAllText(ConfigFile + ".corrompido"));
     }
 
     [Fact]
     public void DocaStore_JsonNulls_EmptyCollections()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(File_)!);
-        File.WriteAllText(File_, "{\"roots\":null,\"overrides\":null,\"out\":null}");
-        var c = new Store(File_).Read();
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
+        File.WriteAllText(ConfigFile, "{\"roots\":null,\"overrides\":null,\"out\":null}");
+        var c = new Store(ConfigFile).Read();
         Assert.Empty(c.Roots);
         Assert.Empty(c.Overrides);
         Assert.Empty(c.Out);
@@ -183,7 +183,7 @@ public class StoreTests : DocaTemp
     [Fact]
     public void DocaStore_IsInsideRoot()
     {
-        var store = new Store(File_);
+        var store = new Store(ConfigFile);
         var root = Path.Combine(Tmp, "Src");
         store.Update(c => c.Roots.Add(root));
         Assert.True(store.IsInsideRoot(root));
