@@ -39,7 +39,7 @@ public partial class BalsaPanel : GlassPanel
         KeyDown += (_, e) =>
         {
             if (e.Key != Key.Escape) return;
-            HidePanel(restore: false);
+            HidePanel(instant: false);
             // _back is the window passed to the last Open call.
             Native.SetForegroundWindow(_back);
         };
@@ -100,7 +100,7 @@ public partial class BalsaPanel : GlassPanel
     protected override void OnDeactivated(EventArgs e)
     {
         base.OnDeactivated(e);
-        HidePanel(restore: false);
+        HidePanel(instant: false);
     }
 
     // Recarrega pareados, status e nome sem mexer nos campos de texto ainda não salvos.

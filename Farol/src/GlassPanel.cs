@@ -116,19 +116,19 @@ public class GlassPanel : Window
     }
 
     /// <summary>
-    /// Closes the panel: a short fade, or at once with <paramref name="restore"/> (for callers
+    /// Closes the panel: a short fade, or at once with <paramref name="instant"/> (for callers
     /// that put something else on screen right away). Nothing when it is not open.
     /// </summary>
-    public void HidePanel(bool restore = false)
+    public void HidePanel(bool instant = false)
     {
         if (!IsOpen)
         {
-            if (restore && _fading) Gone();
+            if (instant && _fading) Gone();
             return;
         }
         IsOpen = false;
         OnHiding();
-        if (restore) { Gone(); return; }
+        if (instant) { Gone(); return; }
         _fading = true;
         var fade = ++_fade;
         Ui.To(_frame, OpacityProperty, 0, 120, 0, Ui.EaseIn, (_, _) => { if (_fading && fade == _fade) Gone(); });
