@@ -93,7 +93,7 @@ sealed class ClaudeBadge : Grid
         _scale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
         _scale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
         _glyph.Opacity = 1;
-        var ui = (FontFamily)Application.Current.Resources["Icons"];
+        var icons = (FontFamily)Application.Current.Resources["Icons"];
         switch (state)
         {
             case "working":
@@ -102,28 +102,28 @@ sealed class ClaudeBadge : Grid
                 if (motion) _spin.Start();
                 break;
             case "waiting":
-                Look("\uE9CE", ui, 15, Ui.Tone("wait"));
+                Look("\uE9CE", icons, 15, Ui.Tone("wait"));
                 // Pairs are (seconds, scale). A quick bump to 1.25, then a hold until 1.4 s before
                 // repeating.
                 Scale(true, (0, 1), (.18, 1.25), (.42, 1), (1.4, 1));
                 break;
             case "done":
-                Look("\uEC61", ui, 15, Ui.Tone("done"));
+                Look("\uEC61", icons, 15, Ui.Tone("done"));
                 // Plays once, popping from half size past 1.2 and settling at 1.
                 Scale(false, (0, .5), (.20, 1.2), (.38, 1));
                 break;
             case "stale":
-                Look("\uE7BA", ui, 15, Ui.Tone("alert"));
+                Look("\uE7BA", icons, 15, Ui.Tone("alert"));
                 if (motion) _glyph.BeginAnimation(UIElement.OpacityProperty,
                     new DoubleAnimation(1, .35, TimeSpan.FromMilliseconds(800))
                         { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever });
                 break;
             case "offline":
-                Look("\uF4A5", ui, 15, ((SolidColorBrush)Ui.Brush("Rest")).Color);
+                Look("\uF4A5", icons, 15, ((SolidColorBrush)Ui.Brush("Rest")).Color);
                 _glyph.Opacity = 0.35;
                 break;
             default:
-                Look("\uF4A5", ui, 15, ((SolidColorBrush)Ui.Brush("Rest")).Color);
+                Look("\uF4A5", icons, 15, ((SolidColorBrush)Ui.Brush("Rest")).Color);
                 break;
         }
     }
