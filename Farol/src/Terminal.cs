@@ -161,7 +161,7 @@ static class Terminal
                 // is tried, then an ancestor's window.
                 if (Native.ClassOf(hwnd) == "ConsoleWindowClass" && IsWindowVisible(hwnd)) Raise(hwnd);
                 else if (WtTab() is (var tabHwnd, var tab)) { ((SelectionItemPattern)tab.GetCurrentPattern(SelectionItemPattern.Pattern)).Select(); Raise(tabHwnd); }
-                else if (HostWindow(pid) is { } wt) Raise(wt);
+                else if (HostWindow(pid) is { } host) Raise(host);
             }
             finally { FreeConsole(); }
         }
