@@ -173,9 +173,9 @@ public class FarolClaudashTests
     }
 
     // What Claude Code's hook posts with curl.
-    static Task Hook(int port, string id, string evt, string cwd, object? extra = null) =>
+    static Task Hook(int port, string id, string evt, string cwd, object? prompt = null) =>
         Send(HttpMethod.Post, port, "hook?pid=" + Environment.ProcessId,
-            new Dictionary<string, object?> { ["session_id"] = id, ["hook_event_name"] = evt, ["cwd"] = cwd, ["prompt"] = extra });
+            new Dictionary<string, object?> { ["session_id"] = id, ["hook_event_name"] = evt, ["cwd"] = cwd, ["prompt"] = prompt });
 
     static async Task<string> CodeOf(int port) => (string)(await Send(HttpMethod.Post, port, "balsa/code"))!["code"]!;
 
