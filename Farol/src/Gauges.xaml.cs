@@ -37,7 +37,7 @@ public partial class Gauges : GlassPanel
         _gpu.Set(m.Gpu);
         GpuBox.Visibility = m.Gpu is null ? Visibility.Collapsed : Visibility.Visible;
 
-        Fill(Disks, m.Disks.Select(d => (d.Root, $"{d.Used}% ocupado")));
+        Fill(Disks, m.Disks.Select(d => (d.Root, $"{d.Busy}% ocupado")));
         Fill(Volumes, m.Volumes.Select(v =>
             (v.Label.Length > 0 ? $"{v.Root} {v.Label}" : v.Root, $"{v.UsedPct.ToString("0", PtBr)}% · {Size(v.FreeBytes)} livres")));
         Fill(TopApps, m.TopApps.Select(a => (a.Name, Size(a.Bytes))));

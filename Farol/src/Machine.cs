@@ -8,12 +8,12 @@ sealed class Machine
     public int? Cpu { get; private set; }
     public int Ram { get; private set; }
     public int? Gpu { get; private set; }
-    public List<(string Root, int Used)> Disks { get; private set; } = new();
+    public List<(string Root, int Busy)> Disks { get; private set; } = new();
 
     /// <summary>
     /// No disk instances gives null, not 0.
     /// </summary>
-    public int? DiskMax => Disks.Count > 0 ? Disks.Max(d => d.Used) : null;
+    public int? DiskMax => Disks.Count > 0 ? Disks.Max(d => d.Busy) : null;
 
     public List<(string Root, string Label, double UsedPct, long FreeBytes)> Volumes { get; private set; } = new();
     public List<(string Name, long Bytes)> TopApps { get; private set; } = new();
