@@ -10,7 +10,7 @@ internal static class Errors
     /// The path is built once, when the class is first used, from the root that AppPaths holds at
     /// that moment.
     /// </summary>
-    private static readonly string File = Path.Combine(AppPaths.Root, "erros.log");
+    private static readonly string LogFile = Path.Combine(AppPaths.Root, "erros.log");
     private static readonly object Gate = new();
 
     /// <summary>Appends the failure to the log; the log itself never throws.</summary>
@@ -19,8 +19,8 @@ internal static class Errors
         lock (Gate)
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-                System.IO.File.AppendAllText(File, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {where}\n{error}\n\n");
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFile)!);
+                File.AppendAllText(LogFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {where}\n{error}\n\n");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
