@@ -1,9 +1,9 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text.Json;
+using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using WpfControl = System.Windows.Controls.UserControl;
 
 namespace Estaleiro.Terminal;
 
@@ -12,7 +12,7 @@ namespace Estaleiro.Terminal;
 /// a local HTML page (https://estaleiro.local/conversa.html) hosted beside .NET.
 /// Messages arrive already structured; this page only draws them.
 /// </summary>
-public sealed class ChatView : WpfControl
+public sealed class ChatView : UserControl
 {
     static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 

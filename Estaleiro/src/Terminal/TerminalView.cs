@@ -5,12 +5,12 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Estaleiro.Core.Terminal;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using WpfControl = System.Windows.Controls.UserControl;
 
 namespace Estaleiro.Terminal;
 
@@ -19,7 +19,7 @@ namespace Estaleiro.Terminal;
 /// WPF window. .NET owns the ConPTY and every decision; the page only receives
 /// text from .NET.
 /// </summary>
-public sealed class TerminalView : WpfControl
+public sealed class TerminalView : UserControl
 {
     /// <summary>One WebView2 environment for the whole process; it caches the runtime.</summary>
     static Task<CoreWebView2Environment>? _environment;
