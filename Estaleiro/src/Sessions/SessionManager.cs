@@ -25,7 +25,7 @@ using Estaleiro.Core.WhatsApp;
 using Estaleiro.Maps;
 using Estaleiro.Settings;
 using Estaleiro.WhatsApp;
-using FarolLook = PowerClaude.FarolLook;
+using PowerClaude;
 
 namespace Estaleiro.Sessions;
 
