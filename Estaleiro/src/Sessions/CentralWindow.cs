@@ -191,7 +191,7 @@ internal sealed class CentralWindow : Window
         _ring.SetResourceReference(Shape.StrokeProperty, "StateWork");
         _icon.Children.Add(_ring);
 
-        var traits = AgentAvatar.For("central", avatarSeed);
+        var traits = AgentAvatar.For(CentralPersona.Name, avatarSeed);
         _icon.Children.Add(new AvatarView
         {
             Traits = traits,

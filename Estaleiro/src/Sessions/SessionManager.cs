@@ -55,7 +55,7 @@ public sealed class SessionManager
 			// the current list. The placeholder title is ignored so a real title is never replaced
 			// by it.
 			foreach (var (tab, title) in titles)
-				if (title != "Sessão sem título" && Tabs.Contains(tab))
+				if (title != TranscriptIndex.Untitled && Tabs.Contains(tab))
 					tab.SetTranscriptTitle(title);
 		}
 		finally { _refreshing = false; }
@@ -291,7 +291,7 @@ public sealed class SessionManager
 		// Rotate picks an account with room left. If none has room, the tab falls back to the
 		// active account and the limit is handled when it hits.
 		var account = Accounts.Rotate() ?? Accounts.Active;
-		var tab = new SessionTab(Guid.NewGuid(), projectDir, account, "Sessão sem título", null, agent?.Def.Name,
+		var tab = new SessionTab(Guid.NewGuid(), projectDir, account, TranscriptIndex.Untitled, null, agent?.Def.Name,
 			agent?.Scope == AgentScope.Persona) { Background = background };
 		return Open(tab, false);
 	}
@@ -314,7 +314,7 @@ public sealed class SessionManager
 		var roots = ProjectRoots();
 		// Start in the common parent of all roots, then the first root, then the user profile.
 		var start = Teams.CommonParent(roots) ?? roots.FirstOrDefault() ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-		var entry = new AgentEntry(CentralPersona.Ensure(Personas), AgentScope.Persona, Personas.FileOf("central"));
+		var entry = new AgentEntry(CentralPersona.Ensure(Personas), AgentScope.Persona, Personas.FileOf(CentralPersona.Name));
 		return New(start, entry, background);
 	}
 
