@@ -154,7 +154,7 @@ internal static class SettingsUi
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
         border.SetValue(Border.BackgroundProperty, Brushes.Transparent);
         border.SetValue(FrameworkElement.HeightProperty, 38.0);
-        var stack = new FrameworkElementFactory(typeof(Grid));
+        var grid = new FrameworkElementFactory(typeof(Grid));
         var active = new FrameworkElementFactory(typeof(System.Windows.Shapes.Rectangle), "pill");
         active.SetValue(FrameworkElement.WidthProperty, 3.0);
         active.SetValue(FrameworkElement.HeightProperty, 16.0);
@@ -168,9 +168,9 @@ internal static class SettingsUi
         active.SetValue(UIElement.VisibilityProperty, Visibility.Hidden);
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
         presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        stack.AppendChild(active);
-        stack.AppendChild(presenter);
-        border.AppendChild(stack);
+        grid.AppendChild(active);
+        grid.AppendChild(presenter);
+        border.AppendChild(grid);
         template.VisualTree = border;
         var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
         // DynamicResourceExtension is used so the hover and Pill brushes follow a theme change
