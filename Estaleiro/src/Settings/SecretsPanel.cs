@@ -42,16 +42,16 @@ public sealed class SecretsPanel : StackPanel
             SettingsUi.Button("Remover", Remove));
         actions.Margin = new Thickness(0, 10, 0, 0);
 
-        var list = new StackPanel();
-        list.Children.Add(SettingsUi.WithEmpty(_list, "Nenhum segredo guardado ainda.", out _listShown));
-        list.Children.Add(_error);
-        list.Children.Add(actions);
+        var body = new StackPanel();
+        body.Children.Add(SettingsUi.WithEmpty(_list, "Nenhum segredo guardado ainda.", out _listShown));
+        body.Children.Add(_error);
+        body.Children.Add(actions);
 
         Children.Add(SettingsUi.CardWith(
             "\uE72E", "Seus segredos",
             "Tokens e acessos que as sessões recebem como variáveis de ambiente (como GITHUB_TOKEN). "
           + "O valor não volta para a tela depois de salvo; para mudar, digite outro.",
-            list));
+            body));
 
         Children.Add(SettingsUi.Group("Pelo chat"));
         Children.Add(SettingsUi.Card(
