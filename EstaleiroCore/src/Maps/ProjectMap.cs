@@ -180,7 +180,7 @@ public static partial class ProjectMap
                 string.IsNullOrEmpty(appData) ? null : Path.Combine(appData!, "Python"),
                 string.IsNullOrEmpty(localAppData) ? null : Path.Combine(localAppData!, "Programs", "Python")
             ];
-        var candidates = new List<(int major, int root, string file)>();
+        var candidates = new List<(int minor, int root, string file)>();
         for (var r = 0; r < pyRoots.Length; r++)
         {
             var pyRoot = pyRoots[r];
@@ -194,10 +194,10 @@ public static partial class ProjectMap
                     // NumberStyles.None and are skipped.
                     if (!int.TryParse(Path.GetFileName(versao).AsSpan("Python3".Length),
                             System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture,
-                            out var major))
+                            out var minor))
                         continue;
                     var file = Path.Combine(versao, "Scripts", "graphify.exe");
-                    if (File.Exists(file)) candidates.Add((major, r, file));
+                    if (File.Exists(file)) candidates.Add((minor, r, file));
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
@@ -205,7 +205,7 @@ public static partial class ProjectMap
         // Highest number wins; on a tie the appData root (index 0) is preferred over localAppData
         // (index 1). No candidate gives null.
         return candidates
-            .OrderByDescending(l => l.major)
+            .OrderByDescending(l => l.minor)
             .ThenBy(l => l.root)
             .Select(l => l.file)
             .FirstOrDefault();
