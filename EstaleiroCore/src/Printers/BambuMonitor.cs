@@ -134,12 +134,12 @@ public sealed class BambuMonitor : IDisposable
             (_, _, _, _) => true); // the printer's certificate does not name itself; the real key is the code
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = serial }, ct);
 
-        var send = new SemaphoreSlim(1, 1); // the keep-alive and the reading loop write from different tasks
+        var writeGate = new SemaphoreSlim(1, 1); // the keep-alive and the reading loop write from different tasks
         async Task Send(byte[] packet)
         {
-            await send.WaitAsync(ct);
+            await writeGate.WaitAsync(ct);
             try { await ssl.WriteAsync(packet, ct); await ssl.FlushAsync(ct); }
-            finally { send.Release(); }
+            finally { writeGate.Release(); }
         }
 
         await Send(Mqtt.ConnectPacket("estaleiro-" + Guid.NewGuid().ToString("N")[..10], "bblp", code, 60));
