@@ -35,7 +35,7 @@ public static class UsageBook
     if (old is null) return fresh;
     // A saved 100% five-hour window outlives a fresh reading taken before its reset, e.g. saved at
     // 100% resetting 14:00, fresh reading at 13:30 showing 40% keeps the 100%.
-    var five = old.FiveHour is { UsedPct: >= 100, ResetsAt: var reset } save && reset > fresh.At ? save
+    var five = old.FiveHour is { UsedPct: >= 100, ResetsAt: var reset } saved && reset > fresh.At ? saved
       : fresh.FiveHour ?? old.FiveHour;
     // A fresh reading missing a window keeps the old card's window instead of dropping it.
     return fresh with { FiveHour = five, Week = fresh.Week ?? old.Week };
