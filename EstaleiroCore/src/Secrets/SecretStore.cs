@@ -122,7 +122,7 @@ public sealed partial class SecretStore
         finally { CryptographicOperations.ZeroMemory(json); }
         // The file is written to a .tmp first and then moved over the old one, so a crash
         // mid-write leaves the previous vault intact.
-        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(File));
+        Directory.CreateDirectory(Path.GetDirectoryName(File));
         string temp = File + ".tmp";
         System.IO.File.WriteAllBytes(temp, sealedBytes);
         System.IO.File.Move(temp, File, overwrite: true);
