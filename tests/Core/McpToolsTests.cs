@@ -208,7 +208,7 @@ public class McpToolsTests
         t.Put("emp/loja/package.json", "{}");
         t.Put("solo/a/.claude/agents/orquestrador.md", "---\nname: orquestrador\ntools: Read\n---\nsem marca");
 
-        Assert.Equal(Estaleiro.Core.Agents.ProjectsReport.Build([t.P("emp"), t.P("solo")]), TextOf(await Call("projetos_listar", [])));
+        Assert.Equal(ProjectsReport.Build([t.P("emp"), t.P("solo")]), TextOf(await Call("projetos_listar", [])));
         Assert.StartsWith("Falta o argumento pasta.", TextOf(await Call("equipe_acionar", [])));
         Assert.Contains("está fora das pastas de projetos", TextOf(await Call("equipe_acionar", A(t.P("outra")))));
         Assert.Contains("não tem equipe", TextOf(await Call("equipe_acionar", A(t.Sub("solo/b")))));
