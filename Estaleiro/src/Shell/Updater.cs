@@ -161,7 +161,7 @@ internal sealed class Updater
             start.ArgumentList.Add("-ExecutionPolicy");
             start.ArgumentList.Add("Bypass");
             start.ArgumentList.Add("-File");
-            start.ArgumentList.Add(Path.Combine(Clone, "atualizar.ps1"));
+            start.ArgumentList.Add(Path.Combine(Clone, SelfUpdate.Script));
             start.ArgumentList.Add("-ReabrirEstaleiro");
             start.UseShellExecute = false;
             // The script runs from the clone root, so relative paths inside it resolve there.
