@@ -22,7 +22,7 @@ public sealed class CentralMcp : IMcpTools
     Func<string, string, Task<string>> _createProject;
 
     const string List = "projetos_listar", Trigger = "equipe_acionar",
-        Create = "projeto_criar", Orchestrator = "orquestrador";
+        Create = "projeto_criar";
 
     /// <summary>
     /// The control character makes the suffix impossible in a real path. CreateAsync strips exactly
@@ -114,7 +114,7 @@ public sealed class CentralMcp : IMcpTools
         if (request == null) return Error("Falta o argumento pedido.");
         // A missing, non-string or blank "agente" counts as omitted and falls back to the
         // orchestrator.
-        var agentName = Arg(args, "agente") ?? Orchestrator;
+        var agentName = Arg(args, "agente") ?? AgentRole.OrchestratorName;
 
         var roots = _roots();
         // The folder must lie under one of the project roots before any team lookup. This keeps
@@ -138,7 +138,7 @@ public sealed class CentralMcp : IMcpTools
             return Error($"O orquestrador de {teamDir} ainda não pede aprovação do plano. Rode /configure nesse projeto para atualizar a equipe.");
         // Only the orchestrator or a read-only agent passes. "executor" is refused by name even if
         // its role were read-only.
-        if (!agent.Name.Equals(Orchestrator, StringComparison.OrdinalIgnoreCase)
+        if (!agent.Name.Equals(AgentRole.OrchestratorName, StringComparison.OrdinalIgnoreCase)
             && (agent.Name.Equals(AgentRole.ExecutorName, StringComparison.OrdinalIgnoreCase) || !AgentRole.IsReadOnly(agent)))
             return Error("Pedidos vão ao orquestrador da equipe, que mostra o plano e espera a aprovação antes do executor. Use agente \"orquestrador\" (ou omita o agente).");
 
