@@ -13,15 +13,15 @@ public static class AccountIdentities
         // The default account is never checked or deactivated.
         foreach (var a in accounts.Where(a => !a.IsDefault))
         {
-            var now = currentUuid(a);
+            var uuid = currentUuid(a);
             // A null reading never overwrites the stored uuid or changes activation, so an
             // unreadable file cannot lock an account out.
-            if (now is null) continue;                // ilegível/ausente/vazio → sem conclusão
+            if (uuid is null) continue;               // ilegível/ausente/vazio → sem conclusão
             if (a.AccountUuid is null)
             {
-                a.AccountUuid = now;                  // grava — primeira leitura
+                a.AccountUuid = uuid;                 // grava — primeira leitura
             }
-            else if (a.AccountUuid != now && a.Ativa)
+            else if (a.AccountUuid != uuid && a.Ativa)
             {
                 a.Ativa = false;
                 desativadas.Add(a.Nome);
