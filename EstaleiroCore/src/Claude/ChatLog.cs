@@ -37,10 +37,10 @@ public static class ChatLog
           b.Append("\n## Você").Append(stamp).Append("\n\n").Append(item.Text).Append('\n');
           foreach (var file in item.Files ?? [])
           {
-            var kind = file.IndexOf(':');
+            var colon = file.IndexOf(':');
             // Attachment entries carry a prefix like "img:" or "doc:"; only the part after the
             // first colon is written.
-            b.Append("- anexo: ").Append(file[(kind + 1)..]).Append('\n');
+            b.Append("- anexo: ").Append(file[(colon + 1)..]).Append('\n');
           }
           break;
         case ChatKind.Assistant:
