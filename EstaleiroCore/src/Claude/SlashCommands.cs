@@ -89,11 +89,10 @@ public static partial class SlashCommands
         void ScanCommands(string dir)
         {
             if (!Directory.Exists(dir)) return;
-            // The local list shadows the dictionary named all only inside this function.
-            IEnumerable<string> all;
-            try { all = Directory.EnumerateFiles(dir, "*.md", SearchOption.AllDirectories).ToList(); }
+            IEnumerable<string> files;
+            try { files = Directory.EnumerateFiles(dir, "*.md", SearchOption.AllDirectories).ToList(); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return; }
-            foreach (var file in all)
+            foreach (var file in files)
             {
                 // A nested file becomes a namespaced command: sub/deploy.md gives sub:deploy on
                 // either separator.
