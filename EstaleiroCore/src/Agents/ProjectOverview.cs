@@ -80,9 +80,9 @@ public static class ProjectOverview
         var (memory, memoryTotal) = ReadMemory(projectDir, errors);
         // Only an inherited team adds skills and plugins; for an own team the team folder is the
         // project folder and its files are already read.
-        var extra = source == TeamSource.Herdada ? teamDir : null;    // equipe é a pasta toda
-        var skills = Skills(projectDir, extra);
-        var plugins = Plugins(projectDir, extra, errors);
+        var inheritedDir = source == TeamSource.Herdada ? teamDir : null;    // equipe é a pasta toda
+        var skills = Skills(projectDir, inheritedDir);
+        var plugins = Plugins(projectDir, inheritedDir, errors);
 
         return new ProjectOverviewInfo(
             teamDir,
