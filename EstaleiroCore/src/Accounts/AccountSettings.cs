@@ -24,7 +24,7 @@ public static class AccountSettings
         // account keeps its own CLAUDE.md.
         if (!account.IsDefault)
             node["claudeMdExcludes"] = new JsonArray(
-                (JsonNode)(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).Replace('\\', '/') + "/.claude/CLAUDE.md"));
+                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).Replace('\\', '/') + "/.claude/CLAUDE.md");
         return node.ToJsonString(CollectorSettings.Output);
     }
 
