@@ -431,8 +431,8 @@ public partial class Flyout : Window
     {
         if (_editing is not { } s) return;
         var port = (PortBox.SelectedItem as ComboBoxItem)?.Tag as int?;
-        var name = Blank(NameBox.Text);
-        var path = Blank(PathBox.Text);
+        var name = NullIfBlank(NameBox.Text);
+        var path = NullIfBlank(PathBox.Text);
         // Escolher a porta padrão (a menor) não vira personalização nenhuma.
         var custom = new Custom(name, path, port == s.Webs.Min(w => w.Port) ? null : port);
         App.Store.Update(c =>

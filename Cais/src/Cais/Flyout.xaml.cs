@@ -8,5 +8,5 @@ public partial class Flyout
     /// Whitespace-only input becomes null, which marks the field as not customized. Any other input
     /// is stored trimmed.
     /// </summary>
-    internal static string Blank(string v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+    internal static string NullIfBlank(string v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 }
