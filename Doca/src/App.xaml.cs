@@ -155,7 +155,7 @@ public partial class App : Application
         MenuItem add = new() { Header = "Adicionar local…", Icon = Glyph("\uE710") };
         add.Click += (_, _) => { _flyout!.ShowFlyout(); _flyout.AddLocal(); };
         var auto = new MenuItem { Header = "Iniciar com o Windows", IsCheckable = true, IsChecked = Autostart };
-        auto.Click += (_, _) => Autostart = (bool)auto.IsChecked;
+        auto.Click += (_, _) => Autostart = auto.IsChecked;
         MenuItem quit = new() { Header = "Sair", Icon = Glyph("\uE8BB") };
         quit.Click += (_, _) => { Quit(); };
         menu.Items.Add(open);
