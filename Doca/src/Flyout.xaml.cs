@@ -307,13 +307,13 @@ public partial class Flyout : Window
         if (version != _loadVersion) return;    // digitou de novo enquanto varria o índice
         // Rel starts with the root's display name, so a query can also match the location name. At
         // most 200 hits are shown.
-        var rows = _index.Select(i => (Item: i, Rel: Rel(i.Path, cfg)))
+        var hits = _index.Select(i => (Item: i, Rel: Rel(i.Path, cfg)))
             .Where(x => x.Rel.Contains(q, StringComparison.CurrentCultureIgnoreCase)
                      || StackText(x.Item).Contains(q, StringComparison.CurrentCultureIgnoreCase))
             .Take(200)
             .Select(x => (x.Item, Sub: (StackText(x.Item) + " · " + Path.GetDirectoryName(x.Rel)).TrimEnd(' ', '·'))).ToList();
 
-        var list = rows.Select(x => ToRow(x.Item, x.Sub)).ToList();
+        var list = hits.Select(x => ToRow(x.Item, x.Sub)).ToList();
         // The empty-result message also uses a header row, so ↓ or Enter in the search box finds
         // no target.
         if (list.Count == 0) list.Add(new Row { Name = $"Nenhum projeto com “{q}”", IsHeader = true });
