@@ -132,13 +132,13 @@ static class Docker
             var key = c.Project is not null ? $"{c.Project}/{c.Service}" : c.Name;
             cfg.Sites.TryGetValue(key, out var o);
             // Ports in ascending order, a configured port moved to the front.
-            var urls = webs[c.Id].OrderBy(w => w.Port).ToList();
+            var siteWebs = webs[c.Id].OrderBy(w => w.Port).ToList();
             if (o?.Port is { } want)
             {
-                var i = urls.FindIndex(w => w.Port == want);
+                var i = siteWebs.FindIndex(w => w.Port == want);
                 // An index of 0 is already at the front and -1 means the configured port does not
                 // answer, so both leave the order as it is.
-                if (i > 0) { var w = urls[i]; urls.RemoveAt(i); urls.Insert(0, w); }
+                if (i > 0) { var w = siteWebs[i]; siteWebs.RemoveAt(i); siteWebs.Insert(0, w); }
             }
             // A compose service is named after its project, with the service
             // added when the project has several; a configured name wins.
@@ -147,7 +147,7 @@ static class Docker
             // project name is prettified.
             var defaultName = c.Project is null ? Pretty(c.Name) : siblings > 1 ? $"{Pretty(c.Project)} · {c.Service}" : Pretty(c.Project);
             var named = string.IsNullOrWhiteSpace(o?.Name) ? defaultName : o!.Name!.Trim();
-            return new Site(key, c.Id, named, defaultName, c.Name, c.Project, c.WorkingDir, c.State, c.Status, c.Health, o?.Path, urls);
+            return new Site(key, c.Id, named, defaultName, c.Name, c.Project, c.WorkingDir, c.State, c.Status, c.Health, o?.Path, siteWebs);
         }).OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase).ToList(), cs.Count);
     }
 
