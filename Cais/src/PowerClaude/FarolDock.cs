@@ -12,13 +12,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using DrawnPoint = System.Drawing.Point;
-using DrawnRectangle = System.Drawing.Rectangle;
 using Screen = System.Windows.Forms.Screen;
-using MouseButton = System.Windows.Input.MouseButton;
-using MouseButtonState = System.Windows.Input.MouseButtonState;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Window = System.Windows.Window;
-using WpfPoint = System.Windows.Point;
 
 namespace PowerClaude;
 
@@ -132,7 +127,7 @@ sealed class FarolDock
         var work = SystemParameters.WorkArea;
         // Without an anchor the panel sits 12 DIPs inside the bottom-right corner of the primary
         // work area.
-        var p = anchor is not null ? Place(anchor, width, height, scale) : new WpfPoint(work.Right - width - 12, work.Bottom - height - 12);
+        var p = anchor is not null ? Place(anchor, width, height, scale) : new Point(work.Right - width - 12, work.Bottom - height - 12);
         if (glaze)
         {
             if (FarolLook.Backdrop(new Rect(p, new Size(width, height)), scale) is ImageBrush s) glass.Background = s;
@@ -175,7 +170,7 @@ sealed class FarolDock
         });
     }
 
-    public static WpfPoint Place(Anchor a, double width, double height, double scale)
+    public static Point Place(Anchor a, double width, double height, double scale)
     {
         // Pixels are divided by the scale to get DIPs; at 150% a cell at x=300 px lands at x=200.
         var cell = new Rect(a.Pixels.X / scale, a.Pixels.Y / scale, a.Pixels.Width / scale, a.Pixels.Height / scale);
@@ -192,8 +187,8 @@ sealed class FarolDock
         // Each clamp keeps an 8-unit margin inside the work area; the Math.Max keeps the upper
         // bound no lower than the lower one, so a window larger than the screen pins to the left
         // or top edge instead of throwing.
-        return new WpfPoint(Math.Clamp(x, work.Left + 8, Math.Max(work.Left + 8, work.Right - width - 8)),
-                         Math.Clamp(y, work.Top + 8, Math.Max(work.Top + 8, work.Bottom - height - 8)));
+        return new Point(Math.Clamp(x, work.Left + 8, Math.Max(work.Left + 8, work.Right - width - 8)),
+                      Math.Clamp(y, work.Top + 8, Math.Max(work.Top + 8, work.Bottom - height - 8)));
     }
 
     public sealed record Anchor(Rect Pixels, string Side);
