@@ -14,7 +14,6 @@ using Application = System.Windows.Application;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using FontFamily = System.Windows.Media.FontFamily;
-using Clipboard = System.Windows.Forms.Clipboard;
 using Cursor = System.Windows.Forms.Cursor;
 
 /// Tray + flyout + autostart. Single-instance via Mutex nomeado: o segundo processo
