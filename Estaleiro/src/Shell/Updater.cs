@@ -128,20 +128,20 @@ internal sealed class Updater
             // The path goes inside PowerShell single quotes, where a quote is escaped by doubling
             // it, so an apostrophe in the path does not end the string.
             string quotedSetup = "'" + setup.Replace("'", "''") + "'";
-            ProcessStartInfo begin = new("powershell.exe");
-            begin.ArgumentList.Add("-NoProfile");
-            begin.ArgumentList.Add("-ExecutionPolicy");
-            begin.ArgumentList.Add("Bypass");
-            begin.ArgumentList.Add("-WindowStyle");
-            begin.ArgumentList.Add("Hidden");
-            begin.ArgumentList.Add("-Command");
+            ProcessStartInfo start = new("powershell.exe");
+            start.ArgumentList.Add("-NoProfile");
+            start.ArgumentList.Add("-ExecutionPolicy");
+            start.ArgumentList.Add("Bypass");
+            start.ArgumentList.Add("-WindowStyle");
+            start.ArgumentList.Add("Hidden");
+            start.ArgumentList.Add("-Command");
             // Wait-Process holds off the installer until this process has exited, and
             // SilentlyContinue covers a process that is already gone.
-            begin.ArgumentList.Add($"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; & {quotedSetup} /SILENT /REABRIR_ESTALEIRO");
-            begin.UseShellExecute = false;
-            begin.CreateNoWindow = true;
+            start.ArgumentList.Add($"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; & {quotedSetup} /SILENT /REABRIR_ESTALEIRO");
+            start.UseShellExecute = false;
+            start.CreateNoWindow = true;
             // The Process object is disposed at once; the child keeps running on its own.
-            Process.Start(begin)?.Dispose();
+            Process.Start(start)?.Dispose();
             return true;
         }
         catch (Exception e) when (e is Win32Exception or IOException)
