@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Estaleiro.Core.Secrets;
 
 namespace Estaleiro.Core.Printers;
@@ -8,9 +9,9 @@ namespace Estaleiro.Core.Printers;
 /// </summary>
 public sealed class McpToolSet(params IMcpTools[] parts) : IMcpTools
 {
-    public System.Text.Json.Nodes.JsonArray Tools()
+    public JsonArray Tools()
     {
-        var all = new System.Text.Json.Nodes.JsonArray();
+        var all = new JsonArray();
         foreach (var p in parts)
             foreach (var tool in p.Tools()) all.Add(tool?.DeepClone());
         return all;
@@ -19,6 +20,6 @@ public sealed class McpToolSet(params IMcpTools[] parts) : IMcpTools
     public bool Handles(string tool) => parts.Any(p => p.Handles(tool));
 
     // Runs the tool on the first part that handles it.
-    public Task<System.Text.Json.Nodes.JsonObject> CallAsync(string tool, System.Text.Json.Nodes.JsonObject args, Guid? tab, CancellationToken ct)
+    public Task<JsonObject> CallAsync(string tool, JsonObject args, Guid? tab, CancellationToken ct)
         => parts.First(p => p.Handles(tool)).CallAsync(tool, args, tab, ct);
 }
