@@ -9,8 +9,8 @@ using System.Text.Json.Nodes;
 
 namespace Estaleiro.Core.Browser;
 
-// A tiny local HTTP + WebSocket endpoint between agent-browser and
-// Microsoft Edge: chrome-harness connects to it exactly as it connects
+// A tiny local HTTP + WebSocket endpoint between dev-browser and
+// Microsoft Edge: dev-browser connects to it exactly as it connects
 // to a real browser, and it relays the Chrome DevTools Protocol to the
 // browser the backend started.
 public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
@@ -231,11 +231,11 @@ public sealed class CdpProxy(IBrowserBackend backend) : IDisposable
         }
     }
 
-    // Relays between harness and Edge until either side goes away.
+    // Relays between dev-browser and Edge until either side goes away.
     private async Task Bridge(NetworkStream stream, string path, string key)
     {
         var port = await _backend.EnsureStartedAsync();
-        // The overlay's own page must not be reachable.
+        // The backend's own hidden page must not be reachable.
         var hidden = _backend.HiddenTargetId;
         if (hidden is not null && path.EndsWith("/" + hidden, StringComparison.Ordinal))
         {
