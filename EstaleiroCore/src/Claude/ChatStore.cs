@@ -71,7 +71,7 @@ public sealed class ChatStore
             var line = JsonSerializer.Serialize(it, Json);
             // Unchanged items are detected by comparing serialized text, so any field change,
             // including reordering of nothing but values, yields a new line.
-            if (_index.TryGetValue(it.Id, out var at) && _json[at] == line) continue;
+            if (_index.TryGetValue(it.Id, out var index) && _json[index] == line) continue;
             Put(it, line);
             changed.Add(it);
             batch.Append(line).Append('\n');
@@ -97,7 +97,7 @@ public sealed class ChatStore
     void Put(ChatItem item, string json)
     {
         // _items, _json and _index stay aligned: _index maps id to the shared slot in both lists.
-        if (_index.TryGetValue(item.Id, out var at)) { _items[at] = item; _json[at] = json; }
+        if (_index.TryGetValue(item.Id, out var index)) { _items[index] = item; _json[index] = json; }
         else { _index[item.Id] = _items.Count; _items.Add(item); _json.Add(json); }
     }
 
