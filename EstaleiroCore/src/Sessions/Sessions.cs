@@ -166,10 +166,10 @@ public sealed class SessionState
                     // A entrada chega aqui, não no PostToolUse: registrar no
                     // PostToolUse perdia a tarefa inteira sempre que o Post daquele
                     // evento nunca chegava.
-                    if (e.AgentId is { } start && !_gone.Contains(start)
-                        && !_agents.ContainsKey(start))
+                    if (e.AgentId is { } agentId && !_gone.Contains(agentId)
+                        && !_agents.ContainsKey(agentId))
                     {
-                        _agents[start] = false;
+                        _agents[agentId] = false;
                     }
 
                     // A subagent's activity never overrides a pending wait of the main session. It
