@@ -127,11 +127,9 @@ public static partial class SlashCommands
         foreach (var (name, description) in Native)
             Add(name, description, "comando");
 
-        var catalog = new List<SlashCommand>();
         // The result is alphabetical, so the priority above only decides which entry wins a clash,
         // not the order shown.
-        catalog.AddRange(all.Values.OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase));
-        return [.. catalog];
+        return [.. all.Values.OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase)];
     }
 
     private static IEnumerable<string> SafeDirs(string dir)
