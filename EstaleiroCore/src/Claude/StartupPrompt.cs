@@ -1,3 +1,6 @@
+using System.Text;
+using System.Text.RegularExpressions;
+
 namespace Estaleiro.Core.Claude;
 
 /// <summary>
@@ -27,7 +30,7 @@ public sealed partial class StartupWatch
     /// </summary>
     private const int Window = 64 * 1024;
     private readonly string _projectDir;
-    private readonly System.Text.StringBuilder _raw = new();
+    private readonly StringBuilder _raw = new();
     private readonly HashSet<StartupKind> _seen = [];
 
     public StartupWatch(string projectDir) => _projectDir = projectDir;
@@ -85,12 +88,12 @@ public sealed partial class StartupWatch
     /// <summary>
     /// Covers CSI sequences, OSC ended by BEL or ST, and two-byte ESC sequences.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"\x1b\[[0-9;?]*[ -/]*[@-~]|\x1b\][^\x07\x1b]*(\x07|\x1b\\)|\x1b[@-_]")]
-    private static partial System.Text.RegularExpressions.Regex Escapes(); // CSI, OSC e ESC de dois bytes
-    [System.Text.RegularExpressions.GeneratedRegex(@"\s+")]
-    private static partial System.Text.RegularExpressions.Regex Spaces();
-    [System.Text.RegularExpressions.GeneratedRegex(@"pre-approves(\d+)toolpermission")]
-    private static partial System.Text.RegularExpressions.Regex PreApproves();
-    [System.Text.RegularExpressions.GeneratedRegex(@"[A-Za-z]:\\[^:*?""<>|]+?\.md", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex Imports();
+    [GeneratedRegex(@"\x1b\[[0-9;?]*[ -/]*[@-~]|\x1b\][^\x07\x1b]*(\x07|\x1b\\)|\x1b[@-_]")]
+    private static partial Regex Escapes(); // CSI, OSC e ESC de dois bytes
+    [GeneratedRegex(@"\s+")]
+    private static partial Regex Spaces();
+    [GeneratedRegex(@"pre-approves(\d+)toolpermission")]
+    private static partial Regex PreApproves();
+    [GeneratedRegex(@"[A-Za-z]:\\[^:*?""<>|]+?\.md", RegexOptions.IgnoreCase)]
+    private static partial Regex Imports();
 }
