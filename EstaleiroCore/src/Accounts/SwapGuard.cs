@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Estaleiro.Core.Sessions;
 
 namespace Estaleiro.Core.Accounts;

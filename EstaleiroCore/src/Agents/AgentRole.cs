@@ -1,5 +1,4 @@
 using System;
-using Estaleiro.Core.Sessions;
 using System.Linq;
 
 namespace Estaleiro.Core.Agents;

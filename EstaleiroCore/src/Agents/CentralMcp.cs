@@ -1,6 +1,5 @@
 #nullable disable
 using System.IO;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Estaleiro.Core.Projects;
 using Estaleiro.Core.Secrets;
