@@ -62,7 +62,7 @@ public static class ProjectOverview
             try
             {
                 team = ReadTeamAgents(teamDir);
-                // A team with no readable settings counts as not approving plans.
+                // A team whose agents folder is gone or unreadable counts as not approving plans.
                 approves = Teams.Read(teamDir)?.ApprovesPlan ?? false;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)

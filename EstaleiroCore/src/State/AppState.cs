@@ -13,7 +13,7 @@ public enum GlassKind { Acrilico, Mica, Desligado }
 public enum ModoAtualizacao
 {
     /// <summary>
-    /// Explicit values, presumably persisted, so renumbering would change what saved settings mean.
+    /// Explicit values, though nothing stores the mode: SelfUpdate.Modo works it out on every run.
     /// </summary>
     Desligado = 0,
 
