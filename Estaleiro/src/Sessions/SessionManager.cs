@@ -538,8 +538,8 @@ public sealed class SessionManager
 				tab.Rebind(account);
 			// Other live processes on the same account are passed in, so config preparation does
 			// not disturb their files.
-			var configDir = Accounts.PrepareForLaunch(account, HasLiveProcess(account.Nome, tab));
-			tab.Start(ClaudeExe!, resume, configDir, AgentArgsFor(tab), ExtrasFor(tab));
+			var settingsFile = Accounts.PrepareForLaunch(account, HasLiveProcess(account.Nome, tab));
+			tab.Start(ClaudeExe!, resume, settingsFile, AgentArgsFor(tab), ExtrasFor(tab));
 		}
 		catch (Exception e)
 		{
@@ -698,8 +698,8 @@ public sealed class SessionManager
 		}
 		try
 		{
-			var configDir = Accounts.PrepareForLaunch(next, HasLiveProcess(next.Nome, tab));
-			tab.SwitchAccount(next, ClaudeExe!, configDir,
+			var settingsFile = Accounts.PrepareForLaunch(next, HasLiveProcess(next.Nome, tab));
+			tab.SwitchAccount(next, ClaudeExe!, settingsFile,
 				Transcripts.Exists(tab.ClaudeSession, tab.ProjectDir), midTurn, AgentArgsFor(tab), ExtrasFor(tab));
 		}
 		catch (Exception e)
