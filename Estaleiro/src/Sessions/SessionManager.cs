@@ -121,10 +121,10 @@ public sealed class SessionManager
 		// that folder path.
 		_browserExtras = new LaunchExtras(_browserProxy.Endpoint, PluginDir(new Dictionary<string, string>
 		{
-			["{{NAVEGADOR}}"] = _browserProxy.Endpoint,
+			[BrowserPlugin.Token] = _browserProxy.Endpoint,
 			["{{COLETOR}}"] = $"http://127.0.0.1:{_collector.Port}",
 			["{{CHAVE}}"] = _collector.Key,
-			["{{DADOS}}"] = AppPaths.Root.Replace('\\', '/'),
+			[BrowserPlugin.DataToken] = AppPaths.Root.Replace('\\', '/'),
 		}), null);
 		// The result is not awaited; a failure is only logged inside StartDevBrowserDaemon.
 		_ = Task.Run(StartDevBrowserDaemon); // Warm it up, so the first Claude call does not wait for Chrome to boot.
@@ -360,7 +360,7 @@ public sealed class SessionManager
 			var created = result.Path;
 			await Task.Run(() => ClaudeJson.Trust(ClaudeJson.PathFor(Account.Default()), created));
 			ProjectsChanged?.Invoke();
-			return result.GitOk ? created : created + "\u0001sem-git";
+			return result.GitOk ? created : created + CentralMcp.NoGitMarker;
 		});
 	}
 
