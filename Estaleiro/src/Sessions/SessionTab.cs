@@ -492,7 +492,7 @@ public sealed class SessionTab : INotifyPropertyChanged, IDisposable
             await Task.Delay(300);
             if (Pty != pty) return;
         }
-        pty.Write("\r"u8);
+        pty.Write(Encoding.ASCII.GetBytes(StartupPrompt.Confirm));
     }
 
     // The chat's side of the conta: the transcript this account's session writes, and where
