@@ -297,10 +297,8 @@ public sealed class SessionManager
 	}
 	public IReadOnlyList<string> ProjectRoots()
 	{
-		var roots = new List<string>();
-		roots.AddRange(DocaRoots.Read(DocaRoots.DefaultPath)
-			.Concat(_settings.Read().LocaisExtras).Distinct(StringComparer.OrdinalIgnoreCase));
-		return roots;
+		return DocaRoots.Read(DocaRoots.DefaultPath)
+			.Concat(_settings.Read().LocaisExtras).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 	}
 
 	public event Action? ProjectsChanged;
