@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Text.Json;
 using System.Windows.Controls;
+using Estaleiro.Core.Claude;
+using Estaleiro.Core.State;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -48,7 +50,7 @@ public sealed class ChatView : UserControl
     /// <summary>Slash commands available in this project, fetched the first time the
     /// user types <c>/</c>. The view asks rather than wiring a file watcher:
     /// most sessions never press that key, so most sessions never read the disk.</summary>
-    public Func<IReadOnlyList<Estaleiro.Core.Claude.SlashCommand>>? Commands { get; set; }
+    public Func<IReadOnlyList<SlashCommand>>? Commands { get; set; }
 
     /// <summary>
     /// Every caller shares one initialization task, so calling this repeatedly never creates a
@@ -75,10 +77,10 @@ public sealed class ChatView : UserControl
         core.SetVirtualHostNameToFolderMapping("estaleiro.local",
             Path.Combine(AppContext.BaseDirectory, "web"),
             CoreWebView2HostResourceAccessKind.DenyCors);
-        Directory.CreateDirectory(Estaleiro.Core.State.AppPaths.Wallpapers);
+        Directory.CreateDirectory(AppPaths.Wallpapers);
         core.SetVirtualHostNameToFolderMapping(
             TerminalView.WallpaperHostName,
-            Estaleiro.Core.State.AppPaths.Wallpapers,
+            AppPaths.Wallpapers,
             CoreWebView2HostResourceAccessKind.Allow);
 
         core.WebMessageReceived += OnMessage;
@@ -95,7 +97,7 @@ public sealed class ChatView : UserControl
         core.Navigate("https://estaleiro.local/conversa.html");
     }
 
-    public void Items(IReadOnlyList<Estaleiro.Core.Claude.ChatItem> items, bool reset)
+    public void Items(IReadOnlyList<ChatItem> items, bool reset)
     {
         // An empty non-reset batch changes nothing on the page, so it is not posted; an empty
         // reset still clears the page.
@@ -115,7 +117,7 @@ public sealed class ChatView : UserControl
     public void State(string status, string reason, string pending, string who) =>
         Post(JsonSerializer.Serialize(new { t = "state", status, reason, pending, who }, Json));
 
-    public void Ask(int? id, IReadOnlyList<Estaleiro.Core.Claude.AskQuestion>? questions) =>
+    public void Ask(int? id, IReadOnlyList<AskQuestion>? questions) =>
         Post(JsonSerializer.Serialize(new
         {
             t = "ask", id,
@@ -126,14 +128,14 @@ public sealed class ChatView : UserControl
             }),
         }, Json));
 
-    public void Queue(IReadOnlyList<Estaleiro.Core.Claude.QueuedMessage> items) =>
+    public void Queue(IReadOnlyList<QueuedMessage> items) =>
         Post(JsonSerializer.Serialize(new
         {
             t = "queue",
             items = items.Select(q => new { id = q.Id, text = q.Text, files = q.Files, at = q.At, reason = q.Reason.ToString() }),
         }, Json));
 
-    public void Startup(Estaleiro.Core.Claude.StartupPrompt? p) =>
+    public void Startup(StartupPrompt? p) =>
         Post(JsonSerializer.Serialize(p is null
             ? new { t = "startup", kind = (string?)null, title = (string?)null, text = (string?)null, yesLabel = (string?)null, noLabel = (string?)null }
             : new { t = "startup", kind = p.Kind.ToString(), title = p.Title,
@@ -144,7 +146,7 @@ public sealed class ChatView : UserControl
     /// <summary>An appearance choice made in this view.</summary>
     public event Action<bool>? ThemeApplied;
     /// <summary>An appearance choice made in this view.</summary>
-    public event Action<Estaleiro.Core.State.TerminalWallpaper>? WallpaperApplied;
+    public event Action<TerminalWallpaper>? WallpaperApplied;
 
     public void SetTheme(bool light)
     {
@@ -152,7 +154,7 @@ public sealed class ChatView : UserControl
         ThemeApplied?.Invoke(light);
     }
 
-    public void SetWallpaper(Estaleiro.Core.State.TerminalWallpaper w)
+    public void SetWallpaper(TerminalWallpaper w)
     {
         Post(JsonSerializer.Serialize(TerminalView.WallpaperMessage(w)));
         WallpaperApplied?.Invoke(w);
@@ -204,7 +206,7 @@ public sealed class ChatView : UserControl
                         // nothing.
                         if (id is not null && _attached.Remove(id, out string? path)) paths.Add(path);
                     }
-                string full = Estaleiro.Core.Claude.Attachments.Compose(said, paths);
+                string full = Attachments.Compose(said, paths);
                 // A message holding only whitespace and no files is dropped; said is passed apart
                 // from full so the display can omit the composed file references.
                 if (full.Trim().Length > 0) Send?.Invoke(full, said, paths.Count);
@@ -280,11 +282,11 @@ public sealed class ChatView : UserControl
     /// answers the fields that are still waiting. The request is sent once, so a
     /// failure is logged and the fields simply stay empty.
     /// </summary>
-    async Task SendCommands(Func<IReadOnlyList<Estaleiro.Core.Claude.SlashCommand>> source)
+    async Task SendCommands(Func<IReadOnlyList<SlashCommand>> source)
     {
         try
         {
-            IReadOnlyList<Estaleiro.Core.Claude.SlashCommand> found = await Task.Run(source);
+            IReadOnlyList<SlashCommand> found = await Task.Run(source);
             Post(JsonSerializer.Serialize(new
             {
                 t = "commands",
@@ -307,7 +309,7 @@ public sealed class ChatView : UserControl
     {
         try
         {
-            string path = await Task.Run(() => Estaleiro.Core.Claude.Attachments.Save(
+            string path = await Task.Run(() => Attachments.Save(
                 AttachDir, name, Convert.FromBase64String(base64), DateTimeOffset.Now));
             // This runs back on the UI thread after the await, so _attached is only ever touched
             // from one thread.
@@ -331,5 +333,5 @@ public sealed class ChatView : UserControl
 
     /// <summary>Where pasted images are written before being offered to Claude.</summary>
     public static string AttachDir { get; } =
-        Path.Combine(Estaleiro.Core.State.AppPaths.Root, "anexos");
+        Path.Combine(AppPaths.Root, "anexos");
 }

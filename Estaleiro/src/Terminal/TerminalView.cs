@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using Estaleiro.Core.State;
 using Estaleiro.Core.Terminal;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -34,21 +35,21 @@ public sealed class TerminalView : UserControl
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Estaleiro", "WebView2"));
 
-    internal static object WallpaperMessage(Estaleiro.Core.State.TerminalWallpaper wallpaper)
+    internal static object WallpaperMessage(TerminalWallpaper wallpaper)
     {
         string? name = wallpaper.Arquivo;
         // A missing or deleted file gives a null url, so the page drops the image instead of
         // requesting one that is not there.
-        string? existing = name is { Length: > 0 } && File.Exists(Path.Combine(Estaleiro.Core.State.AppPaths.Wallpapers, name))
+        string? existing = name is { Length: > 0 } && File.Exists(Path.Combine(AppPaths.Wallpapers, name))
             ? name
             : null;
         return new
         {
             t = "wallpaper",
             url = existing is null ? null : "https://" + WallpaperHostName + "/" + Uri.EscapeDataString(existing),
-            size = Estaleiro.Core.State.Wallpaper.CssSize(wallpaper.Ampliar),
-            position = Estaleiro.Core.State.Wallpaper.CssPosition(wallpaper.Alinhamento),
-            opacity = Estaleiro.Core.State.Wallpaper.Opacity(wallpaper.Opacidade),
+            size = Wallpaper.CssSize(wallpaper.Ampliar),
+            position = Wallpaper.CssPosition(wallpaper.Alinhamento),
+            opacity = Wallpaper.Opacity(wallpaper.Opacidade),
         };
     }
 
@@ -115,10 +116,10 @@ public sealed class TerminalView : UserControl
         core.SetVirtualHostNameToFolderMapping("estaleiro.local",
             Path.Combine(AppContext.BaseDirectory, "web"),
             CoreWebView2HostResourceAccessKind.DenyCors);
-        Directory.CreateDirectory(Estaleiro.Core.State.AppPaths.Wallpapers);
+        Directory.CreateDirectory(AppPaths.Wallpapers);
         core.SetVirtualHostNameToFolderMapping(
             WallpaperHostName,
-            Estaleiro.Core.State.AppPaths.Wallpapers,
+            AppPaths.Wallpapers,
             CoreWebView2HostResourceAccessKind.Allow);
 
         core.WebMessageReceived += OnMessage;
@@ -143,7 +144,7 @@ public sealed class TerminalView : UserControl
     public void SetTheme(bool light) => Post(new { t = "theme", light });
 
     /// <summary>Applies the image chosen for the terminal surface.</summary>
-    public void SetWallpaper(Estaleiro.Core.State.TerminalWallpaper w)
+    public void SetWallpaper(TerminalWallpaper w)
     {
         var payload = WallpaperMessage(w);
 
