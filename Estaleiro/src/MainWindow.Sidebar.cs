@@ -69,10 +69,10 @@ public partial class MainWindow
         var items = new List<object>(_sessions.Tabs.Where(t => !t.IsLogin && SameDir(t.ProjectDir, dir)));
         // A transcript that is any open tab's earlier or later segment is that tab, not a stopped one.
         var open = _sessions.Tabs.SelectMany(t => t.Sessions).ToHashSet();
-        var (recent, agents) = await Task.Run(() => (_sessions.Transcripts.Recent(dir), _sessions.AgentsFor(dir).Count));
+        var (recent, agentCount) = await Task.Run(() => (_sessions.Transcripts.Recent(dir), _sessions.AgentsFor(dir).Count));
         items.AddRange(recent.Where(s => !open.Contains(s.Id)).Select(s => new StoppedSessionItem(dir, s)));
         items.Add(new NewSessionItem(dir));
-        if (agents > 0) items.Add(new AgentsNodeItem(dir, agents));
+        if (agentCount > 0) items.Add(new AgentsNodeItem(dir, agentCount));
         return items;
     }
 
