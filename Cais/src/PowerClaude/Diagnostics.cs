@@ -7,7 +7,7 @@ namespace PowerClaude;
 
 static class Diagnostics
 {
-    public static string? Path;
+    public static string? LogFile;
 
     [ModuleInitializer]
     internal static void Attach()
@@ -35,7 +35,7 @@ static class Diagnostics
             {
                 // The path is recomputed on each write because the file name depends on Obs.Dev at
                 // that moment.
-                Path = System.IO.Path.Combine(App.Dir, FileName);
+                LogFile = Path.Combine(App.Dir, FileName);
                 Directory.CreateDirectory(App.Dir);
                 var text = source is Exception ex ? ex.ToString() : source?.ToString() ?? "(null)";
                 var block = new StringBuilder()
@@ -43,7 +43,7 @@ static class Diagnostics
                     .Append("Cais ").Append(App.Version).Append(" [").Append(Environment.Version).Append("] on ")
                     .Append(Environment.OSVersion).Append('\n')
                     .AppendLine(text);
-                File.AppendAllText(Path, block.Append('\n').ToString());
+                File.AppendAllText(LogFile, block.Append('\n').ToString());
             }
             catch
             {
