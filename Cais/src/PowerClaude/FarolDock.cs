@@ -11,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using DrawnPoint = System.Drawing.Point;
 using Screen = System.Windows.Forms.Screen;
 using Window = System.Windows.Window;
 
@@ -176,7 +175,7 @@ sealed class FarolDock
         var cell = new Rect(a.Pixels.X / scale, a.Pixels.Y / scale, a.Pixels.Width / scale, a.Pixels.Height / scale);
         // The monitor is chosen by the cell's centre in pixels, so a dock cell spanning two
         // screens places the panel on the screen holding most of it.
-        var screen = Screen.FromPoint(new DrawnPoint((int)(a.Pixels.X + a.Pixels.Width / 2), (int)(a.Pixels.Y + a.Pixels.Height / 2))).WorkingArea;
+        var screen = Screen.FromPoint(new System.Drawing.Point((int)(a.Pixels.X + a.Pixels.Width / 2), (int)(a.Pixels.Y + a.Pixels.Height / 2))).WorkingArea;
         var work = new Rect(screen.Left / scale, screen.Top / scale, screen.Width / scale, screen.Height / scale);
         var (x, y) = a.Side switch
         {
