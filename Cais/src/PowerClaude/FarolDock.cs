@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Screen = System.Windows.Forms.Screen;
-using Window = System.Windows.Window;
 
 namespace PowerClaude;
 
